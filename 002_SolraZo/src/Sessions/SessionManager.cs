@@ -63,7 +63,7 @@ public sealed class SessionManager
     /// How an open session stands: <c>null</c> when nothing is open for the connection or its
     /// session is disconnected.
     /// </summary>
-    public SessionStatus? Status(string path) => Find(path)?.View.Status is { } status and not SessionStatus.Disconnected ? status : null;
+    public SessionStatus? Status(string path) => Find(path)?.View.Status is { } status and not SessionStatus.Ended ? status : null;
 
     public int OpenCount => _sessions.Count;
 
@@ -120,7 +120,7 @@ public sealed class SessionManager
         if (!_sessions.Contains(session))
             return;
         // A disconnect with no End at all keeps the session and only raises Changed.
-        if (session.View.Status == SessionStatus.Disconnected &&
+        if (session.View.Status == SessionStatus.Ended &&
             session.View.End is { Message: null })
             Close(session);
         else

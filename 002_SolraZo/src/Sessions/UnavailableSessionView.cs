@@ -27,8 +27,8 @@ public sealed class UnavailableSessionView : ISessionView
 
     public void Reconnect()
     {
-        Status = SessionStatus.Disconnected;
-        End = new SessionEnd(Strings.Session_CouldNotStart, savedSession: false);
+        Status = SessionStatus.Ended;
+        End = new SessionEnd(Strings.Session_CouldNotStart, SignInFailed: false);
         StatusChanged?.Invoke();
     }
 

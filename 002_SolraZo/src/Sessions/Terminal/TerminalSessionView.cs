@@ -168,7 +168,7 @@ public sealed class TerminalSessionView : ISessionView
 	/// prompt rather than into its command line.
 	/// </summary>
 	public bool TakesPartInTypeInAll =>
-		!_closed && Status == SessionStatus.Ready && (_connection.Kind != ConnectionKind.Telnet ? _signedIn : !_telnetSignIn.IsAsking);
+		!_closed && Status == SessionStatus.Connected && (_connection.Kind != ConnectionKind.Telnet ? _signedIn : !_telnetSignIn.IsAsking);
 
 	/// <summary>Raised when <see cref="TakesPartInTypeInAll"/> changes.</summary>
 	public Action? TakesPartChanged { get; set; }
@@ -463,7 +463,7 @@ public sealed class TerminalSessionView : ISessionView
 		{
 			if (_session == session && !_closed)
 			{
-				Finish(SessionStatus.Ready, null);
+				Finish(SessionStatus.Connected, null);
 			}
 		});
 		session.Ended += end => Dispatcher.UIThread.Post(() =>
@@ -473,7 +473,7 @@ public sealed class TerminalSessionView : ISessionView
 				OnEnded(end);
 			}
 		});
-		// Connecting is set before Start; Connected is posted, so Ready always comes after it.
+		// Connecting is set before Start; Connected is posted, so the Connected status always comes after it.
 		Finish(SessionStatus.Connecting, null);
 		session.Start(_terminal.Terminal.Columns, _terminal.Terminal.Rows);
 	}
@@ -542,7 +542,7 @@ public sealed class TerminalSessionView : ISessionView
 			return;
 		}
 		// Input typed while connecting is dropped.
-		if (Status == SessionStatus.Ready)
+		if (Status == SessionStatus.Connected)
 		{
 			_session?.Send(data);
 		}
