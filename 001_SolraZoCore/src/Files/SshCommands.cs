@@ -27,7 +27,7 @@ public static class SshCommands {
         ("MACs", "mac", ["hmac-sha1"]),
     ];
 
-    public static List<string> LegacyOptions(IReadOnlyDictionary<string, IReadOnlySet<string>>? supported) {
+    public static List<string> LegacyOptions(IReadOnlyDictionary<string, IReadOnlySet<string>>? supported = null) {
         var options = new List<string>();
         foreach (var (option, query, legacy) in LegacyAlgorithms) {
             // If the query results hold this query, only the names the local ssh lists are kept.

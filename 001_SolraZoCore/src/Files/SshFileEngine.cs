@@ -53,7 +53,7 @@ public sealed class SshFileEngine : IFileEngine {
         var jump = _connection.Hops.Count > 0;
         var router = jump
             ? new SshPromptRouter(_host, _connection.Name.Length > 0 ? _connection.Name : _connection.Host,
-                _connection.Hops, _connection.PasswordKey, password, remember: false)
+                _connection.Hops, _connection.PasswordKey, password, askForServer: false)
             : null;
         // No askpass helper, or no password without hops, yields null. The master then runs in
         // BatchMode and can use only non-interactive sign-in.

@@ -11,6 +11,9 @@ public sealed class ImportEntry
     /// <summary>The protocol, or null when there is none.</summary>
     public ConnectionKind? Kind { get; init; }
 
+    /// <summary>Only an entry with a protocol this program opens can be imported.</summary>
+    public bool IsSupported => Kind is not null;
+
     public ImportFormat Format { get; init; }
 
     /// <summary>The port; 0 lets the kind decide.</summary>

@@ -299,10 +299,10 @@ public sealed partial class ImportSet
                 continue;
             }
             string key = KeyOf(entry);
-            // Existing beats Repeat. Among repeats, the first in Entries order stays None and
-            // later ones are Repeat.
+            // Existing beats InFile. Among repeats, the first in Entries order stays None and
+            // later ones are InFile.
             entry.Duplicate = known.Contains(key) ? ImportDuplicate.Existing
-                : !seen.Add(key) ? ImportDuplicate.Repeat : ImportDuplicate.None;
+                : !seen.Add(key) ? ImportDuplicate.InFile : ImportDuplicate.None;
         }
     }
 

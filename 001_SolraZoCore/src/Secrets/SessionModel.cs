@@ -9,8 +9,16 @@ namespace SolraZo.Core.Secrets
         /// <returns>null when nothing was saved or the store is unavailable</returns>
         Task<string?> GetAsync(string key);
 
+        /// <param name="password">null removes the saved password</param>
         /// <returns>true on success</returns>
-        Task<bool> SetAsync(string key, string password);
+        Task<bool> SetAsync(string key, string? password);
+
+        /// <summary>Moves a saved password to another key; nothing happens when none is saved.</summary>
+        async Task RenameAsync(string oldKey, string newKey)
+        {
+            if (await GetAsync(oldKey).ConfigureAwait(false) is { } password && await SetAsync(newKey, password).ConfigureAwait(false))
+                await SetAsync(oldKey, null).ConfigureAwait(false);
+        }
     }
 }
 

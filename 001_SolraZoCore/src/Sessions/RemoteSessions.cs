@@ -1,7 +1,7 @@
 namespace SolraZo.Core.Sessions;
 
 /// <summary>How a session ended, and whether it was because signing in failed.</summary>
-public sealed record SessionEnd(string Message, bool SignInFailed = false);
+public sealed record SessionEnd(string? Message, bool SignInFailed = false);
 
 /// <summary>
 /// What a sign-in dialog is asked. UserEditable says whether the user name may be changed;
