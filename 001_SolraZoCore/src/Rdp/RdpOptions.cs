@@ -18,12 +18,12 @@ public sealed record RdpOptions
     /// The port, already decoded from Address or the server port line.
     public int Port { get; init; } = RdpAddress.DefaultPort;
 
-    public string ConnectAddress { get; init; } = "";
+    public string? ConnectAddress { get; init; }
 
     public string User { get; init; } = "";
     public string UserName { get; init; } = "";
     public string Domain { get; init; } = "";
-    public string Password { get; init; } = "";
+    public string? Password { get; init; }
     public string Gateway { get; init; } = "";
     public string GatewayUser { get; init; } = "";
     public string GatewayPassword { get; init; } = "";

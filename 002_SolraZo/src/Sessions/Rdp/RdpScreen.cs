@@ -81,8 +81,8 @@ internal sealed class RdpScreen : Control {
 		} else {
 			_clipboardTimer.Stop();
 			ForgetInput();       // Nothing ever arrives for a key we still hold.
-			// A System shape with no pixels falls through to Cursor.Default below.
-			SetRemoteCursor(new(RdpPointerKind.System, null, 0, 0, 0, 0));   // The local arrow again.
+			// A Default shape with no pixels falls through to Cursor.Default below.
+			SetRemoteCursor(new(RdpPointerKind.Default, null, 0, 0, 0, 0));   // The local arrow again.
 		}
 		InvalidateVisual();
 	}
@@ -389,7 +389,7 @@ internal sealed class RdpScreen : Control {
 			return;
 		Cursor spare = null;
 		try {
-			if (shape.Kind == RdpPointerKind.Color && shape.Rgba is byte[] rgba && shape.Width > 0 && shape.Height > 0)
+			if (shape.Kind == RdpPointerKind.Image && shape.Rgba is byte[] rgba && shape.Width > 0 && shape.Height > 0)
 				fixed (byte* pixels = rgba) {
 					// The cursor keeps its own copy: the bitmap and the pin end here.
 					using Bitmap bitmap = new(PixelFormats.Rgba8888, AlphaFormat.Unpremul, (IntPtr) pixels,

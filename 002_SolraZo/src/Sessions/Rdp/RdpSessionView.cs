@@ -89,7 +89,7 @@ public sealed class RdpSessionView : ISessionView
 
     private void EndWith(SessionEnd end)
     {
-        _status = SessionStatus.Failed;
+        _status = SessionStatus.Ended;
         _end = end;
         StatusChanged?.Invoke();
     }
@@ -207,7 +207,7 @@ public sealed class RdpSessionView : ISessionView
     private void StartSession(RdpOptions options, (int Width, int Height, int Scale) size, bool useSavedPassword)
     {
         // The session's events come back to the UI thread.
-        var session = new RdpSession(options, _host, _certificates, Path.Combine(AppInfo.SettingsFolder, "FreeRDP"), dispatch: (Action action) => Avalonia.Threading.Dispatcher.UIThread.Post(action));
+        var session = new RdpSession(options, _host, _certificates, Path.Combine(AppInfo.SettingsFolder, "FreeRDP"), post: (Action action) => Avalonia.Threading.Dispatcher.UIThread.Post(action));
         var screen = new RdpScreen(session);
         _session = session;
         _screen = screen;
