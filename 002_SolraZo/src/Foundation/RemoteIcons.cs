@@ -7,26 +7,25 @@ public static class RemoteIcons
 {
     private static string G(int codePoint) => char.ConvertFromUtf32(codePoint);
 
-    /// The symbol shown for each kind of server.
+    /// The symbol shown for each kind of server. ServerIconView draws it in the filled font, so
+    /// these are Icons.Filled glyphs; kinds alike in use share one.
     public static string Symbol(ServerKind kind) => kind switch
     {
-        ServerKind.Internet => G(0xF08FF),
-        ServerKind.Remote => G(0xF41D),
-        ServerKind.WindowsXp => G(0xF0319),
-        ServerKind.WindowsServer2003 => G(0xF486),
-        ServerKind.WindowsServer2000 => G(0xE473),
-        ServerKind.WindowsLoginClient => G(0xF635),
-        ServerKind.VMware => G(0xEE88),
-        ServerKind.VmwareVSphere => G(0xF013C),
-        ServerKind.Other => G(0xF0BDF),
-        ServerKind.LoginClient => G(0xF35A),
-        ServerKind.XenApp => G(0xF784),
-        ServerKind.CitrixStoreFront => G(0xEE6F),
-        ServerKind.RemoteApp => G(0xF683),
-        ServerKind.CitrixReceiver => G(0xF7BE),
-        ServerKind.Powershell => G(0xF4CE),
-        ServerKind.Ssh => G(0xE4A6),
-        _ => G(0xE085)
+        ServerKind.DomainController => Icons.Filled.Shield,
+        ServerKind.File => Icons.Filled.Folder,
+        ServerKind.Storage => Icons.Filled.Save,
+        ServerKind.Backup => Icons.Filled.History,
+        ServerKind.Database => Icons.Filled.Copy,
+        ServerKind.Print => Icons.Filled.Document,
+        ServerKind.Build => Icons.Filled.Code,
+        ServerKind.Management => Icons.Filled.Settings,
+        ServerKind.Session => Icons.Filled.Person,
+        ServerKind.Desktop or ServerKind.Laptop or ServerKind.MacMini => Icons.Filled.Desktop,
+        ServerKind.Terminal => Icons.Filled.Keyboard,
+        ServerKind.Network => Icons.Filled.Globe,
+        ServerKind.Hypervisor => Icons.Filled.Apps,
+        ServerKind.Transfer => Icons.Filled.FolderOpen,
+        _ => Icons.Filled.Window // Server
     };
 
     /// Connect badge for one location, by its connection kind.
@@ -34,9 +33,8 @@ public static class RemoteIcons
         ConnectionKinds.IsTerminal(kind) ? Console : ConnectionKinds.IsFileTransfer(kind) ? "\uF419" : "\uF606";
 
     /// <summary>
-    /// These are built once when the type initialises. Some share a code point with Symbol entries
-    /// without being linked to them: Console and CitrixStoreFront both use 0xEE6F, and Desktop and
-    /// LoginClient both use 0xF35A.
+    /// These are built once when the type initialises. They are regular-font glyphs, unlike
+    /// Symbol's.
     /// </summary>
     public static readonly string Tray = G(0xF76C);
     public static readonly string Details = G(0xF7A9);

@@ -4,7 +4,8 @@ using Avalonia.Media;
 using SolraZo.Core.Domain;
 using SolraZo.Foundation;
 using SolraZo.Platform;
-using static SolraZo.Ui;
+using SolraZo.Resources;
+using static SolraZo.Views.Ui;
 
 namespace SolraZo.Views;
 
@@ -20,7 +21,7 @@ public sealed class AboutWindow : Window
 	AboutWindow()
 	{
 		Prepare(this);
-		Title = Resources.Strings.About_WindowTitle;
+		Title = Strings.About_WindowTitle;
 		// Height follows the content while the width stays at 440.
 		SizeToContent = SizeToContent.Height;
 		Width = 440;
@@ -46,11 +47,11 @@ public sealed class AboutView : StackPanel
 		logo.HorizontalAlignment = HorizontalAlignment.Center;
 		head.Children.Add(logo);
 		head.Children.Add(new TextBlock { Text = "BelsaRel Connect", FontSize = compact ? 24 : 28, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0, 8, 0, 0) });
-		var version = Secondary(string.Format(Resources.Strings.About_Version, BuildInfo.Current.Version), 0, 2);
+		var version = Secondary(string.Format(Strings.About_Version, BuildInfo.Current.Version), 0, 2);
 		version.HorizontalAlignment = HorizontalAlignment.Center;
 		version.FontSize = 13;
 		head.Children.Add(version);
-		var tagline = Secondary(Resources.Strings.About_Tagline, 0, 14);
+		var tagline = Secondary(Strings.About_Tagline, 0, 14);
 		tagline.TextAlignment = TextAlignment.Center;
 		tagline.FontSize = 13;
 		tagline.MaxWidth = 340;
@@ -62,12 +63,12 @@ public sealed class AboutView : StackPanel
 			Margin = new(0, 18, 0, 0), HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 360,
 		};
 		foreach (var (icon, text) in new[] {
-			("\uF419", Resources.Strings.About_FeatureFolders),
-			(RemoteIcons.WindowMultiple, Resources.Strings.About_FeatureTabs),
-			("\uF379", Resources.Strings.About_FeatureFiles),
-			("\uF191", Resources.Strings.About_FeatureChanges),
-			("\uE790", Resources.Strings.About_FeaturePasswords),
-			("\uF2F0", Resources.Strings.Linux_AboutOpenSource),
+			("\uF419", Strings.About_FeatureFolders),
+			(RemoteIcons.WindowMultiple, Strings.About_FeatureTabs),
+			("\uF379", Strings.About_FeatureFiles),
+			("\uF191", Strings.About_FeatureChanges),
+			("\uE790", Strings.About_FeaturePasswords),
+			("\uF2F0", Strings.Linux_AboutOpenSource),
 		})
 		{
 			var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(0, 3, 0, 3) };
@@ -81,20 +82,20 @@ public sealed class AboutView : StackPanel
 		Children.Add(features);
 
 		var buttons = Buttons(
-			Ui.Button(Resources.Strings.Update_WhatsNew, () => FileManager.Open(AppInfo.WebPage("whats-new"))),
-			Ui.Button(Resources.Strings.Help_Website, () => FileManager.Open(AppInfo.WebPage("help"))),
-			compact ? null : Ui.Button(Resources.Strings.About_Settings, () => App.Window?.Settings.Open()));
+			Ui.Button(Strings.Update_WhatsNew, () => FileManager.Open(AppInfo.WebPage("whats-new"))),
+			Ui.Button(Strings.Help_Website, () => FileManager.Open(AppInfo.WebPage("help"))),
+			compact ? null : Ui.Button(Strings.About_Settings, () => App.Window?.Settings.Open()));
 		buttons.HorizontalAlignment = HorizontalAlignment.Center;
 		buttons.Margin = new(0, 20, 0, 0);
 		Children.Add(buttons);
 		var copyright = Secondary(AppInfo.Copyright, 0, 18);
 		copyright.HorizontalAlignment = HorizontalAlignment.Center;
 		Children.Add(copyright);
-		var license = Secondary(Resources.Strings.Linux_AboutLicense, 0, 2);
+		var license = Secondary(Strings.Linux_AboutLicense, 0, 2);
 		license.HorizontalAlignment = HorizontalAlignment.Center;
 		license.TextAlignment = TextAlignment.Center;
 		Children.Add(license);
-		var madeIn = Secondary(Resources.Strings.About_MadeIn, 0, 2);
+		var madeIn = Secondary(Strings.About_MadeIn, 0, 2);
 		madeIn.HorizontalAlignment = HorizontalAlignment.Center;
 		Children.Add(madeIn);
 
@@ -104,7 +105,7 @@ public sealed class AboutView : StackPanel
 
 	internal static void ShowAcknowledgements(Window owner)
 	{
-		var window = new Window { Title = Resources.Strings.About_Acknowledgements, Width = 510, Height = 440, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+		var window = new Window { Title = Strings.About_Acknowledgements, Width = 510, Height = 440, WindowStartupLocation = WindowStartupLocation.CenterOwner };
 		Prepare(window);
 		window.Content = Acknowledgements();
 		// Not awaited, so this returns as soon as the dialog opens.
@@ -124,10 +125,10 @@ public sealed class AboutView : StackPanel
 			("Bouncy Castle", "MIT License", "https://www.bouncycastle.org"),
 			("Fluent System Icons", "MIT License", "https://github.com/microsoft/fluentui-system-icons"),
 		})
-			rows.Add(Row(name, name == "FreeRDP" ? Resources.Strings.About_FreeRdpPurpose + " · " + license : license,
-				Ui.Button(Resources.Strings.About_Website, () => FileManager.Open(address))));
-		return Page(Resources.Strings.About_Acknowledgements, Card([.. rows]),
-			Footer(Resources.Strings.About_AcknowledgementsText));
+			rows.Add(Row(name, name == "FreeRDP" ? Strings.About_FreeRdpPurpose + " · " + license : license,
+				Ui.Button(Strings.About_Website, () => FileManager.Open(address))));
+		return Page(Strings.About_Acknowledgements, Card([.. rows]),
+			Footer(Strings.About_AcknowledgementsText));
 	}
 
 	void AddDetails()
@@ -143,9 +144,9 @@ public sealed class AboutView : StackPanel
 		var info = BuildInfo.Current;
 		// "g" gives the current culture's short date and time, and an unknown build time shows the
 		// Unknown text. Rows without a revision or path are passed as null.
-		return BelsaRel.SettingsKit.SettingsUi.Group(Resources.Strings.About_ThisBuild, [
-			BelsaRel.SettingsKit.SettingsUi.Row(Resources.Strings.About_Built, info.BuiltAt?.ToString("g", System.Globalization.CultureInfo.CurrentCulture) ?? Resources.Strings.About_Unknown),
-			info.SourceRevision is { } revision ? BelsaRel.SettingsKit.SettingsUi.Row(Resources.Strings.About_Revision, revision) : null,
-			info.ExecutablePath is { } path ? BelsaRel.SettingsKit.SettingsUi.Row(Resources.Strings.About_Path, path) : null]);
+		return BelsaRel.SettingsKit.SettingsUi.Group(Strings.About_ThisBuild, [
+			BelsaRel.SettingsKit.SettingsUi.Row(Strings.About_Built, info.BuiltAt?.ToString("g", System.Globalization.CultureInfo.CurrentCulture) ?? Strings.About_Unknown),
+			info.SourceRevision is { } revision ? BelsaRel.SettingsKit.SettingsUi.Row(Strings.About_Revision, revision) : null,
+			info.ExecutablePath is { } path ? BelsaRel.SettingsKit.SettingsUi.Row(Strings.About_Path, path) : null]);
 	}
 }

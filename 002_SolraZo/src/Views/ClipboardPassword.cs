@@ -16,7 +16,7 @@ public static class ClipboardPassword
     {
         // If the sensitive copy fails, use the window's clipboard; without one, nothing is copied
         // and no clearing is scheduled.
-        if (!await SystemClipboard.SetTextAsync(password, sensitive: true))
+        if (!await SystemClipboard.SetTextAsync(password, hideFromHistory: true))
         {
             var clipboard = owner.Clipboard; if (clipboard is null) return;
             await clipboard.SetTextAsync(password);
@@ -27,7 +27,7 @@ public static class ClipboardPassword
             try
             {
                 if (await SystemClipboard.GetTextAsync() != password) return;
-                _ = await SystemClipboard.SetTextAsync("", sensitive: true);
+                _ = await SystemClipboard.SetTextAsync("", hideFromHistory: true);
             }
             catch (Exception ex) when (ex is System.IO.IOException or System.InvalidOperationException) { }
         }, TimeSpan.FromSeconds(60));

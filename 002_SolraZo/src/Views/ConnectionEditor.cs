@@ -188,7 +188,7 @@ public sealed class ConnectionEditor : UserControl
         if (App.Sessions.Find(_connection.Path) is not null)
         {
             _actions.Children.Add(Ui.Button(Strings.Main_Disconnect, () => App.Sessions.Disconnect(_connection.Path)));
-            _actions.Children.Add(Ui.Button(Strings.Main_ShowSession, () => _window.Connect(new Boxed<Connection>(_connection)), RemoteIcons.WindowMultiple, true));
+            _actions.Children.Add(Ui.Button(Strings.Main_ShowSession, () => _window.Connect([_connection]), RemoteIcons.WindowMultiple, true));
         }
         else
         {
@@ -197,7 +197,7 @@ public sealed class ConnectionEditor : UserControl
                 // Moving focus commits any typed text first. Connect reads _connection afterwards,
                 // so it uses the path after any move that commit caused.
                 CommitFocused();
-                _window.Connect(new Boxed<Connection>(_connection));
+                _window.Connect([_connection]);
             }, RemoteIcons.ConnectGlyph(_connection.Kind), true));
         }
     }
@@ -328,7 +328,7 @@ public sealed class ConnectionEditor : UserControl
                     Ui.Row(Strings.Editor_Gateway, control: Field(_draft.Gateway, Strings.Editor_Optional, v => Save(_draft with { Gateway = v.Trim() })))));
                 break;
 
-            case ConnectionKind.SshTerminal:
+            case ConnectionKind.Ssh:
                 _body.Children.Add(Ui.Header(Strings.Kind_Ssh));
                 _body.Children.Add(Ui.Card(PortRow(), KeyRow()));
                 _body.Children.Add(Ui.Footer(Strings.Editor_SshNote));
@@ -375,7 +375,7 @@ public sealed class ConnectionEditor : UserControl
             _body.Children.Add(Ui.Footer(Strings.Editor_JumpHostNote));
         }
 
-        if (kind == ConnectionKind.SshTerminal)
+        if (kind == ConnectionKind.Ssh)
             AddForwards();
 
         var reveal = Ui.Button(Strings.Main_ShowInFileManager, () => FileManager.ShowItem(_connection.Path), "\uF42F");
@@ -400,7 +400,7 @@ public sealed class ConnectionEditor : UserControl
         foreach (var connection in App.Store.Connections)
         {
             // Only SSH terminals qualify, never this connection itself.
-            if (connection.Kind != ConnectionKind.SshTerminal ||
+            if (connection.Kind != ConnectionKind.Ssh ||
                 connection.Path == _connection.Path ||
                 connection.Folder.Split('/')[0] != topFolder)
                 continue;

@@ -97,13 +97,13 @@ public sealed class ImportWindow : Window
         _notes.Margin = new Thickness(24, 10, 24, 12);
 
         // Folder names are indented four spaces per level so the flat choice list reads as a tree.
-        var target = Ui.Choice(App.Store.Folders.Select(f => (new string(' ', ConnectionStore.Depth(f) * 4)
+        var targetChoice = Ui.Choice(App.Store.Folders.Select(f => (new string(' ', ConnectionStore.Depth(f) * 4)
                                                               + ConnectionStore.NameOf(f), f)), _target, chosen =>
         {
             _target = chosen;
             Refresh();
         }, 240);
-        AutomationProperties.SetName(target, Strings.Import_Into);
+        AutomationProperties.SetName(targetChoice, Strings.Import_Into);
 
         var footer = new StackPanel
         {
@@ -112,7 +112,7 @@ public sealed class ImportWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         footer.Children.Add(new TextBlock { Text = Strings.Import_Into, VerticalAlignment = VerticalAlignment.Center });
-        footer.Children.Add(target);
+        footer.Children.Add(targetChoice);
 
         _import = new Button { Content = Strings.Import_Button, MinWidth = 96, IsDefault = true, HorizontalContentAlignment = HorizontalAlignment.Center };
         _import.Classes.Add("accent");
@@ -176,9 +176,9 @@ public sealed class ImportWindow : Window
     /// </summary>
     public static string FormatName(ImportFormat format) => format switch
     {
-        ImportFormat.Rdm => Strings.Import_FormatRdm,
-        ImportFormat.MRemoteNg => Strings.Import_FormatMRemoteNg,
-        ImportFormat.Rdp => Strings.Import_FormatRdp,
+        ImportFormat.RemoteDesktopManager => Strings.Import_FormatRdm,
+        ImportFormat.MRemoteNG => Strings.Import_FormatMRemoteNg,
+        ImportFormat.RdpFile => Strings.Import_FormatRdp,
         _ => Strings.Import_FormatSshConfig,
     };
 

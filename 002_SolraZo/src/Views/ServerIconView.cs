@@ -14,7 +14,7 @@ namespace SolraZo.Views;
 public sealed class ServerIconView : Control
 {
     public static readonly StyledProperty<ServerKind> KindProperty =
-        AvaloniaProperty.Register<ServerIconView, ServerKind>(nameof(Kind), ServerKind.Scoutbook);
+        AvaloniaProperty.Register<ServerIconView, ServerKind>(nameof(Kind), ServerKind.Server);
 
     public static readonly StyledProperty<SessionStatus?> StatusProperty =
         AvaloniaProperty.Register<ServerIconView, SessionStatus?>(nameof(Status));
@@ -98,7 +98,7 @@ public sealed class ServerIconView : Control
         context.DrawText(glyphText, glyph);
 
         // A null status, or any other status, draws no dot.
-        if (Status is SessionStatus.connected or SessionStatus.connecting)
+        if (Status is SessionStatus.Connected or SessionStatus.Connecting)
         {
             // The status dot sits at the bottom-right corner on a slightly larger edge disc.
             double dot = Math.Max(7.0, size * 0.30);
@@ -108,7 +108,7 @@ public sealed class ServerIconView : Control
             var center = new Point(size - dot / 2 + 1, size - dot / 2 + 1);
             var edgeColor = dark ? Color.FromRgb(0x20, 0x20, 0x20) : Colors.White;
             context.DrawEllipse(new SolidColorBrush(edgeColor), null, center, dot / 2 + 1.5, dot / 2 + 1.5);
-            context.DrawEllipse(new SolidColorBrush(Status == SessionStatus.connected ? ConnectedColor : ConnectingColor), null, center, dot / 2, dot / 2);
+            context.DrawEllipse(new SolidColorBrush(Status == SessionStatus.Connected ? ConnectedColor : ConnectingColor), null, center, dot / 2, dot / 2);
         }
     }
 
