@@ -76,7 +76,7 @@ public sealed partial class SecretService : ISecretStore
         if (key != null) attributes["account"] = key;
         return attributes;
     }
-    static Task<(string[] unlocked, string[] locked)> SearchAsync(string key) =>
+    static Task<(string[] unlocked, string[] locked)> SearchAsync(string? key) =>
         Bus.CallAsync(Service, ServicePath, ServiceInterface, "SearchItems", "a{ss}",
             (ref MessageWriter w) => WriteStrings(ref w, Attributes(key)),
             (Message m, object? _) =>
@@ -208,7 +208,8 @@ public sealed partial class SecretService : ISecretStore
                 else done.TrySetResult(!dismissed);
             },
             null,
-            false).ConfigureAwait(false);
+            false,
+            ObserverFlags.None).ConfigureAwait(false);
         try
         {
             // The window-id argument is empty, so the prompt has no parent window.

@@ -28,7 +28,7 @@ public sealed class SingleInstance : IPathMethodHandler
         var instance = new SingleInstance { _command = onCommand };
         connection.AddMethodHandler(instance);
         // The bus name is the interface string itself.
-        if (await connection.TryRequestNameAsync(Interface))
+        if (await connection.TryRequestNameAsync(Interface, RequestNameOptions.None))
             return instance;
         // When another process owns the name, this one stops answering at the path.
         connection.RemoveMethodHandler(ObjectPath);

@@ -97,7 +97,7 @@ public static class SystemAppearance
                         s_portalDark = dark;
                         Update();
                     });
-                });
+                }, null, false, ObserverFlags.None);
         }
         catch { } // watching is best-effort; the current answer still applies
     }

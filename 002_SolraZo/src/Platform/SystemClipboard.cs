@@ -72,6 +72,19 @@ public static class SystemClipboard
         }
     }
 
+    /// <summary>The clipboard's text, or null when it holds none.</summary>
+    public static async Task<string?> GetTextAsync()
+    {
+        // On Wayland wl-paste reads the clipboard without our window having focus: the first text
+        // type on offer is asked for, and the clipboard API answers when that fails.
+        if (Desktop.IsWayland && Desktop.FindProgram("wl-paste") is { } program &&
+            await RunAsync(program, ["--list-types"], null) is { } offered &&
+            TextTypes.FirstOrDefault(type => offered.Split('\n').Contains(type)) is { } textType &&
+            await RunAsync(program, ["--no-newline", "--type", textType], null) is { } text)
+            return text;
+        return Clipboard is { } clipboard ? await clipboard.TryGetTextAsync() : null;
+    }
+
     // Put the text the user had back on the clipboard once a one-shot secret has been pasted.
     public static async Task RestoreAsync(string? previous)
     {
