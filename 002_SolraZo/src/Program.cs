@@ -266,7 +266,7 @@ public static class SelfTest
 			});
 			check("the store creates, renames, moves and deletes files", () =>
 			{
-				using var store = new ConnectionStore([new Location("Test", Path.Combine(root, "location"))], new HomeTrash(Path.Combine(root, "trash")));
+				using var store = new ConnectionStore([new SolraZo.Core.Connections.Location("Test", Path.Combine(root, "location"))], new HomeTrash(Path.Combine(root, "trash")));
 				store.AddLocation(Path.Combine(root, "location"));
 				var folder = store.CreateFolder("Test");
 				var id = folder is null ? null : store.CreateConnection(folder, ConnectionKind.Ssh);

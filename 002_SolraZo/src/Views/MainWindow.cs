@@ -909,8 +909,8 @@ public sealed partial class MainWindow : Window
     private static string ImportProblemText(ImportProblem problem) => string.Format(problem.Kind switch
     {
         ImportProblemKind.Unreadable => Strings.Import_Unreadable,
-        ImportProblemKind.NothingInside => Strings.Import_Empty,
-        ImportProblemKind.NeedsPassword => Strings.Import_CannotDecrypt,
+        ImportProblemKind.Empty => Strings.Import_Empty,
+        ImportProblemKind.CannotDecrypt => Strings.Import_CannotDecrypt,
         _ => Strings.Import_NotRecognized,
     }, Path.GetFileName(problem.Path));
 
@@ -1114,7 +1114,7 @@ public sealed partial class MainWindow : Window
     {
         var session = Sessions.Active;
         // Full screen is left when no session is in front or the front one has closed.
-        if (session is null || session.View.Status == SessionStatus.Closed) SetFullScreen(false);
+        if (session is null || session.View.Status == SessionStatus.Ended) SetFullScreen(false);
         // Closed sessions are dropped from the set so it doesn't keep them.
         _wentFullScreen.RemoveWhere(s => !Sessions.Sessions.Contains(s));
         // An RDP session that starts in full screen does so only once. The set's Add returns false
@@ -1151,7 +1151,7 @@ public sealed partial class MainWindow : Window
             // The saved connection is used when there is one, so a rename shows on open tabs.
             var current = Store.Connection(session.Path) ?? session.Connection;
             // A closed session shows no status on its tab.
-            var icon = new ServerIconView(ServerKinds.Guess(current.Name, current.Host, current.Kind), 18) { Status = session.View.Status == SessionStatus.Closed ? null : session.View.Status };
+            var icon = new ServerIconView(ServerKinds.Guess(current.Name, current.Host, current.Kind), 18) { Status = session.View.Status == SessionStatus.Ended ? null : session.View.Status };
             _tabs.Children.Add(Tab(current.Name, icon, ReferenceEquals(Sessions.Active, session), () =>
             {
                 // A plain click clears the Ctrl marks. The tabs are rebuilt here only when there

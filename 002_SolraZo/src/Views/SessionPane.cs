@@ -47,7 +47,7 @@ internal sealed class SessionPane : Panel
 		ISessionView view = _session.View;
 		// Terminal kinds never get an overlay. Dropping the child also releases the buttons built
 		// for an earlier status.
-		if (ConnectionKinds.IsTerminal(_session.Connection.Kind) || view.Status == SessionStatus.Established)
+		if (ConnectionKinds.IsTerminal(_session.Connection.Kind) || view.Status == SessionStatus.Connected)
 		{
 			_overlay.IsVisible = false;
 			_overlay.Child = null;
