@@ -3,7 +3,6 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -42,15 +41,16 @@ public sealed partial class MainWindow
 
         // Sidebar, splitter and the rest side by side. The sidebar's column keeps the width the
         // splitter was last left at; full screen sets it to zero for a while.
-        _treeColumn = new ColumnDefinition(new GridLength(Preferences.Shared.TreeWidth));
+        var column = new ColumnDefinition(new GridLength(Preferences.Shared.TreeWidth));
+        _treeColumn = column;
         var layout = new Grid();
-        layout.ColumnDefinitions.Add(_treeColumn);
+        layout.ColumnDefinitions.Add(column);
         layout.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         layout.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(1, GridUnitType.Star)));
         _sidebar = BuildSidebar();
         var splitter = new GridSplitter { Width = 1, ResizeDirection = GridResizeDirection.Columns };
         Palette.Brush(splitter, GridSplitter.BackgroundProperty, "DividerStrokeColorDefaultBrush");
-        splitter.DragCompleted += (_, _) => Preferences.Shared.TreeWidth = Math.Round(_treeColumn.ActualWidth);
+        splitter.DragCompleted += (_, _) => Preferences.Shared.TreeWidth = Math.Round(column.ActualWidth);
         _splitter = splitter;
         var right = BuildRight();
         Grid.SetColumn(_sidebar, 0);

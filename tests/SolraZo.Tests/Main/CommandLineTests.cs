@@ -22,7 +22,7 @@ public class CommandLineTests
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SolraZo.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment.Remove(AskpassServer.Variable);
-        foreach (var (name, value) in environment ?? []) start.Environment[name] = value;
+        foreach (var (name, value) in environment ?? new()) start.Environment[name] = value;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
