@@ -2123,6 +2123,12 @@ namespace SolraZo.Resources {
             }
         }
         
+        public static string Settings_Title {
+            get {
+                return ResourceManager.GetString("Settings_Title", resourceCulture);
+            }
+        }
+        
         public static string Settings_UnicodeFooter {
             get {
                 return ResourceManager.GetString("Settings_UnicodeFooter", resourceCulture);
