@@ -50,7 +50,7 @@ public static class Bus
 
     /// <summary>Whether some connection owns the name right now.</summary>
     public static Task<bool> HasOwnerAsync(string name) =>
-        CallAsync(DBusConnection.DBusServiceName, DBusConnection.DBusObjectPath, DBusConnection.DBusInterface, "NameHasOwner", "s",
+        CallAsync("org.freedesktop.DBus", "/org/freedesktop/DBus", "org.freedesktop.DBus", "NameHasOwner", "s",
             (ref MessageWriter w) => w.WriteString(name),
             (Message m, object? _) => m.GetBodyReader().ReadBool());
 
