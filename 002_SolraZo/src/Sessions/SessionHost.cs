@@ -48,7 +48,8 @@ public sealed class SessionHost(ISecretStore secrets, Func<MainWindow?> window) 
     public Task<bool> AskHostKeyAsync(HostKeyQuestion question) =>
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            var text = string.Format(Strings.HostKey_UnknownText, question.Host, question.KeyType, question.Fingerprint);
+            // ssh's key type and fingerprint, under the host as ssh named it.
+            var text = Strings.HostKey_UnknownText + "\n\n" + question.Host + "\n" + (question.KeyType + " " + question.Fingerprint).Trim();
             // Cancel is the default, so Return alone does not trust a key nobody has checked.
             var answer = await MessageDialog.AskAsync(window(), question.Connection, text, MessageBoxImage.Warning, MessageBoxResult.Cancel,
                 (Strings.Main_Connect, MessageBoxResult.Yes), (Strings.Common_Cancel, MessageBoxResult.Cancel));
@@ -58,12 +59,12 @@ public sealed class SessionHost(ISecretStore secrets, Func<MainWindow?> window) 
     public Task<CertificateTrust> AskCertificateAsync(CertificateQuestion question) =>
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            var title = string.Format(question.Changed ? Strings.Certificate_ChangedTitle : Strings.Certificate_UnknownTitle, question.Host);
-            var text = (question.Changed ? Strings.Certificate_ChangedText : Strings.Certificate_UnknownText)
-                + "\n\n" + string.Format(Strings.Certificate_IssuedFor, question.Name, question.Issuer)
-                + "\n" + string.Format(Strings.Certificate_Fingerprint, question.Fingerprint);
+            var title = question.Changed ? Strings.Certificate_ChangedTitle : Strings.Certificate_UnknownTitle;
+            var text = (question.Changed ? Strings.Certificate_ChangedText : Strings.Certificate_UnknownText) + "\n\n" + question.Host
+                + "\n" + Strings.Certificate_IssuedFor + ": " + question.Name
+                + "\n" + Strings.Certificate_Fingerprint + ": " + question.Fingerprint;
             if (question.Mismatch)
-                text += "\n\n" + string.Format(Strings.Certificate_Mismatch, question.Name, question.Host);
+                text += "\n\n" + Strings.Certificate_Mismatch;
             var answer = await MessageDialog.AskAsync(window(), title, text, MessageBoxImage.Warning, MessageBoxResult.Yes,
                 (Strings.Certificate_TrustOnce, MessageBoxResult.Yes), (Strings.Certificate_TrustAlways, MessageBoxResult.OK),
                 (Strings.Common_Cancel, MessageBoxResult.Cancel));

@@ -8,10 +8,15 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia;
 using SolraZo.Core.Connections;
 using SolraZo.Core.Sessions;
 using SolraZo.Foundation;
+using SolraZo.Resources;
 using SolraZo.Sessions;
 using SolraZo.Sessions.Terminal;
 using SolraZo.Views;
@@ -41,6 +46,17 @@ public class TerminalTests
 		return path;
 	}
 
+	/// <summary>
+	/// The main window on a new root. It is made the app's window, as App.Start makes it, so the
+	/// session host's dialogs open over it.
+	/// </summary>
+	private static MainWindow Window(string root)
+	{
+		var window = Harness.Window(root);
+		typeof(App).GetProperty(nameof(App.Window))!.SetValue(null, window);
+		return window;
+	}
+
 	/// <summary>Opens the connection as a double click would and waits until its terminal is on screen.</summary>
 	private static async Task<(TerminalSessionView View, TerminalControl Terminal)> Open(MainWindow window, string path)
 	{
@@ -58,14 +74,18 @@ public class TerminalTests
 		var clock = Stopwatch.StartNew();
 		while (!condition())
 		{
-			if (clock.Elapsed > TimeSpan.FromSeconds(20)) Assert.Fail("Timed out: " + what);
+			if (clock.Elapsed > TimeSpan.FromSeconds(20)) Assert.Fail("Timed out: " + what + Screens());
 			Dispatcher.UIThread.RunJobs();
 			await Task.Delay(50);
 		}
 	}
 
+	/// <summary>What every terminal shows, for a failure to tell why.</summary>
+	private static string Screens() => string.Concat(App.Sessions!.Sessions.Select(s => s.View.View).OfType<Grid>()
+		.SelectMany(g => g.Children.OfType<TerminalControl>()).Select(t => "\n---\n" + t.Terminal.ScreenText()));
+
 	private static Task Shows(TerminalControl terminal, string text) =>
-		Until(() => terminal.Terminal.ScreenText().Contains(text), text + " in\n" + terminal.Terminal.ScreenText());
+		Until(() => terminal.Terminal.ScreenText().Contains(text), text);
 
 	/// <summary>Types a line as keys would: the text, then Return.</summary>
 	private static void Type(MainWindow window, string line)
@@ -82,16 +102,275 @@ public class TerminalTests
 		await Shows(terminal, tag + "-42");
 	}
 
+	/// <summary>The dialogs the window has up.</summary>
+	private static T[] Dialogs<T>(MainWindow window) where T : Window => window.OwnedWindows.OfType<T>().ToArray();
+
+	/// <summary>Clicks the button with this text, as a click would.</summary>
+	private static void Click(Window dialog, string text) =>
+		dialog.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, text)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+	/// <summary>What a message dialog says.</summary>
+	private static string Says(Window dialog) =>
+		string.Join("\n", dialog.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+
+	/// <summary>Accepts every host key question that is up; returns how many there were.</summary>
+	private static int AcceptHostKeys(MainWindow window)
+	{
+		var questions = Dialogs<MessageDialog>(window);
+		foreach (var question in questions) Click(question, Strings.Main_Connect);
+		return questions.Length;
+	}
+
+	/// <summary>Makes ssh meet these fixture servers as new hosts again.</summary>
+	private static void ForgetHostKeys(params int[] ports)
+	{
+		foreach (var port in ports)
+			Process.Start("ssh-keygen", ["-R", $"[{Host}]:{port}"])!.WaitForExit();
+	}
+
+	/// <summary>A jump host signing in with the fixture's key, referenced from a connection in the same location.</summary>
+	private static (string Path, string Reference) Jump(string root)
+	{
+		var path = Save(root, "jump.sshconn", 2223, f => f.IdentityFile = KeyFile);
+		return (path, JumpHosts.Reference(Path.Combine(root, "Connections"), path));
+	}
+
+	private static void Press(MainWindow window, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
+	{
+		window.KeyPress(key, modifiers, PhysicalKey.None, null);
+		window.KeyRelease(key, modifiers, PhysicalKey.None, null);
+	}
+
+	[Fact]
+	public Task SshAsksThePasswordThroughTheAppsOwnAskpass() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var path = Save(root, "asked.sshconn", 2222);
+		var window = Window(root);
+		var (_, terminal) = await Open(window, path);
+		// ssh runs this app as its askpass, which hands the prompt to the window's dialog.
+		await Until(() => Dialogs<InputDialog>(window).Length == 1, "password dialog");
+		var dialog = Dialogs<InputDialog>(window)[0];
+		dialog.GetLogicalDescendants().OfType<TextBox>().Single(b => b.PasswordChar != '\0').Text = Password;
+		Click(dialog, Strings.Main_Connect);
+		await Runs(window, terminal, "asked");
+		// Remember was ticked, so the password is kept for the next time.
+		Assert.Equal(Password, await App.Secrets.GetAsync(PasswordKey));
+		window.Close();
+	});
+
 	[Fact]
 	public Task SshWithASavedPasswordSignsIn() => Harness.Run(async () =>
 	{
 		var root = Harness.NewRoot();
 		var path = Save(root, "saved.sshconn", 2222);
-		var window = Harness.Window(root);
+		var window = Window(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (view, terminal) = await Open(window, path);
 		await Until(() => view.TakesPartInTypeInAll, "signed in");
 		await Runs(window, terminal, "saved");
+		Assert.Empty(Dialogs<Window>(window));
+		window.Close();
+	});
+
+	[Fact]
+	public Task SshWithAKeyFileSignsIn() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var path = Save(root, "key.sshconn", 2222, f => f.IdentityFile = KeyFile);
+		var window = Window(root);
+		var (_, terminal) = await Open(window, path);
+		await Runs(window, terminal, "key");
+		Assert.Empty(Dialogs<Window>(window));
+		window.Close();
+	});
+
+	[Fact]
+	public Task SshForwardsAPort() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+		listener.Start();
+		var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		// The local port leads, through the server, to the jump host's sshd.
+		var path = Save(root, "forward.sshconn", 2222, f => f.Forwards = PortForwardList.Empty.Add(new PortForward(PortForwardType.Local, port, Host, 2223)));
+		var window = Window(root);
+		await App.Secrets.SetAsync(PasswordKey, Password);
+		var (view, terminal) = await Open(window, path);
+		await Until(() => view.TakesPartInTypeInAll, "signed in");
+		using var client = new TcpClient();
+		await client.ConnectAsync(Host, port);
+		var banner = new byte[64];
+		var read = await client.GetStream().ReadAsync(banner);
+		Assert.StartsWith("SSH-2.0-", System.Text.Encoding.ASCII.GetString(banner, 0, read));
+		window.Close();
+	});
+
+	[Fact]
+	public Task SshThroughAJumpHostAsksAboutNewHostKeys() => Harness.Run(async () =>
+	{
+		ForgetHostKeys(2222, 2223);
+		var root = Harness.NewRoot();
+		var (_, reference) = Jump(root);
+		var path = Save(root, "behind.sshconn", 2222, f => f.JumpHost = reference);
+		var window = Window(root);
+		await App.Secrets.SetAsync(PasswordKey, Password);
+		var (view, terminal) = await Open(window, path);
+		var asked = 0;
+		// Each host ssh meets for the first time is asked about: the jump host, then the server.
+		await Until(() => (asked += AcceptHostKeys(window)) >= 0 && view.TakesPartInTypeInAll, "signed in through the jump host");
+		Assert.Equal(2, asked);
+		await Runs(window, terminal, "jumped");
+		window.Close();
+	});
+
+	[Fact]
+	public Task RefusingANewHostKeyEndsTheSession() => Harness.Run(async () =>
+	{
+		ForgetHostKeys(2223);
+		var root = Harness.NewRoot();
+		var (_, reference) = Jump(root);
+		var path = Save(root, "refused.sshconn", 2222, f => f.JumpHost = reference);
+		var window = Window(root);
+		var (view, terminal) = await Open(window, path);
+		await Until(() => Dialogs<MessageDialog>(window).Length == 1, "host key question");
+		var question = Dialogs<MessageDialog>(window)[0];
+		Assert.Contains($"[{Host}]:2223", Says(question));
+		Click(question, Strings.Common_Cancel);
+		await Shows(terminal, Strings.Terminal_EndedNotice);
+		Assert.Equal(SessionStatus.Ended, view.Status);
+		window.Close();
+	});
+
+	[Fact]
+	public Task TelnetTypesTheSavedPasswordAtItsLogin() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var path = Save(root, "device.telnetconn", 2323);
+		var window = Window(root);
+		await App.Secrets.SetAsync(PasswordKey, Password);
+		var (view, terminal) = await Open(window, path);
+		await Until(() => view.TakesPartInTypeInAll, "past the login");
+		await Runs(window, terminal, "telnet");
+		window.Close();
+	});
+
+	[Fact]
+	public Task TelnetThroughAJumpHostGoesThroughAnSshTunnel() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var (_, reference) = Jump(root);
+		var path = Save(root, "tunnelled.telnetconn", 2323, f => f.JumpHost = reference);
+		var window = Window(root);
+		await App.Secrets.SetAsync(PasswordKey, Password);
+		var (view, terminal) = await Open(window, path);
+		await Until(() => AcceptHostKeys(window) >= 0 && view.TakesPartInTypeInAll, "past the login");
+		await Runs(window, terminal, "tunnelled");
+		window.Close();
+	});
+
+	[Fact]
+	public Task TypingCopyAndPaste() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var path = Save(root, "clipboard.sshconn", 2222);
+		var window = Window(root);
+		await App.Secrets.SetAsync(PasswordKey, Password);
+		var (_, terminal) = await Open(window, path);
+		await Runs(window, terminal, "typed");
+		// Ctrl+Shift+A and Ctrl+Shift+C: Select All, Copy.
+		Press(window, Key.A, RawInputModifiers.Control | RawInputModifiers.Shift);
+		Press(window, Key.C, RawInputModifiers.Control | RawInputModifiers.Shift);
+		Harness.Settle();
+		Assert.Contains("typed-42", await window.Clipboard!.TryGetTextAsync());
+		await window.Clipboard!.SetTextAsync("echo pasted-$((1+1))");
+		// Ctrl+Shift+V: Paste, then Return.
+		Press(window, Key.V, RawInputModifiers.Control | RawInputModifiers.Shift);
+		Press(window, Key.Enter);
+		await Shows(terminal, "pasted-2");
+		window.Close();
+	});
+
+	[Fact]
+	public Task ScrollingAndResizing() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var path = Save(root, "scroll.sshconn", 2222);
+		var window = Window(root);
+		await App.Secrets.SetAsync(PasswordKey, Password);
+		var (view, terminal) = await Open(window, path);
+		var bar = ((Grid)view.View).Children.OfType<ScrollBar>().Single();
+		Type(window, "seq -f n%g 300");
+		await Shows(terminal, "n300");
+		Assert.True(bar.IsVisible);
+		Assert.Equal(bar.Maximum, bar.Value);
+		// The wheel scrolls back into what has gone off the top; the bar follows.
+		window.MouseWheel(terminal.TranslatePoint(new Point(20, 20), window)!.Value, new Vector(0, 10));
+		Assert.Equal(bar.Maximum - 30, bar.Value);
+		// The new size reaches the server: stty reports the columns and rows the control has now.
+		var columns = terminal.Terminal.Columns;
+		window.Width -= 200;
+		await Until(() => terminal.Terminal.Columns < columns, "narrower");
+		Type(window, "stty size");
+		await Shows(terminal, terminal.Terminal.Rows + " " + terminal.Terminal.Columns);
+		// Typing brought the view back to the bottom.
+		Assert.Equal(bar.Maximum, bar.Value);
+		window.Close();
+	});
+
+	[Fact]
+	public Task TypeInAllReachesEverySignedInTerminal() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var first = Save(root, "first.sshconn", 2222);
+		var second = Save(root, "second.sshconn", 2222);
+		var window = Window(root);
+		await App.Secrets.SetAsync(PasswordKey, Password);
+		var (one, oneTerminal) = await Open(window, first);
+		var (two, twoTerminal) = await Open(window, second);
+		await Until(() => one.TakesPartInTypeInAll && two.TakesPartInTypeInAll, "both signed in");
+		window.TurnOnTypeInAll(App.Sessions!.Sessions);
+		Harness.Settle();
+		twoTerminal.Focus();
+		Type(window, "echo all-$((40+2))");
+		await Shows(oneTerminal, "all-42");
+		await Shows(twoTerminal, "all-42");
+		window.Close();
+	});
+
+	[Fact]
+	public Task AnEndedSessionConnectsAgainOnReturn() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var path = Save(root, "again.sshconn", 2222);
+		var window = Window(root);
+		await App.Secrets.SetAsync(PasswordKey, Password);
+		var (view, terminal) = await Open(window, path);
+		await Until(() => view.TakesPartInTypeInAll, "signed in");
+		Type(window, "exit 3");
+		await Shows(terminal, Strings.Terminal_EndedNotice);
+		Assert.Equal(SessionStatus.Ended, view.Status);
+		Press(window, Key.Enter);
+		await Until(() => view.TakesPartInTypeInAll, "signed in again");
+		await Runs(window, terminal, "again");
+		window.Close();
+	});
+
+	[Fact]
+	public Task TheTextSizeSettingSetsTheTerminalFont() => Harness.Run(async () =>
+	{
+		var root = Harness.NewRoot();
+		var small = Save(root, "small.telnetconn", 2323);
+		var large = Save(root, "large.telnetconn", 2323);
+		var window = Window(root);
+		Preferences.Shared.TerminalTextSize = 10;
+		var (_, smallTerminal) = await Open(window, small);
+		Preferences.Shared.TerminalTextSize = 20;
+		var (_, largeTerminal) = await Open(window, large);
+		Assert.Equal(20, largeTerminal.FontSize);
+		// The same space holds fewer, larger cells.
+		Assert.True(largeTerminal.Terminal.Columns < smallTerminal.Terminal.Columns);
 		window.Close();
 	});
 }

@@ -582,6 +582,13 @@ public sealed class TerminalControl : Control
 		_keyTaken = true;
 	}
 
+	protected override void OnKeyUp(KeyEventArgs e)
+	{
+		base.OnKeyUp(e);
+		// The platform raises a key's text before the key comes up; text after it is new.
+		_keyTaken = false;
+	}
+
 	protected override void OnTextInput(TextInputEventArgs e)
 	{
 		base.OnTextInput(e);
