@@ -57,6 +57,13 @@ public class TerminalTests
 		return window;
 	}
 
+	/// <summary>Ends the test's sessions, so no ssh outlives it, and its window.</summary>
+	private static void Close(MainWindow window)
+	{
+		App.Sessions!.CloseAll();
+		window.Close();
+	}
+
 	/// <summary>Opens the connection as a double click would and waits until its terminal is on screen.</summary>
 	private static async Task<(TerminalSessionView View, TerminalControl Terminal)> Open(MainWindow window, string path)
 	{
@@ -156,7 +163,7 @@ public class TerminalTests
 		await Runs(window, terminal, "asked");
 		// Remember was ticked, so the password is kept for the next time.
 		Assert.Equal(Password, await App.Secrets.GetAsync(PasswordKey));
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -170,7 +177,7 @@ public class TerminalTests
 		await Until(() => view.TakesPartInTypeInAll, "signed in");
 		await Runs(window, terminal, "saved");
 		Assert.Empty(Dialogs<Window>(window));
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -182,7 +189,7 @@ public class TerminalTests
 		var (_, terminal) = await Open(window, path);
 		await Runs(window, terminal, "key");
 		Assert.Empty(Dialogs<Window>(window));
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -204,7 +211,7 @@ public class TerminalTests
 		var banner = new byte[64];
 		var read = await client.GetStream().ReadAsync(banner);
 		Assert.StartsWith("SSH-2.0-", System.Text.Encoding.ASCII.GetString(banner, 0, read));
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -222,7 +229,7 @@ public class TerminalTests
 		await Until(() => (asked += AcceptHostKeys(window)) >= 0 && view.TakesPartInTypeInAll, "signed in through the jump host");
 		Assert.Equal(2, asked);
 		await Runs(window, terminal, "jumped");
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -240,7 +247,7 @@ public class TerminalTests
 		Click(question, Strings.Common_Cancel);
 		await Shows(terminal, Strings.Terminal_EndedNotice);
 		Assert.Equal(SessionStatus.Ended, view.Status);
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -251,9 +258,11 @@ public class TerminalTests
 		var window = Window(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (view, terminal) = await Open(window, path);
-		await Until(() => view.TakesPartInTypeInAll, "past the login");
+		// The login and password prompts were answered; the shell's prompt names the user.
+		await Shows(terminal, User + "@");
+		Assert.True(view.TakesPartInTypeInAll);
 		await Runs(window, terminal, "telnet");
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -264,10 +273,10 @@ public class TerminalTests
 		var path = Save(root, "tunnelled.telnetconn", 2323, f => f.JumpHost = reference);
 		var window = Window(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
-		var (view, terminal) = await Open(window, path);
-		await Until(() => AcceptHostKeys(window) >= 0 && view.TakesPartInTypeInAll, "past the login");
+		var (_, terminal) = await Open(window, path);
+		await Until(() => AcceptHostKeys(window) >= 0 && terminal.Terminal.ScreenText().Contains(User + "@"), "past the login");
 		await Runs(window, terminal, "tunnelled");
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -289,7 +298,7 @@ public class TerminalTests
 		Press(window, Key.V, RawInputModifiers.Control | RawInputModifiers.Shift);
 		Press(window, Key.Enter);
 		await Shows(terminal, "pasted-2");
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -316,7 +325,7 @@ public class TerminalTests
 		await Shows(terminal, terminal.Terminal.Rows + " " + terminal.Terminal.Columns);
 		// Typing brought the view back to the bottom.
 		Assert.Equal(bar.Maximum, bar.Value);
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -336,7 +345,7 @@ public class TerminalTests
 		Type(window, "echo all-$((40+2))");
 		await Shows(oneTerminal, "all-42");
 		await Shows(twoTerminal, "all-42");
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -354,7 +363,7 @@ public class TerminalTests
 		Press(window, Key.Enter);
 		await Until(() => view.TakesPartInTypeInAll, "signed in again");
 		await Runs(window, terminal, "again");
-		window.Close();
+		Close(window);
 	});
 
 	[Fact]
@@ -371,6 +380,6 @@ public class TerminalTests
 		Assert.Equal(20, largeTerminal.FontSize);
 		// The same space holds fewer, larger cells.
 		Assert.True(largeTerminal.Terminal.Columns < smallTerminal.Terminal.Columns);
-		window.Close();
+		Close(window);
 	});
 }
