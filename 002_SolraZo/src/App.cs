@@ -26,6 +26,7 @@ namespace SolraZo;
 public class App : Avalonia.Application
 {
     public static readonly Color Accent = Color.FromRgb(0x0D, 0x8F, 0x9E);
+    public static BelsaRel.SettingsKit.SettingsAccent SettingsAccent { get; } = new(Accent);
 
     internal static string StartCommand { get; set; } = "show";
 

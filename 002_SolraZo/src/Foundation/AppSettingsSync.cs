@@ -92,8 +92,8 @@ internal static class AppSettingsSync
         SyncSetting.Bool("updates.check_automatically", "CheckForUpdates",
             () => p.CheckForUpdates, v => p.CheckForUpdates = v),
         SyncSetting.Bool("sessions.full_resolution", "FullResolution",
-            () => p.FullResolution, v => p.FullResolution = v, SyncScope.HostOnly),
+            () => p.FullResolution, v => p.FullResolution = v, SyncScope.System),
         SyncSetting.String("general.language", "Language",
-            () => p.Language, v => p.Language = v, "system", SyncScope.HostOnly),
+            () => p.Language, v => p.Language = v, "system", SyncScope.System),
     ];
 }

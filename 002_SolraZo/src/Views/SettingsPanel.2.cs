@@ -21,7 +21,7 @@ using SolraZo.Core.Secrets;
 namespace SolraZo.Views;
 
 /// <summary>The app's settings in the shared settings frame, one per window.</summary>
-internal sealed class SettingsPanel
+internal sealed partial class SettingsPanel
 {
     private readonly MainWindow _window;
 
@@ -190,18 +190,6 @@ internal sealed class SettingsPanel
         };
     }
 
-    /// <summary>
-    /// Any section not listed here, About included, gets the About title.
-    /// </summary>
-    public static string SectionTitle(SettingsSection section) => section switch
-    {
-        SettingsSection.Connections => Strings.Settings_Connections,
-        SettingsSection.Sessions => Strings.Settings_Sessions,
-        SettingsSection.Users => Strings.Settings_Users,
-        SettingsSection.General => Strings.Settings_General,
-        _ => Strings.Settings_About,
-    };
-
     private Control GeneralPage()
     {
         var p = Preferences.Shared;
@@ -220,7 +208,7 @@ internal sealed class SettingsPanel
         // with a button that starts a fresh process for it.
         var startedWith = p.Language ?? "";
         var languageChoices = new List<(string, string)> { (Strings.Settings_LanguageWindows, "") };
-        languageChoices.AddRange(AppLanguage.Languages.Select(l => (l.Option, l.Tag)));
+        languageChoices.AddRange(AppLanguage.Languages.Select(l => (l.Name, l.Code)));
         var restart = SettingsUi.Row(Strings.Settings_LanguageRestartNote, null,
             SettingsUi.Button(Strings.Settings_LanguageRestart, App.Restart));
         restart.IsVisible = false;
@@ -519,50 +507,5 @@ internal sealed class SettingsPanel
         // Needed because StoreChanged skips its refresh while the name box has focus, as it does
         // after pressing Enter.
         Refresh();
-    }
-
-    /// <summary>The update row: the version with the check and update buttons, which the
-    /// updater drives; without an updater the check is disabled and the update hidden.</summary>
-    private static Control UpdateStatusRow()
-    {
-        var check = SettingsUi.Button(Strings.Update_CheckNow);
-        var update = SettingsUi.Button(Strings.Update_Now, kind: SettingsButtonKind.Primary);
-        var row = SettingsUi.Row("BelsaRel Connect " + AppInfo.Version, null, SettingsUi.Buttons(check, update));
-        // Polite live updates let screen readers announce the label text that the updater changes.
-        AutomationProperties.SetLiveSetting(row.Label, AutomationLiveSetting.Polite);
-        var updater = Updater.Shared;
-        if (updater is not null)
-            updater.AttachSettings(row.Label, check, update);
-        else
-            check.IsEnabled = update.IsVisible = false;
-        return row;
-    }
-
-    /// <summary>The installation id in a path box, with its own Copy button.</summary>
-    private static Control InstallationIdRow()
-    {
-        var id = AppInstallCount.Id;
-        var copy = SettingsUi.Button(Strings.InstallCount_Copy);
-        copy.Click += (_, _) =>
-        {
-            Ui.CopyText(copy, id);
-            copy.Text = Strings.InstallCount_Copied;
-            // The button shows the copied text for 1.5 s, then reverts.
-            DispatcherTimer.RunOnce(() => copy.Text = Strings.InstallCount_Copy, TimeSpan.FromSeconds(1.5));
-        };
-        return SettingsUi.Row(Strings.InstallCount_IdLabel, null, copy, SettingsUi.PathBox(id));
-    }
-
-    /// <summary>The review row; once a review is sent its button is hidden and the
-    /// description says so.</summary>
-    private static Control ReviewRow()
-    {
-        // Visibility is fixed at build. ReviewChanged rebuilds General when the sent state
-        // changes.
-        var open = SettingsUi.Button(ReviewWindow.CommandTitle, ReviewWindow.ShowSingle,
-            kind: SettingsButtonKind.Normal, visible: !ReviewWindow.IsSent);
-        return SettingsUi.Row(Strings.Settings_Review,
-            ReviewWindow.IsSent ? Strings.Settings_ReviewSentDescription : Strings.Settings_ReviewDescription,
-            open);
     }
 }

@@ -21,7 +21,7 @@ using Action = System.Action;
 namespace SolraZo.Views;
 
 /// <summary>The settings pane's sections, drawn beside the page by the shared <c>SettingsKit</c>.</summary>
-internal static class SettingsPanel
+internal partial class SettingsPanel
 {
     /// <summary>The language preference at the pane's first build, so picking it again hides the restart row.</summary>
     static string? s_languageAtStart;
@@ -134,10 +134,10 @@ internal static class SettingsPanel
             App = new()
             {
                 Icon = AppIcons.For(false), IconDark = AppIcons.For(true),
-                Name = "Connect", Version = AppInfo.Version, Description = Strings.About_Tagline,
+                Name = AppInfo.DisplayName, Version = AppInfo.Version, Description = Strings.About_Tagline,
                 CoffeeUrl = CoffeeAddress(language),
                 Links = AboutLinks(language, ReviewWindow.IsSent),
-                PrivacyPolicy = new(Strings.Settings_PrivacyPolicy, AppInfo.WebPage("privacy", language))
+                PrivacyPolicy = new(Strings.Settings_PrivacyPolicy, AppInfo.WebPage("privacy"))
             },
             Accent = App.SettingsAccent,
             OpenUrl = url => OpenUrl(url)
@@ -150,12 +150,12 @@ internal static class SettingsPanel
     /// <summary>The links under About, in the user's language; the review link is left out once a review was sent.</summary>
     internal static IReadOnlyList<SettingsLinkItem> AboutLinks(string language, bool reviewSent) =>
     [
-        new("belsarel.com", AppInfo.WebPage("", language)),
-        new(Strings.Update_WhatsNew, AppInfo.WebPage("whats-new", language)),
+        new("belsarel.com", AppInfo.WebPage("")),
+        new(Strings.Update_WhatsNew, AppInfo.WebPage("whats-new")),
         SettingsWeb.Support(Strings.Settings_Support, language),
         .. reviewSent ? Array.Empty<SettingsLinkItem>() : [new SettingsLinkItem(Strings.Review_Command, null, ReviewWindow.ShowSingle)],
         new(Strings.Coffee_Link, CoffeeAddress(language)),
-        new(Strings.Main_Help, AppInfo.WebPage("help", language)),
+        new(Strings.Main_Help, AppInfo.WebPage("help")),
         new(Strings.About_Acknowledgements, null, ShowAcknowledgements)
     ];
 
@@ -276,7 +276,7 @@ internal static class SettingsPanel
 
             // The "" value stands for following the system language.
             var languages = new List<(string Label, string Value)> { (Strings.Settings_LanguageWindows, "") };
-            languages.AddRange(AppLanguage.Languages.Select(l => (l.Native, l.Code)));
+            languages.AddRange(AppLanguage.Languages.Select(l => (l.Name, l.Code)));
             var restart = SettingsUi.Row(Strings.Settings_LanguageRestartNote, null, SettingsUi.Button(Strings.Settings_LanguageRestart, App.Restart));
             // The row's initial visibility uses the same rule as the handler below, so a rebuilt
             // page keeps the restart row in step.
@@ -377,7 +377,7 @@ internal static class SettingsPanel
     {
         var check = SettingsUi.Button(Strings.Update_CheckNow);
         var apply = SettingsUi.Button(Strings.Update_Now, null, SettingsButtonKind.Primary);
-        var row = SettingsUi.Row("Connect " + AppInfo.Version, null, SettingsUi.Buttons(check, apply));
+        var row = SettingsUi.Row(AppInfo.DisplayName + " " + AppInfo.Version, null, SettingsUi.Buttons(check, apply));
         // Polite means screen readers announce status text changes without interrupting.
         AutomationProperties.SetLiveSetting(row.Label, AutomationLiveSetting.Polite);
 
@@ -722,7 +722,7 @@ internal static class SettingsPanel
     {
         // The settings window is preferred as the owner, and the main window is used when no
         // settings window is open.
-        AcknowledgementsWindow.ShowSingle(SettingsWindow.Current ?? App.Window);
+        AcknowledgementsWindow.ShowSingle((Window?)SettingsWindow.Current ?? App.Window);
     }
 
     /// <summary>Opens a web address from the pane's links and buttons.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using BelsaRel.SettingsKit;
 using BelsaRel.SettingsSync;
 using SolraZo.Foundation;
@@ -13,7 +14,7 @@ namespace SolraZo.Views;
 /// The Sync group on Advanced. Turning the toggle on picks the shared folder and answers what to do
 /// with settings already in it; turning it off stops syncing. "Sync now" syncs on demand.
 /// </summary>
-internal static class SettingsSyncGroup
+internal static partial class SettingsSyncGroup
 {
     public static Control? Build(Window owner, Action refresh)
     {
@@ -27,7 +28,7 @@ internal static class SettingsSyncGroup
             SettingsUi.Button(SettingsSyncTexts.SyncNow, () => _ = Task.Run(engine.SyncNow)));
         TextBlock status = statusRow.Label;
         Avalonia.Automation.AutomationProperties.SetLiveSetting(status,
-            Avalonia.Automation.Peers.AutomationLiveSetting.Polite);
+            Avalonia.Automation.AutomationLiveSetting.Polite);
         // Set while Show writes the toggle, so the IsCheckedChanged handler ignores that write and
         // does not start a pick or turn syncing off.
         bool showing = false;
@@ -110,15 +111,15 @@ internal static class SettingsSyncGroup
         // Resetting the toggle raises IsCheckedChanged, and the equality check there returns
         // early.
         if (folder is null) { toggle.IsChecked = engine.Enabled; return; }    // back without a pick
-        var choice = FolderAnswer.Import;
+        var choice = FolderAnswer.UseFolderSettings;
         if (engine.FolderHasFile(folder))
         {
             MessageBoxResult answer = await MessageDialog.AskAsync(owner,
-                string.Format(SettingsSyncTexts.AlreadyInFolder, "BelsaRel Connect"), "",
+                string.Format(SettingsSyncTexts.AlreadyInFolder, AppInfo.DisplayName), "",
                 MessageBoxImage.Question, (SettingsSyncTexts.UseFolderSettings, MessageBoxResult.Yes),
                 (SettingsSyncTexts.UseThisComputersSettings, MessageBoxResult.No), (Strings.Dialog_Cancel, MessageBoxResult.Cancel));
-            // Cancel, or closing the dialog, maps to Ignore.
-            choice = answer switch { MessageBoxResult.Yes => FolderAnswer.Import, MessageBoxResult.No => FolderAnswer.Export, _ => FolderAnswer.Ignore };
+            // Cancel, or closing the dialog, maps to Neither.
+            choice = answer switch { MessageBoxResult.Yes => FolderAnswer.UseFolderSettings, MessageBoxResult.No => FolderAnswer.UseThisComputersSettings, _ => FolderAnswer.Neither };
         }
         await Task.Run(() => engine.Answer(folder, choice));
         // Shows whatever state Answer left the engine in.

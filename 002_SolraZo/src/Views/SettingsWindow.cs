@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Platform.Storage;
 using static SolraZo.Resources.Strings;
 using SettingsKit = BelsaRel.SettingsKit;
 
@@ -20,7 +21,7 @@ public static class SettingsWindow
     public static SettingsKit.SettingsWindow? Current => s_window;
 
     /// <summary>"BelsaRel Connect - Settings".</summary>
-    public static string Title => string.Format(Settings_Title, "Connect");
+    public static string Title => string.Format(Settings_Title, AppInfo.DisplayName);
 
     /// <summary>Open or raise the settings window.</summary>
     public static void ShowSingle(string section) => ShowSingle(SettingsPanel.Parse(section));
@@ -126,7 +127,7 @@ internal sealed class AcknowledgementsWindow : Window
         CanMinimize = false;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         SettingsKit.SettingsColors.Install(this, App.SettingsAccent);
-        this.Res(TemplatedControl.BackgroundProperty, "BelsaRelSettings.Background");
+        this.Brush(TemplatedControl.BackgroundProperty, "BelsaRelSettings.Background");
         var scroll = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         scroll.Content = new Border { Padding = new Thickness(24, 20, 24, 24), Child = SettingsKit.SettingsUi.Page(Group()) };
         Content = scroll;
@@ -134,7 +135,7 @@ internal sealed class AcknowledgementsWindow : Window
     }
 }
 
-internal static class SettingsSyncGroup
+internal static partial class SettingsSyncGroup
 {
     /// <summary>Null when sync is unavailable.</summary>
     public static Control? Build(Func<Window?> owner, Action refresh)
@@ -193,14 +194,6 @@ internal static class SettingsSyncGroup
         ], [SettingsSyncTexts.Explanation]);
     }
 
-    public static string StatusText(SyncStatus status) => status.Kind switch
-    {
-        SyncStatusKind.Waiting => SettingsSyncTexts.Waiting,
-        SyncStatusKind.Invalid => SettingsSyncTexts.Invalid,
-        SyncStatusKind.Synced when status.LastSynced is { } at => SettingsSyncTexts.LastSyncedAt(at, DateTimeOffset.Now),
-        _ => ""
-    };
-
     private static async Task ChooseAsync(Window? over, ToggleButton toggle)
     {
         if (AppSettingsSync.Engine is not { } engine || (over ?? App.Window) is not { } owner) { return; }
@@ -216,20 +209,20 @@ internal static class SettingsSyncGroup
         // A cancelled or failed pick puts the switch back to the engine's real state.
         if (folder is null) { toggle.IsChecked = engine.Enabled; return; }
         // A folder without an existing file needs no question; its settings are used.
-        var choice = FolderAnswer.UseFolder;
+        var choice = FolderAnswer.UseFolderSettings;
         if (engine.FolderHasFile(folder))
         {
-            var answer = await MessageDialog.AskAsync(owner, string.Format(SettingsSyncTexts.AlreadyInFolder, "Connect"), "",
+            var answer = await MessageDialog.AskAsync(owner, string.Format(SettingsSyncTexts.AlreadyInFolder, AppInfo.DisplayName), "",
                 MessageBoxImage.Question,
             [
                 (SettingsSyncTexts.UseFolderSettings, MessageBoxResult.Yes),
                 (SettingsSyncTexts.UseThisComputersSettings, MessageBoxResult.No),
                 (Dialog_Cancel, MessageBoxResult.Cancel)
             ]);
-            // Anything but the two choices, including closing the dialog, becomes Cancel, which is
+            // Anything but the two choices, including closing the dialog, becomes Neither, which is
             // still passed to the engine.
-            choice = answer == MessageBoxResult.Yes ? FolderAnswer.UseFolder
-                   : answer == MessageBoxResult.No ? FolderAnswer.UseComputer : FolderAnswer.Cancel;
+            choice = answer == MessageBoxResult.Yes ? FolderAnswer.UseFolderSettings
+                   : answer == MessageBoxResult.No ? FolderAnswer.UseThisComputersSettings : FolderAnswer.Neither;
         }
         // The engine call runs off the UI thread; the switch is then set from the result, not from
         // what the user clicked.
