@@ -161,7 +161,7 @@ public sealed class SettingsGroup : StackPanel
             if (row is SettingsRow line && list.Children.Count > 0)
             {
                 line.BorderThickness = new Thickness(0, 1, 0, 0);
-                line.Paint(BorderBrushProperty, "BelsaRelSettings.Border");
+                line.Paint(Border.BorderBrushProperty, "BelsaRelSettings.Border");
             }
             list.Children.Add(row);
         }
