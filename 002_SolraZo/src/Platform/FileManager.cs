@@ -29,7 +29,7 @@ public static class FileManager
                     w.WriteString("");
                 });
         }
-        catch (Exception error) when (error is DBusExceptionBase or InvalidOperationException)
+        catch (Exception error) when (error is DBusExceptionBase or InvalidOperationException or UriFormatException)
         {
             OpenFolder(Path.GetDirectoryName(path) ?? path);
         }
