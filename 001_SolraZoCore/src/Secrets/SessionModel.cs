@@ -16,6 +16,8 @@ namespace SolraZo.Core.Secrets
         /// <summary>Moves a saved password to another key; nothing happens when none is saved.</summary>
         async Task RenameAsync(string oldKey, string newKey)
         {
+            // Keys that differ only in case or spaces are one key already.
+            if (SecretKeys.Normalize(oldKey) == SecretKeys.Normalize(newKey)) return;
             if (await GetAsync(oldKey).ConfigureAwait(false) is { } password && await SetAsync(newKey, password).ConfigureAwait(false))
                 await SetAsync(oldKey, null).ConfigureAwait(false);
         }
