@@ -7,6 +7,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Styling;
@@ -77,6 +78,7 @@ public class SettingsPanelTests
             Assert.Equal(section.ToString(), window.Settings.Host.View.Current.Id);
             Assert.Contains(Page(window).GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == text);
         }
+        Harness.Settle();
         window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         Assert.False(window.Settings.Host.IsOpen);
         Assert.True(window.Settings.Host.Content.IsEnabled);

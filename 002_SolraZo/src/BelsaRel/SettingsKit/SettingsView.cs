@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 
 namespace BelsaRel.SettingsKit;
 
@@ -163,7 +164,8 @@ public sealed class SettingsHost : Grid
         View.Load(config, sectionId);
         _overlay.IsVisible = true;
         if (BlurBehind) Content.Effect = new BlurEffect { Radius = 6 };
-        View.FocusList();
+        // After layout, once the list has its items.
+        Dispatcher.UIThread.Post(View.FocusList, DispatcherPriority.Loaded);
     }
 
     public void Close()
