@@ -147,6 +147,8 @@ public sealed class SettingsSyncEngine : IDisposable
             status = Sync(Folder, ours, incoming);
         }
         SetStatus(status);
+        // A folder that was missing at the start, such as a cloud drive mounted later, is watched once it is there.
+        if (status.Kind == SyncStatusKind.Synced && _watcher is null) Watch();
         if (incoming.Count > 0) _dispatch(() => Apply(incoming));
     }
 
