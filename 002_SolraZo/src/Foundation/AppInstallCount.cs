@@ -18,7 +18,7 @@ public static class AppInstallCount
     public static string Id => s_id ??= InstallationId.For(Product, () => ReviewWindow.Installation.InstallationNumber().ToString("D"));
 
     public static string Language
-        => ReviewLanguage.Code(AppLanguage.Current, AppLanguage.Languages.Select(static l => l.Name));
+        => ReviewLanguage.Code(AppLanguage.Current, AppLanguage.Languages.Select(static l => l.Code));
 
     public static Uri ReviewAddress => InstallationId.ReviewAddress(Product, Language, Id);
     public static Uri IdeaAddress => InstallationId.IdeaAddress(Product, Language, Id);
