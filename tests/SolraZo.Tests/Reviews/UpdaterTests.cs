@@ -39,7 +39,7 @@ public class UpdaterTests
     });
 
     [Fact]
-    public Task MenuSaysUpToDateOrOffline() => Harness.Run(async () =>
+    public Task MenuSaysUpToDateOffersTheNewVersionOrSaysOffline() => Harness.Run(async () =>
     {
         var updater = new Updater(new UpdaterOptions("remote-linux", "solrazo", () => false, () => false, () => Assert.Fail("no restart")));
         using (new ServicesStandIn(latest: "0.0.1"))
@@ -48,6 +48,13 @@ public class UpdaterTests
             Assert.Equal(Strings.Update_UpToDateTitle, upToDate.Title);
             Assert.True(Says(upToDate, string.Format(Strings.Update_UpToDateText, AppInfo.Version)));
             upToDate.Close();
+        }
+        using (new ServicesStandIn(latest: "99.0.0"))
+        {
+            var offer = await Wait.ForWindow<MessageDialog>(updater.CheckFromMenu);
+            Assert.Contains(offer.GetVisualDescendants().OfType<SelectableTextBlock>(), t => t.Text!.EndsWith("What's new in 99.0.0: the stand-in's notes."));
+            Click(offer.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == Strings.Update_Later));
+            await Wait.Until(() => !offer.IsVisible);
         }
 
         var closed = new TcpListener(IPAddress.Loopback, 0);
