@@ -21,7 +21,7 @@ public class CommandLineTests
         };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SolraZo.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
-        start.Environment.Remove(AskpassServer.Variable);
+        start.Environment.Remove(Askpass.Variable);
         foreach (var (name, value) in environment ?? new()) start.Environment[name] = value;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
@@ -61,7 +61,7 @@ public class CommandLineTests
     public void AskpassModeAnswersFromTheAppsSocket()
     {
         using var server = new AskpassServer("s3cret", 1, Harness.NewRoot());
-        var (code, output, _) = Start(new() { [AskpassServer.Variable] = server.SocketPath }, "alex@host's", "password:");
+        var (code, output, _) = Start(new() { [Askpass.Variable] = server.SocketPath }, "alex@host's", "password:");
         Assert.Equal(0, code);
         Assert.Equal("s3cret", output.Trim());
     }
