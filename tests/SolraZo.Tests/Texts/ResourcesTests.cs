@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Avalonia.Platform;
 using SolraZo.Resources;
 
-namespace SolraZo.Tests.Resources;
+namespace SolraZo.Tests.Texts;
 
 /// <summary>The texts and bundled files the windows are built from.</summary>
 public class ResourcesTests

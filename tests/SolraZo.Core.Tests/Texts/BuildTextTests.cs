@@ -1,7 +1,7 @@
 using System.Globalization;
 using SolraZo.Core.Domain;
 
-namespace SolraZo.Core.Tests.Resources;
+namespace SolraZo.Core.Tests.Texts;
 
 public class BuildTextTests
 {
