@@ -24,7 +24,7 @@ public class MainWindowTests
         Assert.True(window.IsVisible);
         Assert.Equal("BelsaRel Connect", window.Title);
         Assert.Empty(Rows(window));
-        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == Resources.Strings.Main_ChooseLocation);
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == global::SolraZo.Resources.Strings.Main_ChooseLocation);
     });
 
     [Fact]
