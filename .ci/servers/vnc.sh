@@ -17,7 +17,7 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 start() { # display port security...
     local display=$1 port=$2; shift 2
     listening "$port" && return 0
-    nohup Xvnc ":$display" -rfbport "$port" -interface 127.0.0.1 -geometry 800x600 -depth 24 -nolisten tcp "$@" \
+    nohup Xvnc ":$display" -rfbport "$port" -interface 127.0.0.1 -geometry 800x600 -depth 24 -nolisten tcp -BlacklistThreshold 1000 "$@" \
         >"$dir/xvnc$display.log" 2>&1 &
     for _ in $(seq 50); do listening "$port" && break; sleep 0.2; done
     listening "$port" || { echo "Xvnc :$display did not start" >&2; exit 1; }
