@@ -55,10 +55,10 @@ public sealed class SshTunnel : IDisposable
                 if (process.HasExited)
                 {
                     if (router.Cancelled) throw JumpException.UserCancelled();
-                    throw new JumpException(L.F("Jump_Failed", "The jump host could not be reached: {0}", SshJump.Reason(process.Errors)));
+                    throw new JumpException(L.F("Jump_Failed", "The connection through the jump host failed: {0}", SshJump.Reason(process.Errors)));
                 }
             }
-            throw new JumpException(L.F("Jump_Failed", "The jump host could not be reached: {0}", FileTexts.NoAnswer));
+            throw new JumpException(L.F("Jump_Failed", "The connection through the jump host failed: {0}", FileTexts.NoAnswer));
         }
         catch
         {
