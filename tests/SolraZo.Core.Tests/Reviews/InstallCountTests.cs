@@ -15,14 +15,14 @@ public class InstallCountTests
             () => InstallCountRequest.From("id-1", "remote", "linux", "1.0.0", "Debian 12"),
             () => enabled, () => day, d => { day = d; counted.TrySetResult(); });
 
-        counter.SwitchChanged();
+        await counter.CountAsync();
         Assert.Empty(services.Log());
 
         enabled = true;
         counter.Start();
         await counted.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), day);
-        counter.SwitchChanged();
+        await counter.CountAsync();
         var post = Assert.Single(services.Log())!;
         Assert.Equal("/installs", (string?)post["path"]);
         Assert.Equal("id-1", (string?)post["body"]!["id"]);
