@@ -23,13 +23,6 @@ namespace SolraZo.Tests.Rdp;
 /// </summary>
 public sealed class RdpScreenTests
 {
-    private const string Password = "szpass";
-
-    [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetNativeEnvironment(string name, string value, int overwrite);
-
-    static RdpScreenTests() => SetNativeEnvironment("RDPBRIDGE_PASSWORD", Password, 1);
-
     /// <summary>On the UI thread: an 800×600 window showing a connected session, the screen focused.</summary>
     private static async Task<(Window Window, RdpScreen Screen, RdpSession Session)> OpenAsync()
     {
@@ -136,12 +129,28 @@ public sealed class RdpScreenTests
 
     private sealed class TestHost : ISessionHost
     {
-        public string? SavedPassword(string key) => key == "alice" ? Password : null;
+        public string? SavedPassword(string key) => key == "alice" ? Bridge.Password : null;
 
         public void SavePassword(string key, string password) { }
 
         public Task<SignInAnswer?> AskSignInAsync(SignInRequest request) => Task.FromResult<SignInAnswer?>(null);
 
         public Task<CertificateTrust> AskCertificateAsync(CertificateQuestion question) => Task.FromResult(CertificateTrust.Once);
+    }
+}
+
+/// <summary>The one password the stand-in bridge accepts, set as its RDPBRIDGE_PASSWORD on first use.</summary>
+internal static class Bridge
+{
+    public static readonly string Password = Set("szpass");
+
+    [DllImport("libc", EntryPoint = "setenv")]
+    private static extern int SetNativeEnvironment(string name, string value, int overwrite);
+
+    // The native environment, which the library reads; Environment.SetEnvironmentVariable does not reach it.
+    private static string Set(string password)
+    {
+        SetNativeEnvironment("RDPBRIDGE_PASSWORD", password, 1);
+        return password;
     }
 }

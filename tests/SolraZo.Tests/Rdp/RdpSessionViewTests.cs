@@ -53,7 +53,7 @@ public sealed class RdpSessionViewTests
     {
         public readonly List<CertificateQuestion> Questions = [];
 
-        public string? SavedPassword(string key) => key == "alice" ? "szpass" : null;
+        public string? SavedPassword(string key) => key == "alice" ? Bridge.Password : null;
 
         public void SavePassword(string key, string password) { }
 
