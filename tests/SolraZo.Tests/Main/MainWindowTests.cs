@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Automation;
@@ -86,4 +88,12 @@ public class MainWindowTests
         window.Close();
         Assert.True(App.IsQuitting);
     });
+
+    [Fact]
+    public void UnexpectedErrorsAreWrittenToErrorsTxt()
+    {
+        var marker = Guid.NewGuid().ToString("N");
+        App.Log(new InvalidOperationException(marker));
+        Assert.Contains("InvalidOperationException: " + marker, File.ReadAllText(Path.Combine(AppInfo.LocalDataFolder, "errors.txt")));
+    }
 }
