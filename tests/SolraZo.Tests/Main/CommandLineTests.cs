@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading.Tasks;
 using SolraZo.Core.Sessions;
 using SolraZo.Platform;
+using SolraZo.Tests.Platform;
 
 namespace SolraZo.Tests.Main;
 
@@ -76,30 +77,19 @@ public class CommandLineTests
     }
 
     /// <summary>
-    /// This process holds the single-instance name on a private bus, as a running copy would; a
-    /// second start hands its command over and exits.
+    /// This process holds the single-instance name on the tests' session bus, as a running copy
+    /// would; a second start hands its command over and exits.
     /// </summary>
     [Fact]
     public async Task ASecondStartHandsItsCommandToTheRunningCopy()
     {
-        var folder = Harness.NewRoot();
-        var address = "unix:path=" + Path.Combine(folder, "bus");
-        using var daemon = Process.Start(new ProcessStartInfo("dbus-daemon", ["--session", "--nofork", "--address=" + address]))!;
-        try
-        {
-            for (var i = 0; i < 100 && !File.Exists(Path.Combine(folder, "bus")); i++) await Task.Delay(50);
-            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", address);
-            var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var claimed = await Harness.Run(async () =>
-            {
-                await Bus.ConnectAsync();
-                return await SingleInstance.TryClaimAsync(command => received.TrySetResult(command)) is not null;
-            });
-            Assert.True(claimed);
-            var (code, _, error) = Start(new() { ["DBUS_SESSION_BUS_ADDRESS"] = address }, "--settings", "Users");
-            Assert.True(code == 0, error);
-            Assert.Equal("settings Users", await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-        }
-        finally { daemon.Kill(); }
+        await KeyringBus.ConnectAsync();
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var claimed = await Harness.Run(async () =>
+            await SingleInstance.TryClaimAsync(command => received.TrySetResult(command)) is not null);
+        Assert.True(claimed);
+        var (code, _, error) = Start(new() { ["DBUS_SESSION_BUS_ADDRESS"] = KeyringBus.Address }, "--settings", "Users");
+        Assert.True(code == 0, error);
+        Assert.Equal("settings Users", await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }
