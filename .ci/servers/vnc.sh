@@ -2,11 +2,13 @@
 # Test fixture for the VNC tests: two TigerVNC X servers on loopback.
 #   127.0.0.1:5901  VNC password vncpass1
 #   127.0.0.1:5902  no password
+# The tests read what reaches a display with xev (x11-utils) and xclip.
 # Run as root; safe to run again.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 
 command -v Xvnc >/dev/null || apt-get install -y --no-install-recommends tigervnc-standalone-server tigervnc-tools
+command -v xev >/dev/null && command -v xclip >/dev/null || apt-get install -y --no-install-recommends x11-utils xclip
 
 dir=/var/lib/solrazo-ci/vnc
 mkdir -p "$dir"
