@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -46,15 +47,19 @@ public class TerminalTests
 		return path;
 	}
 
-	/// <summary>
-	/// The main window on a new root. It is made the app's window, as App.Start makes it, so the
-	/// session host's dialogs open over it.
-	/// </summary>
-	private static MainWindow Window(string root)
+	/// <summary>Every window opened. The session host's dialogs have no owner while the harness leaves App.Window unset.</summary>
+	private static readonly List<Window> s_opened = [];
+
+	/// <summary>Where the running test's windows begin in <see cref="s_opened"/>.</summary>
+	private static int s_first;
+
+	static TerminalTests() => Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => s_opened.Add(window));
+
+	/// <summary>The main window on a new root; dialogs another test left open are not this test's.</summary>
+	private static MainWindow Start(string root)
 	{
-		var window = Harness.Window(root);
-		typeof(App).GetProperty(nameof(App.Window))!.SetValue(null, window);
-		return window;
+		s_first = s_opened.Count;
+		return Harness.Window(root);
 	}
 
 	/// <summary>Ends the test's sessions, so no ssh outlives it, and its window.</summary>
@@ -95,22 +100,22 @@ public class TerminalTests
 		Until(() => terminal.Terminal.ScreenText().Contains(text), text);
 
 	/// <summary>Types a line as keys would: the text, then Return.</summary>
-	private static void Type(MainWindow window, string line)
+	private static void Type(TerminalControl terminal, string line)
 	{
-		window.KeyTextInput(line);
-		window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-		window.KeyRelease(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+		terminal.Focus();
+		TopLevel.GetTopLevel(terminal)!.KeyTextInput(line);
+		Press(terminal, Key.Enter);
 	}
 
 	/// <summary>Types a command whose answer can only come from the shell, and waits for it.</summary>
-	private static async Task Runs(MainWindow window, TerminalControl terminal, string tag)
+	private static async Task Runs(TerminalControl terminal, string tag)
 	{
-		Type(window, "echo " + tag + "-$((40+2))");
+		Type(terminal, "echo " + tag + "-$((40+2))");
 		await Shows(terminal, tag + "-42");
 	}
 
-	/// <summary>The dialogs the window has up.</summary>
-	private static T[] Dialogs<T>(MainWindow window) where T : Window => window.OwnedWindows.OfType<T>().ToArray();
+	/// <summary>The dialogs that are up.</summary>
+	private static T[] Dialogs<T>() where T : Window => s_opened.Skip(s_first).OfType<T>().Where(w => w.IsVisible).ToArray();
 
 	/// <summary>Clicks the button with this text, as a click would.</summary>
 	private static void Click(Window dialog, string text) =>
@@ -121,9 +126,9 @@ public class TerminalTests
 		string.Join("\n", dialog.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
 
 	/// <summary>Accepts every host key question that is up; returns how many there were.</summary>
-	private static int AcceptHostKeys(MainWindow window)
+	private static int AcceptHostKeys()
 	{
-		var questions = Dialogs<MessageDialog>(window);
+		var questions = Dialogs<MessageDialog>();
 		foreach (var question in questions) Click(question, Strings.Main_Connect);
 		return questions.Length;
 	}
@@ -142,10 +147,13 @@ public class TerminalTests
 		return (path, JumpHosts.Reference(Path.Combine(root, "Connections"), path));
 	}
 
-	private static void Press(MainWindow window, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
+	/// <summary>A key on the terminal, which takes the keyboard back first, as it would from a click: a dialog had it last.</summary>
+	private static void Press(TerminalControl terminal, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
 	{
-		window.KeyPress(key, modifiers, PhysicalKey.None, null);
-		window.KeyRelease(key, modifiers, PhysicalKey.None, null);
+		terminal.Focus();
+		var top = TopLevel.GetTopLevel(terminal)!;
+		top.KeyPress(key, modifiers, PhysicalKey.None, null);
+		top.KeyRelease(key, modifiers, PhysicalKey.None, null);
 	}
 
 	[Fact]
@@ -153,14 +161,14 @@ public class TerminalTests
 	{
 		var root = Harness.NewRoot();
 		var path = Save(root, "asked.sshconn", 2222);
-		var window = Window(root);
+		var window = Start(root);
 		var (_, terminal) = await Open(window, path);
 		// ssh runs this app as its askpass, which hands the prompt to the window's dialog.
-		await Until(() => Dialogs<InputDialog>(window).Length == 1, "password dialog");
-		var dialog = Dialogs<InputDialog>(window)[0];
+		await Until(() => Dialogs<InputDialog>().Length == 1, "password dialog");
+		var dialog = Dialogs<InputDialog>()[0];
 		dialog.GetLogicalDescendants().OfType<TextBox>().Single(b => b.PasswordChar != '\0').Text = Password;
 		Click(dialog, Strings.Main_Connect);
-		await Runs(window, terminal, "asked");
+		await Runs(terminal, "asked");
 		// Remember was ticked, so the password is kept for the next time.
 		Assert.Equal(Password, await App.Secrets.GetAsync(PasswordKey));
 		Close(window);
@@ -171,12 +179,12 @@ public class TerminalTests
 	{
 		var root = Harness.NewRoot();
 		var path = Save(root, "saved.sshconn", 2222);
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (view, terminal) = await Open(window, path);
 		await Until(() => view.TakesPartInTypeInAll, "signed in");
-		await Runs(window, terminal, "saved");
-		Assert.Empty(Dialogs<Window>(window));
+		await Runs(terminal, "saved");
+		Assert.Empty(Dialogs<Window>().Where(w => w is not MainWindow));
 		Close(window);
 	});
 
@@ -185,10 +193,10 @@ public class TerminalTests
 	{
 		var root = Harness.NewRoot();
 		var path = Save(root, "key.sshconn", 2222, f => f.IdentityFile = KeyFile);
-		var window = Window(root);
+		var window = Start(root);
 		var (_, terminal) = await Open(window, path);
-		await Runs(window, terminal, "key");
-		Assert.Empty(Dialogs<Window>(window));
+		await Runs(terminal, "key");
+		Assert.Empty(Dialogs<Window>().Where(w => w is not MainWindow));
 		Close(window);
 	});
 
@@ -202,7 +210,7 @@ public class TerminalTests
 		listener.Stop();
 		// The local port leads, through the server, to the jump host's sshd.
 		var path = Save(root, "forward.sshconn", 2222, f => f.Forwards = PortForwardList.Empty.Add(new PortForward(PortForwardType.Local, port, Host, 2223)));
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (view, terminal) = await Open(window, path);
 		await Until(() => view.TakesPartInTypeInAll, "signed in");
@@ -221,14 +229,14 @@ public class TerminalTests
 		var root = Harness.NewRoot();
 		var (_, reference) = Jump(root);
 		var path = Save(root, "behind.sshconn", 2222, f => f.JumpHost = reference);
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (view, terminal) = await Open(window, path);
 		var asked = 0;
 		// Each host ssh meets for the first time is asked about: the jump host, then the server.
-		await Until(() => (asked += AcceptHostKeys(window)) >= 0 && view.TakesPartInTypeInAll, "signed in through the jump host");
+		await Until(() => (asked += AcceptHostKeys()) >= 0 && view.TakesPartInTypeInAll, "signed in through the jump host");
 		Assert.Equal(2, asked);
-		await Runs(window, terminal, "jumped");
+		await Runs(terminal, "jumped");
 		Close(window);
 	});
 
@@ -239,10 +247,10 @@ public class TerminalTests
 		var root = Harness.NewRoot();
 		var (_, reference) = Jump(root);
 		var path = Save(root, "refused.sshconn", 2222, f => f.JumpHost = reference);
-		var window = Window(root);
+		var window = Start(root);
 		var (view, terminal) = await Open(window, path);
-		await Until(() => Dialogs<MessageDialog>(window).Length == 1, "host key question");
-		var question = Dialogs<MessageDialog>(window)[0];
+		await Until(() => Dialogs<MessageDialog>().Length == 1, "host key question");
+		var question = Dialogs<MessageDialog>()[0];
 		Assert.Contains($"[{Host}]:2223", Says(question));
 		Click(question, Strings.Common_Cancel);
 		await Shows(terminal, Strings.Terminal_EndedNotice);
@@ -255,13 +263,13 @@ public class TerminalTests
 	{
 		var root = Harness.NewRoot();
 		var path = Save(root, "device.telnetconn", 2323);
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (view, terminal) = await Open(window, path);
 		// The login and password prompts were answered; the shell's prompt names the user.
 		await Shows(terminal, User + "@");
 		Assert.True(view.TakesPartInTypeInAll);
-		await Runs(window, terminal, "telnet");
+		await Runs(terminal, "telnet");
 		Close(window);
 	});
 
@@ -271,11 +279,11 @@ public class TerminalTests
 		var root = Harness.NewRoot();
 		var (_, reference) = Jump(root);
 		var path = Save(root, "tunnelled.telnetconn", 2323, f => f.JumpHost = reference);
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (_, terminal) = await Open(window, path);
-		await Until(() => AcceptHostKeys(window) >= 0 && terminal.Terminal.ScreenText().Contains(User + "@"), "past the login");
-		await Runs(window, terminal, "tunnelled");
+		await Until(() => AcceptHostKeys() >= 0 && terminal.Terminal.ScreenText().Contains(User + "@"), "past the login");
+		await Runs(terminal, "tunnelled");
 		Close(window);
 	});
 
@@ -284,19 +292,19 @@ public class TerminalTests
 	{
 		var root = Harness.NewRoot();
 		var path = Save(root, "clipboard.sshconn", 2222);
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (_, terminal) = await Open(window, path);
-		await Runs(window, terminal, "typed");
+		await Runs(terminal, "typed");
 		// Ctrl+Shift+A and Ctrl+Shift+C: Select All, Copy.
-		Press(window, Key.A, RawInputModifiers.Control | RawInputModifiers.Shift);
-		Press(window, Key.C, RawInputModifiers.Control | RawInputModifiers.Shift);
+		Press(terminal, Key.A, RawInputModifiers.Control | RawInputModifiers.Shift);
+		Press(terminal, Key.C, RawInputModifiers.Control | RawInputModifiers.Shift);
 		Harness.Settle();
 		Assert.Contains("typed-42", await window.Clipboard!.TryGetTextAsync());
 		await window.Clipboard!.SetTextAsync("echo pasted-$((1+1))");
 		// Ctrl+Shift+V: Paste, then Return.
-		Press(window, Key.V, RawInputModifiers.Control | RawInputModifiers.Shift);
-		Press(window, Key.Enter);
+		Press(terminal, Key.V, RawInputModifiers.Control | RawInputModifiers.Shift);
+		Press(terminal, Key.Enter);
 		await Shows(terminal, "pasted-2");
 		Close(window);
 	});
@@ -306,11 +314,11 @@ public class TerminalTests
 	{
 		var root = Harness.NewRoot();
 		var path = Save(root, "scroll.sshconn", 2222);
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (view, terminal) = await Open(window, path);
 		var bar = ((Grid)view.View).Children.OfType<ScrollBar>().Single();
-		Type(window, "seq -f n%g 300");
+		Type(terminal, "seq -f n%g 300");
 		await Shows(terminal, "n300");
 		Assert.True(bar.IsVisible);
 		Assert.Equal(bar.Maximum, bar.Value);
@@ -321,7 +329,7 @@ public class TerminalTests
 		var columns = terminal.Terminal.Columns;
 		window.Width -= 200;
 		await Until(() => terminal.Terminal.Columns < columns, "narrower");
-		Type(window, "stty size");
+		Type(terminal, "stty size");
 		await Shows(terminal, terminal.Terminal.Rows + " " + terminal.Terminal.Columns);
 		// Typing brought the view back to the bottom.
 		Assert.Equal(bar.Maximum, bar.Value);
@@ -334,15 +342,14 @@ public class TerminalTests
 		var root = Harness.NewRoot();
 		var first = Save(root, "first.sshconn", 2222);
 		var second = Save(root, "second.sshconn", 2222);
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (one, oneTerminal) = await Open(window, first);
 		var (two, twoTerminal) = await Open(window, second);
 		await Until(() => one.TakesPartInTypeInAll && two.TakesPartInTypeInAll, "both signed in");
 		window.TurnOnTypeInAll(App.Sessions!.Sessions);
 		Harness.Settle();
-		twoTerminal.Focus();
-		Type(window, "echo all-$((40+2))");
+		Type(twoTerminal, "echo all-$((40+2))");
 		await Shows(oneTerminal, "all-42");
 		await Shows(twoTerminal, "all-42");
 		Close(window);
@@ -353,16 +360,16 @@ public class TerminalTests
 	{
 		var root = Harness.NewRoot();
 		var path = Save(root, "again.sshconn", 2222);
-		var window = Window(root);
+		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
 		var (view, terminal) = await Open(window, path);
 		await Until(() => view.TakesPartInTypeInAll, "signed in");
-		Type(window, "exit 3");
+		Type(terminal, "exit 3");
 		await Shows(terminal, Strings.Terminal_EndedNotice);
 		Assert.Equal(SessionStatus.Ended, view.Status);
-		Press(window, Key.Enter);
+		Press(terminal, Key.Enter);
 		await Until(() => view.TakesPartInTypeInAll, "signed in again");
-		await Runs(window, terminal, "again");
+		await Runs(terminal, "again");
 		Close(window);
 	});
 
@@ -372,7 +379,7 @@ public class TerminalTests
 		var root = Harness.NewRoot();
 		var small = Save(root, "small.telnetconn", 2323);
 		var large = Save(root, "large.telnetconn", 2323);
-		var window = Window(root);
+		var window = Start(root);
 		Preferences.Shared.TerminalTextSize = 10;
 		var (_, smallTerminal) = await Open(window, small);
 		Preferences.Shared.TerminalTextSize = 20;
