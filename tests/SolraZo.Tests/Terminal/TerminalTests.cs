@@ -141,11 +141,8 @@ public class TerminalTests
 	}
 
 	/// <summary>A jump host signing in with the fixture's key, referenced from a connection in the same location.</summary>
-	private static (string Path, string Reference) Jump(string root)
-	{
-		var path = Save(root, "jump.sshconn", 2223, f => f.IdentityFile = KeyFile);
-		return (path, JumpHosts.Reference(Path.Combine(root, "Connections"), path));
-	}
+	private static string Jump(string root) =>
+		JumpHosts.Reference(Path.Combine(root, "Connections"), Save(root, "jump.sshconn", 2223, f => f.IdentityFile = KeyFile));
 
 	/// <summary>A key on the terminal, which takes the keyboard back first, as it would from a click: a dialog had it last.</summary>
 	private static void Press(TerminalControl terminal, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
@@ -227,7 +224,7 @@ public class TerminalTests
 	{
 		ForgetHostKeys(2222, 2223);
 		var root = Harness.NewRoot();
-		var (_, reference) = Jump(root);
+		var reference = Jump(root);
 		var path = Save(root, "behind.sshconn", 2222, f => f.JumpHost = reference);
 		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
@@ -245,7 +242,7 @@ public class TerminalTests
 	{
 		ForgetHostKeys(2223);
 		var root = Harness.NewRoot();
-		var (_, reference) = Jump(root);
+		var reference = Jump(root);
 		var path = Save(root, "refused.sshconn", 2222, f => f.JumpHost = reference);
 		var window = Start(root);
 		var (view, terminal) = await Open(window, path);
@@ -277,7 +274,7 @@ public class TerminalTests
 	public Task TelnetThroughAJumpHostGoesThroughAnSshTunnel() => Harness.Run(async () =>
 	{
 		var root = Harness.NewRoot();
-		var (_, reference) = Jump(root);
+		var reference = Jump(root);
 		var path = Save(root, "tunnelled.telnetconn", 2323, f => f.JumpHost = reference);
 		var window = Start(root);
 		await App.Secrets.SetAsync(PasswordKey, Password);
