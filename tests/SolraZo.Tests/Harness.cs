@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
@@ -31,6 +32,9 @@ public static class Harness
     private static readonly Lazy<HeadlessUnitTestSession> s_session =
         new(() => HeadlessUnitTestSession.StartNew(typeof(Harness), AvaloniaTestIsolationLevel.PerAssembly));
     private static readonly SemaphoreSlim s_one = new(1, 1);
+    private static readonly System.Collections.Generic.List<Avalonia.Controls.Window> s_opened = [];
+
+    static Harness() => Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<Avalonia.Controls.Window>((window, _) => s_opened.Add(window));
 
     /// <summary>Read by the headless session: the app's own App class on the headless platform.</summary>
     public static AppBuilder BuildAvaloniaApp()
@@ -62,6 +66,9 @@ public static class Harness
     /// </summary>
     public static MainWindow Window(string? root = null, bool sampleLocation = true)
     {
+        // A dialog an earlier test left open would otherwise answer for this test's.
+        foreach (var dialog in s_opened.Where(w => w.IsVisible && w is not MainWindow).ToList()) dialog.Close();
+        s_opened.Clear();
         App.StartForTests(root ?? NewRoot(), sampleLocation);
         var window = new MainWindow();
         window.Show();
