@@ -8,6 +8,8 @@ using SolraZo.Foundation;
 using SolraZo.Resources;
 using SolraZo.Views;
 
+using SolraZo.Core.Tests.Reviews;
+
 namespace SolraZo.Tests.Reviews;
 
 [Collection("services")]

@@ -6,6 +6,8 @@ using Avalonia.VisualTree;
 using SolraZo.Foundation;
 using SolraZo.Resources;
 
+using SolraZo.Core.Tests.Reviews;
+
 namespace SolraZo.Tests.Reviews;
 
 [Collection("services")]
