@@ -67,7 +67,7 @@ public static class SettingsAbout
 /// <summary>Pages of the maker's site.</summary>
 public static class SettingsWeb
 {
-    private const string Site = "https://belsarel.com/";
+    private const string Site = "https://belsarel.example/";
 
     /// <summary>A page of the site in <paramref name="language"/>; English pages have no language in the path.</summary>
     public static string Page(string path, string language)
