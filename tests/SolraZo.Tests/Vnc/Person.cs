@@ -49,12 +49,14 @@ internal static class Person
     }
 
     /// <summary>Runs the UI thread's work until the condition holds, or fails after 30 seconds.</summary>
-    public static async Task Until(Func<bool> condition, string what)
+    public static Task Until(Func<bool> condition, string what) => Until(condition, () => what);
+
+    public static async Task Until(Func<bool> condition, Func<string> what)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())
         {
-            if (clock.Elapsed > TimeSpan.FromSeconds(30)) Assert.Fail("Timed out: " + what);
+            if (clock.Elapsed > TimeSpan.FromSeconds(30)) Assert.Fail("Timed out: " + what());
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(50);
         }
@@ -82,6 +84,7 @@ internal static class Person
     {
         var box = dialog.GetVisualDescendants().OfType<TextBox>().First(b => !password || b.PasswordChar != default);
         box.Text = text;
+        Dispatcher.UIThread.RunJobs();
     }
 
     /// <summary>Presses the button labelled <paramref name="label"/>.</summary>

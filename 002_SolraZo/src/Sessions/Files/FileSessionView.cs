@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using SolraZo.Core.Connections;
@@ -43,7 +44,8 @@ public sealed class FileSessionView : ISessionView
             new(Strings.Files_Size, 110, item => item.IsFolder ? Strings.Files_Folder : LocalFiles.Size(item.Size)),
         ], double.NaN, SelectionMode.Multiple);
         _table.List.DoubleTapped += (_, _) => OpenSelected();
-        _table.List.KeyDown += (_, e) =>
+        // Tunnelled: a row takes Return for itself before it would bubble up to the list.
+        _table.List.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Enter) OpenSelected();
             else if (e.Key == Key.Delete) _ = DeleteAsync();
@@ -51,7 +53,7 @@ public sealed class FileSessionView : ISessionView
             else if (e.Key == Key.Back) Open(RemotePaths.Parent(_folder) ?? _folder);
             else return;
             e.Handled = true;
-        };
+        }, RoutingStrategies.Tunnel);
 
         StackPanel bar = Ui.Buttons(
             Ui.Button(Strings.Files_Home, () => Open(_home), Icons.Folder),
@@ -91,7 +93,8 @@ public sealed class FileSessionView : ISessionView
     /// <summary>After a failed sign-in the person is asked for the password again.</summary>
     public void Reconnect() => _ = _end?.SignInFailed == true ? AskAndConnectAsync() : ConnectAsync(null);
 
-    public void FocusSession() => _table.List.Focus();
+    /// <summary>The list itself takes no focus, so its selected row, or its first, does.</summary>
+    public void FocusSession() => _table.List.ContainerFromIndex(Math.Max(0, _table.List.SelectedIndex))?.Focus();
 
     public void Close()
     {
