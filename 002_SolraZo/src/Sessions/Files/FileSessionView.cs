@@ -297,8 +297,9 @@ public sealed class FileSessionView : ISessionView
         if (await MessageDialog.AskAsync(Owner, heading, message, MessageBoxImage.Warning, MessageBoxResult.Cancel,
                 (Strings.Files_DeleteButton, MessageBoxResult.Yes), (Strings.Files_Cancel, MessageBoxResult.Cancel)) != MessageBoxResult.Yes) return;
         string folder = _folder;
+        // A failure stays on screen: opening the folder again would clear it.
         foreach (var item in items)
-            if (!await RunAsync((engine, cancel) => engine.DeleteAsync(item, folder, cancel))) break;
+            if (!await RunAsync((engine, cancel) => engine.DeleteAsync(item, folder, cancel))) return;
         Open(folder);
     }
 }
