@@ -65,10 +65,11 @@ internal static class Person
     /// <summary>Waits for the session to stand so, trusting the test servers' keys when ssh asks.</summary>
     public static Task Until(ISessionView view, SessionStatus status) => Until(() =>
     {
-        if (s_opened.LastOrDefault(w => w.IsVisible && w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == Strings.HostKey_UnknownText)) is { } question)
+        if (s_opened.LastOrDefault(w => w.IsVisible && w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith(Strings.HostKey_UnknownText) == true)) is { } question)
             Press(question, Strings.Main_Connect);
         return view.Status == status;
-    }, status + ", but " + view.Status + ": " + view.End?.Message);
+    }, () => status + ", but " + view.Status + ": " + view.End?.Message + string.Concat(s_opened.Where(w => w.IsVisible && w is not MainWindow)
+        .Select(w => " | " + string.Join(" ", w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)))));
 
     /// <summary>The dialog on screen whose text includes <paramref name="text"/>.</summary>
     public static async Task<Window> Dialog(string text)
