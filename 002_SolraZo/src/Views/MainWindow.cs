@@ -126,7 +126,8 @@ public sealed partial class MainWindow : Window
                 e.Handled = true;
             }
         };
-        _tree.KeyDown += OnTreeKeyDown;
+        // Tunnel, so Enter reaches it before a row, which would fold its parent folder instead.
+        _tree.AddHandler(KeyDownEvent, OnTreeKeyDown, RoutingStrategies.Tunnel);
         _tree.ContextRequested += (_, e) => OpenContextMenu(_tree, e, NodeAt(e.Source), SelectedTreeItemBounds());
         // Tunnel routing sees presses before the rows handle them for selection.
         _tree.AddHandler(PointerPressedEvent, OnTreePointerPressed, RoutingStrategies.Tunnel);
