@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -78,6 +79,18 @@ internal static class Steps
         if (path.Length > 1) { Choose([.. item.Items.OfType<Control>()], path[1..]); return; }
         Assert.True(item.IsEnabled, path[0] + " is enabled");
         item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    /// <summary>The menu items that come on screen while <paramref name="open"/> runs, as a drop-down menu shows them.</summary>
+    public static Control[] Shown(Action open)
+    {
+        var items = new List<Control>();
+        using (Control.LoadedEvent.AddClassHandler<MenuItem>((item, _) => items.Add(item)))
+        {
+            open();
+            Dispatcher.UIThread.RunJobs();
+        }
+        return [.. items];
     }
 
     /// <summary>Opens the app menu (the "…" button) and returns its items.</summary>
