@@ -2,11 +2,13 @@
 # Test fixture for the VNC tests: two TigerVNC X servers on loopback.
 #   127.0.0.1:5901  VNC password vncpass1
 #   127.0.0.1:5902  no password
+# The tests read what reaches a display with xev (x11-utils) and xclip.
 # Run as root; safe to run again.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 
 command -v Xvnc >/dev/null || apt-get install -y --no-install-recommends tigervnc-standalone-server tigervnc-tools
+command -v xev >/dev/null && command -v xclip >/dev/null || apt-get install -y --no-install-recommends x11-utils xclip
 
 dir=/var/lib/solrazo-ci/vnc
 mkdir -p "$dir"
@@ -17,7 +19,7 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 start() { # display port security...
     local display=$1 port=$2; shift 2
     listening "$port" && return 0
-    nohup Xvnc ":$display" -rfbport "$port" -interface 127.0.0.1 -geometry 800x600 -depth 24 -nolisten tcp "$@" \
+    nohup Xvnc ":$display" -rfbport "$port" -interface 127.0.0.1 -geometry 800x600 -depth 24 -nolisten tcp -BlacklistThreshold 1000 "$@" \
         >"$dir/xvnc$display.log" 2>&1 &
     for _ in $(seq 50); do listening "$port" && break; sleep 0.2; done
     listening "$port" || { echo "Xvnc :$display did not start" >&2; exit 1; }
