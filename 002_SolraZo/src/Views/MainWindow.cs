@@ -142,7 +142,8 @@ public sealed partial class MainWindow : Window
                 e.Handled = true;
             }
         };
-        _results.KeyDown += OnTreeKeyDown;
+        // Tunnel as well: the list would take Enter for its selection.
+        _results.AddHandler(KeyDownEvent, OnTreeKeyDown, RoutingStrategies.Tunnel);
         _results.ContextRequested += (_, e) => OpenContextMenu(_results, e, NodeAt(e.Source), null);
 
         // The tree and the results share one place. ApplySearch keeps exactly one of them visible.

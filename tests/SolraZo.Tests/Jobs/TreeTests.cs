@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -49,6 +50,17 @@ public class TreeTests
         var results = Named<ListBox>(window, Main_Results);
         Assert.True(results.IsVisible);
         Assert.Equal(["core switch", "old switch"], results.Items.OfType<ListBoxItem>().Select(i => Avalonia.Automation.AutomationProperties.GetName(i)));
+        // Enter on a result connects, as on the tree.
+        var result = results.GetVisualDescendants().OfType<ListBoxItem>().Last();
+        var point = result.TranslatePoint(new Point(30, 10), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal("old switch", App.Sessions!.Active?.Connection.Name);
+        App.Sessions.CloseAll();
+        Settle(window);
+
+        window.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control);
         window.KeyTextInput("xyz");
         Settle(window);
         Assert.Contains(Main_NoResults, Shown(results));
