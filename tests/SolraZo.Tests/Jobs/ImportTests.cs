@@ -84,22 +84,22 @@ public class ImportTests
               HostName 10.0.0.5
               ProxyJump bastion
             """);
+        var window = Harness.Window();
         var saved = Environment.GetEnvironmentVariable("HOME");
         Environment.SetEnvironmentVariable("HOME", home);
         try
         {
-            var window = Harness.Window();
             Choose(AppMenu(window), Import_SshConfigMenu);
             await Until(() => window.OwnedWindows.OfType<ImportWindow>().Any(), "the import window");
-            var import = window.OwnedWindows.OfType<ImportWindow>().Single();
-            Settle(import);
-            Assert.Contains(Import_FormatSshConfig, import.SourceText);
-            Assert.Contains(string.Format(Import_JumpHost, "bastion"), Text(import));
-            Click(import.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == Import_Button));
-            await Until(() => import.Outcome is not null, "imported");
-            var db = ConnectionFile.Load(Path.Combine(App.Store!.FolderPath(import.Target)!, "db.sshconn"));
-            Assert.Equal(("10.0.0.5", "bastion.sshconn"), (db.Host, db.JumpHost));
         }
         finally { Environment.SetEnvironmentVariable("HOME", saved); }
+        var import = window.OwnedWindows.OfType<ImportWindow>().Single();
+        Settle(import);
+        Assert.Contains(Import_FormatSshConfig, import.SourceText);
+        Assert.Contains(string.Format(Import_JumpHost, "bastion"), Text(import));
+        Click(import.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == Import_Button));
+        await Until(() => import.Outcome is not null, "imported");
+        var db = ConnectionFile.Load(Path.Combine(App.Store!.FolderPath(import.Target)!, "db.sshconn"));
+        Assert.Equal(("10.0.0.5", "bastion.sshconn"), (db.Host, db.JumpHost));
     });
 }
