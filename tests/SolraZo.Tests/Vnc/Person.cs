@@ -49,12 +49,14 @@ internal static class Person
     }
 
     /// <summary>Runs the UI thread's work until the condition holds, or fails after 30 seconds.</summary>
-    public static async Task Until(Func<bool> condition, string what)
+    public static Task Until(Func<bool> condition, string what) => Until(condition, () => what);
+
+    public static async Task Until(Func<bool> condition, Func<string> what)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())
         {
-            if (clock.Elapsed > TimeSpan.FromSeconds(30)) Assert.Fail("Timed out: " + what);
+            if (clock.Elapsed > TimeSpan.FromSeconds(30)) Assert.Fail("Timed out: " + what());
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(50);
         }
@@ -63,10 +65,11 @@ internal static class Person
     /// <summary>Waits for the session to stand so, trusting the test servers' keys when ssh asks.</summary>
     public static Task Until(ISessionView view, SessionStatus status) => Until(() =>
     {
-        if (s_opened.LastOrDefault(w => w.IsVisible && w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == Strings.HostKey_UnknownText)) is { } question)
+        if (s_opened.LastOrDefault(w => w.IsVisible && w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith(Strings.HostKey_UnknownText) == true)) is { } question)
             Press(question, Strings.Main_Connect);
         return view.Status == status;
-    }, status + ", but " + view.Status + ": " + view.End?.Message);
+    }, () => status + ", but " + view.Status + ": " + view.End?.Message + string.Concat(s_opened.Where(w => w.IsVisible && w is not MainWindow)
+        .Select(w => " | " + string.Join(" ", w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)))));
 
     /// <summary>The dialog on screen whose text includes <paramref name="text"/>.</summary>
     public static async Task<Window> Dialog(string text)
@@ -82,6 +85,7 @@ internal static class Person
     {
         var box = dialog.GetVisualDescendants().OfType<TextBox>().First(b => !password || b.PasswordChar != default);
         box.Text = text;
+        Dispatcher.UIThread.RunJobs();
     }
 
     /// <summary>Presses the button labelled <paramref name="label"/>.</summary>
