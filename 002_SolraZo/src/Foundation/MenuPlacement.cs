@@ -48,7 +48,7 @@ public static class MenuPlacement
         e.Handled = true;
         menu.Placement = PlacementMode.BottomEdgeAlignedLeft;
         menu.PlacementRect = e.TryGetPosition(target, out var point)
-            ? new Rect(point, new Size())
+            ? new Rect(point, new Size(1, 1))
             : keyboardAnchor ?? FocusedBounds(target);
         menu.Open(target);
     }

@@ -90,6 +90,11 @@ public class CommandLineTests
         Assert.True(claimed);
         var (code, _, error) = Start(new() { ["DBUS_SESSION_BUS_ADDRESS"] = KeyringBus.Address }, "--settings", "Users");
         Assert.True(code == 0, error);
-        Assert.Equal("settings Users", await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        // The command reaches the running copy through its UI thread, which runs only inside Harness.Run.
+        Assert.Equal("settings Users", await Harness.Run(async () =>
+        {
+            for (var i = 0; i < 200 && !received.Task.IsCompleted; i++) { Harness.Settle(); await Task.Delay(50); }
+            return received.Task.IsCompleted ? received.Task.Result : "";
+        }));
     }
 }
