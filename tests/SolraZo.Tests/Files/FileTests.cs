@@ -89,18 +89,21 @@ public class FileTests
         RemoteItem? Item(string name) => Items().FirstOrDefault(i => i.Name == name);
         bool Says(string text) => panel.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == text);
         Task In(string folder, string name) => Person.Until(() => shown.Path == folder && Item(name) is not null, name + " in " + folder);
-        // A click on the row, which selects it and takes the keyboard.
-        void Select(string name)
+        // A click on the row, which selects it and takes the keyboard; never where the last one
+        // was, which would make it a double click.
+        var clicks = 0;
+        async Task Select(string name)
         {
-            var row = list.ContainerFromItem(Item(name)!)!;
-            var middle = row.TranslatePoint(new Point(20, row.Bounds.Height / 2), window)!.Value;
+            Control? row = null;
+            await Person.Until(() => (row = list.ContainerFromItem(Item(name)!)) is { Bounds.Height: > 0 }, name + "'s row");
+            var middle = row!.TranslatePoint(new Point(20 + 40 * (clicks++ % 2), row.Bounds.Height / 2), window)!.Value;
             window.MouseDown(middle, MouseButton.Left);
             window.MouseUp(middle, MouseButton.Left);
             Assert.Equal(name, Assert.Single(list.SelectedItems!.OfType<RemoteItem>()).Name);
         }
-        void Enter(string name)
+        async Task Enter(string name)
         {
-            Select(name);
+            await Select(name);
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         }
         async Task Answer(string button, string? text = null)
@@ -116,7 +119,7 @@ public class FileTests
         await In(home, tag);
         Assert.True(Item(tag)!.IsFolder);
         string folder = RemotePaths.Join(home, tag);
-        Enter(tag);
+        await Enter(tag);
         await Person.Until(() => shown.Path == folder && Says(Strings.Files_Empty), "the new folder, empty");
 
         Picker.Next = [Path.Combine(local, file)];
@@ -130,7 +133,7 @@ public class FileTests
         else await In(folder, "pics");
         Assert.Contains(string.Format(Strings.Files_UploadingName, file), progress);
 
-        Select(file);
+        await Select(file);
         Person.Press(panel, Strings.Files_Rename);
         await Answer(Strings.Files_Rename, renamed);
         await In(folder, renamed);
@@ -138,7 +141,7 @@ public class FileTests
         Person.Press(panel, Strings.Files_Reload);
         await In(folder, "outside.txt");
 
-        Select(renamed);
+        await Select(renamed);
         string here = Path.Combine(AppInfo.DownloadsFolder, renamed);
         Person.Press(panel, Strings.Files_DownloadHere);
         await Person.Until(() => File.Exists(here), "downloaded here");
@@ -148,22 +151,22 @@ public class FileTests
         string chosen = Directory.CreateDirectory(Path.Combine(root, "chosen")).FullName;
         Picker.Next = [chosen];
         string copied = kind == ConnectionKind.Ftp ? renamed : "pics";
-        Select(copied);
+        await Select(copied);
         Person.Press(panel, Strings.Files_DownloadTo);
         await Person.Until(() => File.Exists(Path.Combine(chosen, kind == ConnectionKind.Ftp ? renamed : "pics/one.txt")), "downloaded to a chosen folder");
 
         Person.Press(panel, Strings.Files_Home);
         await In(home, tag);
-        Enter(tag);
+        await Enter(tag);
         await In(folder, renamed);
         Person.Press(panel, Strings.Files_EnclosingFolder);
         await In(home, tag);
 
-        Select(tag);
+        await Select(tag);
         Person.Press(panel, Strings.Files_Delete);
         await Person.Dialog(Strings.Files_DeleteFolders);
         await Answer(Strings.Files_DeleteButton);
-        await Person.Until(() => Item(tag) is null && !Directory.Exists(Path.Combine(serverHome, tag)), () => "the folder deleted: " + string.Join("|", window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)));
+        await Person.Until(() => Item(tag) is null && !Directory.Exists(Path.Combine(serverHome, tag)), "the folder deleted");
         Picker.Next = [];
         view.Close();
         window.Close();

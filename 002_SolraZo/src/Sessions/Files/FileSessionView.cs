@@ -55,7 +55,9 @@ public sealed class FileSessionView : ISessionView
             e.Handled = true;
         }, RoutingStrategies.Tunnel);
 
-        StackPanel bar = Ui.Buttons(
+        // Wraps, since the buttons need more width than a session tab may have.
+        var bar = new WrapPanel { ItemSpacing = 8, LineSpacing = 8, Margin = new(0, 0, 0, 8) };
+        bar.Children.AddRange([
             Ui.Button(Strings.Files_Home, () => Open(_home), Icons.Folder),
             Ui.Button(Strings.Files_EnclosingFolder, () => Open(RemotePaths.Parent(_folder) ?? _folder), Icons.ArrowUpRight),
             Ui.Button(Strings.Files_Reload, () => Open(_folder), Icons.ArrowClockwise),
@@ -65,8 +67,7 @@ public sealed class FileSessionView : ISessionView
             Ui.Button(Strings.Files_UploadFolder, () => _ = UploadAsync(true), null),
             Ui.Button(Strings.Files_NewFolder, () => _ = NewFolderAsync(), Icons.FolderAdd),
             Ui.Button(Strings.Files_Rename, () => _ = RenameAsync(), Icons.Edit),
-            Ui.Button(Strings.Files_Delete, () => _ = DeleteAsync(), Icons.Delete));
-        bar.Margin = new(0, 0, 0, 8);
+            Ui.Button(Strings.Files_Delete, () => _ = DeleteAsync(), Icons.Delete)]);
         ToolTip.SetTip(bar.Children[3], Strings.Files_DownloadTip);
         _busy.Children.Add(new ProgressBar { IsIndeterminate = true, Width = 120 });
         _busy.Children.Add(_busyText);
