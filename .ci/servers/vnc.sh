@@ -2,13 +2,15 @@
 # Test fixture for the VNC tests: two TigerVNC X servers on loopback.
 #   127.0.0.1:5901  VNC password vncpass1
 #   127.0.0.1:5902  no password
-# The tests read what reaches a display with xev (x11-utils) and xclip.
+# The tests read what reaches a display with xev (x11-utils) and xclip; xsetroot gives the
+# displays an arrow cursor to send.
 # Run as root; safe to run again.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 
 command -v Xvnc >/dev/null || apt-get install -y --no-install-recommends tigervnc-standalone-server tigervnc-tools
-command -v xev >/dev/null && command -v xclip >/dev/null || apt-get install -y --no-install-recommends x11-utils xclip
+command -v xev >/dev/null && command -v xclip >/dev/null && command -v xsetroot >/dev/null \
+    || apt-get install -y --no-install-recommends x11-utils xclip x11-xserver-utils
 
 dir=/var/lib/solrazo-ci/vnc
 mkdir -p "$dir"
@@ -27,3 +29,4 @@ start() { # display port security...
 }
 start 51 5901 -SecurityTypes VncAuth -PasswordFile "$dir/passwd"
 start 52 5902 -SecurityTypes None
+for display in 51 52; do DISPLAY=:$display xsetroot -cursor_name left_ptr; done

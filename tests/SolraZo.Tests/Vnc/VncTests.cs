@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using Avalonia;
@@ -14,6 +13,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
 using SolraZo.Core.Connections;
 using SolraZo.Core.Sessions;
+using SolraZo.Core.Vnc;
 using SolraZo.Resources;
 using SolraZo.Sessions.Vnc;
 using SolraZo.Views;
@@ -67,21 +67,30 @@ public class VncTests
         return (window, view, screen);
     }
 
-    /// <summary>The remote screen's middle pixel as the screen shows it.</summary>
-    private static uint Middle(VncScreen screen)
+    /// <summary>
+    /// What the screen shows: the size of its bitmap, and a pixel of the frame it copies from (the
+    /// headless platform keeps no bitmap's pixels to read back), away from where the pointer was left.
+    /// </summary>
+    private static (PixelSize Size, uint Pixel) Shown(VncScreen screen)
     {
-        var bitmap = (WriteableBitmap?)typeof(VncScreen).GetField("_bitmap", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(screen);
-        if (bitmap is null) return 0;
-        using var pixels = bitmap.Lock();
-        return (uint)Marshal.ReadInt32(pixels.Address + pixels.Size.Height / 2 * pixels.RowBytes + pixels.Size.Width / 2 * 4);
+        T Field<T>(string name) => (T)typeof(VncScreen).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(screen)!;
+        var frame = Field<VncClient>("_client").Frame;
+        lock (frame.Sync)
+            return (Field<WriteableBitmap?>("_bitmap")?.PixelSize ?? default,
+                frame.Width == 0 ? 0 : BitConverter.ToUInt32(frame.Pixels, (frame.Height * 3 / 4 * frame.Width + frame.Width / 4) * 4));
     }
+
+    private static Task ShowsXev(VncScreen screen) =>
+        Person.Until(() => Shown(screen) == (new PixelSize(800, 600), 0xFFFFFFFF), () => "xev's white window, not " + Shown(screen));
 
     [Fact]
     public Task WithTheSavedPasswordTheRemoteScreenIsShown() => Harness.Run(async () =>
     {
         using var xev = new Xev(":51");
         var (window, view, screen) = await Connect(5901, Password);
-        await Person.Until(() => Middle(screen) == 0xFFFFFFFF, "xev's white window");
+        await ShowsXev(screen);
+        window.MouseMove(screen.TranslatePoint(new Point(10, 10), window)!.Value);
+        await Person.Until(() => screen.Cursor is { } cursor && cursor != Cursor.Default, "the remote cursor");
         view.Close();
         window.Close();
     });
@@ -117,7 +126,8 @@ public class VncTests
         await clipboard.SetTextAsync("from the app");
         screen.Focus();
         await Person.Until(() => Person.Run("xclip", "-display", ":52", "-o", "-selection", "clipboard") == "from the app", "the server's clipboard");
-        var copy = new Process { StartInfo = { FileName = "xclip", ArgumentList = { "-display", ":52", "-i", "-selection", "clipboard" }, RedirectStandardInput = true } };
+        // In the foreground, holding the server's clipboard until it is ended below.
+        using var copy = new Process { StartInfo = { FileName = "xclip", ArgumentList = { "-display", ":52", "-quiet", "-i", "-selection", "clipboard" }, RedirectStandardInput = true, RedirectStandardOutput = true } };
         copy.Start();
         copy.StandardInput.Write("from the server");
         copy.StandardInput.Close();
@@ -128,6 +138,7 @@ public class VncTests
             text = await clipboard.TryGetTextAsync();
         }
         Assert.Equal("from the server", text);
+        copy.Kill();
         view.Close();
         window.Close();
     });
@@ -179,7 +190,7 @@ public class VncTests
             file.JumpHost = "Test/jump.sshconn";
             file.Write(path);
         });
-        await Person.Until(() => Middle(screen) == 0xFFFFFFFF, "xev's white window");
+        await ShowsXev(screen);
         Assert.NotNull(typeof(VncSessionView).GetField("_tunnel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view));
         view.Close();
         window.Close();
