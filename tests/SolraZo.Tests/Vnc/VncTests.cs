@@ -47,8 +47,6 @@ public class VncTests
 
         public bool Saw(string text) { lock (_output) return _output.ToString().Contains(text); }
 
-        public override string ToString() { lock (_output) return _output.ToString(); }
-
         public void Dispose() { _process.Kill(); _process.Dispose(); }
     }
 
