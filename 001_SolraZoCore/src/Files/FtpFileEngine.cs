@@ -55,7 +55,7 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
     {
         ToolResult result;
         try { result = await _runner.RunAsync(command, cancel).ConfigureAwait(false); }
-        catch (ToolMissingException e) { throw new FileEngineException(e.Message); }
+        catch (ToolMissingException e) { throw new FileEngineException(FileTexts.ToolMissing(e.Tool)); }
         if (result.Status == 0) return result;
         // Exit code 67 is curl's "login denied", so the caller can ask for a password again.
         if (result.Status == 67) throw FileEngineException.SignIn();

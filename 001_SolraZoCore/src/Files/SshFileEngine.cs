@@ -80,7 +80,7 @@ public sealed class SshFileEngine : IFileEngine {
                 master = _runner.Start(SshCommands.Master(_connection, _socket, askpass?.ToolEnvironment(_askpassExecutable), supported,
                     password is { Length: > 0 }));
             } catch (ToolMissingException e) {
-                throw new FileEngineException(e.Message, false);
+                throw new FileEngineException(FileTexts.ToolMissing(e.Tool), false);
             }
             _master = master;
             for (var i = 0; i < PollCount; i++) {
@@ -200,7 +200,7 @@ public sealed class SshFileEngine : IFileEngine {
         try {
             return await _runner.RunAsync(command, cancel).ConfigureAwait(false);
         } catch (ToolMissingException e) {
-            throw new FileEngineException(e.Message, false);
+            throw new FileEngineException(FileTexts.ToolMissing(e.Tool), false);
         }
     }
 

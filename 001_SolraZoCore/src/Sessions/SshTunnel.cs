@@ -43,7 +43,7 @@ public sealed class SshTunnel : IDisposable
         var localPort = FreePort();
         IToolProcess process;
         try { process = context.Runner.Start(SshJump.Tunnel(hops, host!, port, localPort, askpass?.ToolEnvironment(context.AskpassExecutable!))); }
-        catch (ToolMissingException e) { throw new JumpException(e.Message); }
+        catch (ToolMissingException e) { throw new JumpException(FileTexts.ToolMissing(e.Tool)); }
         try
         {
             for (var i = 0; i < PollCount; i++)
