@@ -36,6 +36,9 @@ public static class Harness
 
     static Harness() => Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<Avalonia.Controls.Window>((window, _) => s_opened.Add(window));
 
+    /// <summary>Every window opened so far, dialogs without an owner among them (the harness leaves App.Window unset).</summary>
+    public static System.Collections.Generic.IReadOnlyList<Avalonia.Controls.Window> Opened => s_opened;
+
     /// <summary>Read by the headless session: the app's own App class on the headless platform.</summary>
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -68,7 +71,6 @@ public static class Harness
     {
         // A dialog an earlier test left open would otherwise answer for this test's.
         foreach (var dialog in s_opened.Where(w => w.IsVisible && w is not MainWindow).ToList()) dialog.Close();
-        s_opened.Clear();
         App.StartForTests(root ?? NewRoot(), sampleLocation);
         var window = new MainWindow();
         window.Show();

@@ -20,11 +20,6 @@ namespace SolraZo.Tests.Rdp;
 /// </summary>
 public sealed class RdpTabTests
 {
-    /// <summary>Every window opened: the dialogs have no owner while the harness leaves App.Window unset.</summary>
-    private static readonly List<Window> s_opened = [];
-
-    static RdpTabTests() => Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => s_opened.Add(window));
-
     private static async Task UntilAsync(Func<bool> done)
     {
         DateTime deadline = DateTime.UtcNow.AddSeconds(10);
@@ -38,8 +33,8 @@ public sealed class RdpTabTests
     /// <summary>Clicks the button that reads label in the dialog that is open, after typing the password into it.</summary>
     private static async Task AnswerAsync(string label, string? password = null)
     {
-        await UntilAsync(() => s_opened.Any(dialog => dialog.IsVisible && dialog is not MainWindow));
-        Window dialog = s_opened.Last(dialog => dialog.IsVisible && dialog is not MainWindow);
+        await UntilAsync(() => Harness.Opened.Any(dialog => dialog.IsVisible && dialog is not MainWindow));
+        Window dialog = Harness.Opened.Last(dialog => dialog.IsVisible && dialog is not MainWindow);
         if (password != null)
         {
             dialog.GetVisualDescendants().OfType<TextBox>().Single(box => box.PasswordChar != default).Text = password;

@@ -3,10 +3,7 @@ namespace SolraZo.Tests.Reviews;
 /// <summary>Waiting on the UI thread for what a click set off, and the windows it opened.</summary>
 public static class Wait
 {
-    static readonly List<Avalonia.Controls.Window> s_opened = [];
-    public static IReadOnlyList<Avalonia.Controls.Window> Opened => s_opened;
-
-    static Wait() => Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<Avalonia.Controls.Window>((window, _) => s_opened.Add(window));
+    public static IReadOnlyList<Avalonia.Controls.Window> Opened => Harness.Opened;
 
     public static async Task Until(Func<bool> done)
     {
@@ -20,9 +17,9 @@ public static class Wait
     /// <summary>The next window of this kind to open, from now on.</summary>
     public static async Task<T> ForWindow<T>(Action open) where T : Avalonia.Controls.Window
     {
-        var before = s_opened.Count;
+        var before = Harness.Opened.Count;
         open();
-        await Until(() => s_opened.Skip(before).OfType<T>().Any(w => w.IsVisible));
-        return s_opened.Skip(before).OfType<T>().First();
+        await Until(() => Harness.Opened.Skip(before).OfType<T>().Any(w => w.IsVisible));
+        return Harness.Opened.Skip(before).OfType<T>().First();
     }
 }

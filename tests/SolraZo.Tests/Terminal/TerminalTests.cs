@@ -35,30 +35,15 @@ public class TerminalTests
 	private static readonly string PasswordKey = ConnectionFile.PasswordKey(User, Host);
 
 	/// <summary>A connection file in the test's location, before the window loads the location.</summary>
-	private static string Save(string root, string name, int port, Action<ConnectionFile>? more = null)
-	{
-		var folder = Path.Combine(root, "Connections", "Test");
-		Directory.CreateDirectory(folder);
-		var file = new ConnectionFile { Host = Host, User = User };
-		file.SetPort(port);
-		more?.Invoke(file);
-		var path = Path.Combine(folder, name);
-		file.Write(path);
-		return path;
-	}
+	private static string Save(string root, string name, int port, Action<ConnectionFile>? more = null) => Person.Save(root, name, Host, port, User, more);
 
-	/// <summary>Every window opened. The session host's dialogs have no owner while the harness leaves App.Window unset.</summary>
-	private static readonly List<Window> s_opened = [];
-
-	/// <summary>Where the running test's windows begin in <see cref="s_opened"/>.</summary>
+	/// <summary>Where the running test's windows begin in <see cref="Harness.Opened"/>.</summary>
 	private static int s_first;
-
-	static TerminalTests() => Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => s_opened.Add(window));
 
 	/// <summary>The main window on a new root; dialogs another test left open are not this test's.</summary>
 	private static MainWindow Start(string root)
 	{
-		s_first = s_opened.Count;
+		s_first = Harness.Opened.Count;
 		return Harness.Window(root);
 	}
 
@@ -115,7 +100,7 @@ public class TerminalTests
 	}
 
 	/// <summary>The dialogs that are up.</summary>
-	private static T[] Dialogs<T>() where T : Window => s_opened.Skip(s_first).OfType<T>().Where(w => w.IsVisible).ToArray();
+	private static T[] Dialogs<T>() where T : Window => Harness.Opened.Skip(s_first).OfType<T>().Where(w => w.IsVisible).ToArray();
 
 	/// <summary>Clicks the button with this text, as a click would.</summary>
 	private static void Click(Window dialog, string text) =>

@@ -24,10 +24,6 @@ namespace SolraZo.Tests;
 /// </summary>
 internal static class Person
 {
-    private static readonly List<Window> s_opened = [];
-
-    static Person() => Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => s_opened.Add(window));
-
     /// <summary>A connection file in the test's location, before the window loads the location.</summary>
     public static string Save(string root, string name, string host, int port, string user = "", Action<ConnectionFile>? more = null)
     {
@@ -65,17 +61,17 @@ internal static class Person
     /// <summary>Waits for the session to stand so, trusting the test servers' keys when ssh asks.</summary>
     public static Task Until(ISessionView view, SessionStatus status) => Until(() =>
     {
-        if (s_opened.LastOrDefault(w => w.IsVisible && w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith(Strings.HostKey_UnknownText) == true)) is { } question)
+        if (Harness.Opened.LastOrDefault(w => w.IsVisible && w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith(Strings.HostKey_UnknownText) == true)) is { } question)
             Press(question, Strings.Main_Connect);
         return view.Status == status;
-    }, () => status + ", but " + view.Status + ": " + view.End?.Message + string.Concat(s_opened.Where(w => w.IsVisible && w is not MainWindow)
+    }, () => status + ", but " + view.Status + ": " + view.End?.Message + string.Concat(Harness.Opened.Where(w => w.IsVisible && w is not MainWindow)
         .Select(w => " | " + string.Join(" ", w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)))));
 
     /// <summary>The dialog on screen whose text includes <paramref name="text"/>.</summary>
     public static async Task<Window> Dialog(string text)
     {
         Window? found = null;
-        await Until(() => (found = s_opened.LastOrDefault(w => w.IsVisible && w is not MainWindow
+        await Until(() => (found = Harness.Opened.LastOrDefault(w => w.IsVisible && w is not MainWindow
             && w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains(text) == true))) is not null, "a dialog with " + text);
         return found!;
     }
