@@ -2,7 +2,7 @@ using System.IO.Compression;
 
 namespace SolraZo.Core.Vnc;
 
-/// <summary>The remote cursor: RGBA pixels, its size and the point that clicks.</summary>
+/// <summary>The remote cursor: its pixels in the frame's layout (B, G, R, alpha), its size and the point that clicks.</summary>
 public sealed record VncCursor(byte[] Pixels, int Width, int Height, int HotX, int HotY);
 
 /// <summary>Why a VNC connection stopped, with the server's or the system's own words when there are any.</summary>

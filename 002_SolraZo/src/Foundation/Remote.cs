@@ -8,9 +8,8 @@ namespace SolraZo.Foundation;
 public static class Remote
 {
     /// <summary>
-    /// The file extensions of connection files, with the dot: ".rdp", ".sshconn" and so on. Kinds
-    /// that share a file kind give it once.
+    /// The file extensions of connection files, with the dot: ".rdp", ".sshconn" and so on.
     /// </summary>
     public static IEnumerable<string> ConnectionExtensions =>
-        Enum.GetValues<ConnectionKind>().Select(kind => "." + ConnectionKinds.FileExtension(kind)).Distinct();
+        Enum.GetValues<ConnectionKind>().Select(kind => "." + ConnectionKinds.FileExtension(kind));
 }

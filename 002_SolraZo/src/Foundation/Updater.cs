@@ -164,7 +164,7 @@ public sealed class Updater
             _options.Restart();
         }
         catch (OperationCanceledException) when (progress.Cancel.IsCancellationRequested) { }
-        catch (Exception error) when (error is HttpRequestException or IOException or UnauthorizedAccessException or OperationCanceledException)
+        catch (Exception error) when (error is HttpRequestException or IOException or UnauthorizedAccessException or OperationCanceledException or System.ComponentModel.Win32Exception)
         {
             progress.Close();
             await MessageDialog.ShowAsync(App.Window, string.Format(Strings.Update_FailedText, error.Message),

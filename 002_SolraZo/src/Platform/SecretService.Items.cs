@@ -93,14 +93,4 @@ public sealed partial class SecretService
         lock (_keys) _keys.Remove(key);
         return true;
     }
-
-    /// <summary>Moves a saved password to another key, as when the user it belongs to is renamed.</summary>
-    public async Task RenameAsync(string oldKey, string newKey)
-    {
-        // Keys that normalize alike already share one item.
-        if (SecretKeys.Normalize(oldKey) == SecretKeys.Normalize(newKey)) return;
-        // Saved under the new key before the old item goes, so a failure leaves the password where it was.
-        if (await GetAsync(oldKey).ConfigureAwait(false) is { } password && await SetAsync(newKey, password).ConfigureAwait(false))
-            await SetAsync(oldKey, null).ConfigureAwait(false);
-    }
 }

@@ -65,7 +65,8 @@ public sealed class SessionHost(ISecretStore secrets, Func<MainWindow?> window) 
                 + "\n" + Strings.Certificate_Fingerprint + ": " + question.Fingerprint;
             if (question.Mismatch)
                 text += "\n\n" + Strings.Certificate_Mismatch;
-            var answer = await MessageDialog.AskAsync(window(), title, text, MessageBoxImage.Warning, MessageBoxResult.Yes,
+            // Cancel is the default, so Return alone does not trust a certificate nobody has checked.
+            var answer = await MessageDialog.AskAsync(window(), title, text, MessageBoxImage.Warning, MessageBoxResult.Cancel,
                 (Strings.Certificate_TrustOnce, MessageBoxResult.Yes), (Strings.Certificate_TrustAlways, MessageBoxResult.OK),
                 (Strings.Common_Cancel, MessageBoxResult.Cancel));
             return answer switch

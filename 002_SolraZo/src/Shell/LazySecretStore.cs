@@ -68,6 +68,4 @@ public sealed class LazySecretStore : ISecretStore
     public async Task<string?> GetAsync(string key) => await (await StoreAsync().ConfigureAwait(false)).GetAsync(key).ConfigureAwait(false);
 
     public async Task<bool> SetAsync(string key, string? password) => await (await StoreAsync().ConfigureAwait(false)).SetAsync(key, password).ConfigureAwait(false);
-
-    public async Task RenameAsync(string oldKey, string newKey) => await (await StoreAsync().ConfigureAwait(false)).RenameAsync(oldKey, newKey).ConfigureAwait(false);
 }

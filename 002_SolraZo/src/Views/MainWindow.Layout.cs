@@ -17,7 +17,6 @@ public sealed partial class MainWindow
     public MainWindow()
     {
         Ui.Prepare(this);
-        Title = "BelsaRel Connect";
         MinWidth = 720;
         MinHeight = 480;
         // The size the window had when it was last a normal window, cut down to the screen.
@@ -59,7 +58,7 @@ public sealed partial class MainWindow
         layout.Children.Add(_sidebar);
         layout.Children.Add(splitter);
         layout.Children.Add(right);
-        // Settings open over the whole layout, which they disable while they are open.
+        // Settings open over the whole layout and cover it while they are open.
         Settings = new SettingsPanel(this, layout);
         Content = Settings.Host;
 

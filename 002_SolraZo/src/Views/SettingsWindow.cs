@@ -21,7 +21,7 @@ public static class SettingsWindow
     public static SettingsKit.SettingsWindow? Current => s_window;
 
     /// <summary>"BelsaRel Connect - Settings".</summary>
-    public static string Title => string.Format(Settings_Title, AppInfo.DisplayName);
+    public static string Title => string.Format(Settings_Title, "Connect");
 
     /// <summary>Open or raise the settings window.</summary>
     public static void ShowSingle(string section) => ShowSingle(SettingsPanel.Parse(section));

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using SolraZo.Core.Secrets;
 using SolraZo.Platform;
 using Tmds.DBus.Protocol;
 
@@ -24,7 +25,7 @@ public class SecretServiceTests
     [Fact]
     public async Task APasswordIsSavedReadRenamedAndRemoved()
     {
-        var store = await ConnectAsync();
+        ISecretStore store = await ConnectAsync();
         var key = NewKey();
         Assert.True(await store.SetAsync(key, "pässwort 1"));
         // Keys match however they are spelled, and a store opened later finds the key.

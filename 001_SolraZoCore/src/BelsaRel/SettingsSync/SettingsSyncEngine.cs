@@ -1,6 +1,8 @@
 using System.ComponentModel;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using SolraZo.Core.Connections;
 
 namespace BelsaRel.SettingsSync;
 
@@ -144,7 +146,13 @@ public sealed class SettingsSyncEngine : IDisposable
         {
             if (_disposed || !Enabled || Folder is null) return;
             incoming = new();
-            status = Sync(Folder, ours, incoming);
+            // A file of an unexpected shape is one this app cannot read; the timer's thread must not end the app over it.
+            try { status = Sync(Folder, ours, incoming); }
+            catch (Exception e) when (e is InvalidOperationException or JsonException or FormatException)
+            {
+                incoming.Clear();
+                status = new SyncStatus(SyncStatusKind.Invalid, null);
+            }
         }
         SetStatus(status);
         // A folder that was missing at the start, such as a cloud drive mounted later, is watched once it is there.
@@ -271,20 +279,11 @@ public sealed class SettingsSyncEngine : IDisposable
 
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
-    /// <summary>Written beside the target and moved over it, so a reader never sees half a file.</summary>
+    /// <summary>Through <see cref="AtomicFile"/>, so a reader never sees half a file.</summary>
     private static void WriteFile(string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var temp = Path.Combine(Path.GetDirectoryName(path)!, "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
-        try
-        {
-            File.WriteAllText(temp, text);
-            File.Move(temp, path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temp)) File.Delete(temp);
-        }
+        AtomicFile.Write(path, Encoding.UTF8.GetBytes(text));
     }
 
     private void LoadState()

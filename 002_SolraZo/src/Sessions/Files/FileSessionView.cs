@@ -31,6 +31,8 @@ public sealed class FileSessionView : ISessionView
     private CancellationTokenSource _cancel = new();
     private string _home = "/";
     private string _folder = "/";
+    /// <summary>The key the engine looks the saved password up by, from the connection's file.</summary>
+    private string _passwordKey = "";
     private SessionStatus _status;
     private SessionEnd? _end;
     private bool _closed;
@@ -133,6 +135,7 @@ public sealed class FileSessionView : ISessionView
                 return;
             }
             connection = FileConnection.From(_connection.Kind, file, AppInfo.Home) with { Name = _connection.Name, Hops = route.Hops };
+            _passwordKey = connection.PasswordKey;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
@@ -176,7 +179,7 @@ public sealed class FileSessionView : ISessionView
             return;
         }
         if (answer.Remember && answer.Password.Length > 0)
-            _host.SavePassword(ConnectionFile.PasswordKey(_connection.User, _connection.Host), answer.Password);
+            _host.SavePassword(_passwordKey, answer.Password);
         await ConnectAsync(answer.Password);
     }
 
@@ -253,7 +256,12 @@ public sealed class FileSessionView : ISessionView
                 _message.Text = FileTexts.FilesOnly;
                 return;
             }
-            Directory.CreateDirectory(target);
+            try { Directory.CreateDirectory(target); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                _message.Text = e.Message;
+                return;
+            }
             string local = LocalFiles.UniqueTarget(target, item.Name, taken);
             taken.Add(local);
             if (!await RunAsync((engine, cancel) => engine.DownloadAsync(item, _folder, local, cancel),

@@ -682,19 +682,11 @@ public sealed class TerminalControl : Control
 	/// <summary>The selected text, or null with nothing selected.</summary>
 	private string? SelectedText => _selection is { } s ? TerminalText.Copy(Terminal, s.Start, s.End) : null;
 
-	private async void Copy()
+	private void Copy()
 	{
-		if (SelectedText is not { Length: > 0 } text || Clipboard is not { } clipboard)
+		if (SelectedText is { Length: > 0 } text)
 		{
-			return;
-		}
-		try
-		{
-			await clipboard.SetTextAsync(text);
-		}
-		catch (Exception)
-		{
-			// The clipboard just stays as it was.
+			Ui.CopyText(this, text);
 		}
 	}
 

@@ -22,11 +22,11 @@ internal sealed class VncScreen : Control {
 	private readonly DispatcherTimer _clipboardTimer = new() { Interval = TimeSpan.FromSeconds(1) };
 	// The keysym each held key was sent as, so its release goes out as the same one.
 	private readonly Dictionary<PhysicalKey, uint> _keysDown = [];
-	private WriteableBitmap _bitmap;
-	private Cursor _remoteCursor;
+	private WriteableBitmap? _bitmap;
+	private Cursor? _remoteCursor;
 	private int _buttons;
 	private (int X, int Y) _pointer;
-	private string _clipboardText;
+	private string? _clipboardText;
 	private bool _readingClipboard;
 	private bool _shutDown;
 
@@ -70,7 +70,7 @@ internal sealed class VncScreen : Control {
 					(x, y, dw, dh) = (0, 0, w, h);
 				else if (!dirty)
 					return;
-				using ILockedFramebuffer target = _bitmap.Lock();
+				using ILockedFramebuffer target = _bitmap!.Lock();
 				for (int row = y; row < y + dh; row++)
 					Marshal.Copy(frame.Pixels, (row * w + x) * 4, target.Address + row * target.RowBytes + x * 4, dw * 4);
 			}
@@ -79,10 +79,10 @@ internal sealed class VncScreen : Control {
 	}
 
 	/// <summary>The remote cursor replaces the local one over the screen; null brings back the arrow.</summary>
-	public void SetCursor(VncCursor cursor) {
+	public void SetCursor(VncCursor? cursor) {
 		if (_shutDown)
 			return;
-		Cursor old = _remoteCursor;
+		Cursor? old = _remoteCursor;
 		_remoteCursor = null;
 		if (cursor is { Width: > 0, Height: > 0 }) {
 			using WriteableBitmap image = new(new PixelSize(cursor.Width, cursor.Height), new Vector(96, 96), PixelFormats.Bgra8888, AlphaFormat.Unpremul);
@@ -95,7 +95,7 @@ internal sealed class VncScreen : Control {
 		old?.Dispose();
 	}
 
-	private IClipboard Clipboard => TopLevel.GetTopLevel(this)?.Clipboard;
+	private IClipboard? Clipboard => TopLevel.GetTopLevel(this)?.Clipboard;
 
 	/// <summary>The server's copied text becomes the local clipboard's.</summary>
 	public async void ClipboardFromServer(string text) {
@@ -116,7 +116,7 @@ internal sealed class VncScreen : Control {
 			return;
 		_readingClipboard = true;
 		try {
-			string text = await clipboard.TryGetTextAsync();
+			string? text = await clipboard.TryGetTextAsync();
 			if (!_shutDown && !string.IsNullOrEmpty(text) && text != _clipboardText) {
 				_clipboardText = text;
 				_client.SendClipboard(text);
@@ -243,7 +243,7 @@ internal sealed class VncScreen : Control {
 	internal static uint? Keysym(KeyEventArgs e) {
 		if (Special(e.Key) is uint special)
 			return special;
-		string symbol = e.KeySymbol;
+		string? symbol = e.KeySymbol;
 		// With Control held a letter may come as a control character; the key names the letter.
 		if (symbol is { Length: > 0 } && !char.IsControl(symbol[0])) {
 			int code = char.ConvertToUtf32(symbol, 0);

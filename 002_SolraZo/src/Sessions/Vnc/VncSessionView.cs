@@ -94,8 +94,6 @@ public sealed class VncSessionView : ISessionView
             SetStatus(SessionStatus.Ended, new SessionEnd(Strings.Vnc_SignInFailed, true));
             return;
         }
-        if (answer.Remember && answer.Password.Length > 0)
-            _host.SavePassword(ConnectionFile.PasswordKey(answer.User, _connection.Host), answer.Password);
         Connect(answer);
     }
 
@@ -122,6 +120,9 @@ public sealed class VncSessionView : ISessionView
             SetStatus(SessionStatus.Ended, new SessionEnd(Strings.Vnc_NoServer));
             return;
         }
+        // An answer to remember is kept under the key the saved password is looked up by.
+        if (answer is { Remember: true, Password.Length: > 0 })
+            _host.SavePassword(ConnectionFile.PasswordKey(user, server), answer.Password);
         string password = answer?.Password ?? _host.SavedPassword(ConnectionFile.PasswordKey(user, server)) ?? "";
 
         var route = JumpHosts.Resolve(_connection.Path, _connection.Folder, file.JumpHost, AppInfo.Home);
@@ -138,18 +139,21 @@ public sealed class VncSessionView : ISessionView
                 return;
             }
             var cancel = _opening = new CancellationTokenSource();
-            try { _tunnel = await SshTunnel.OpenAsync(new TunnelContext(_host, new ProcessToolRunner(), AppInfo.ExecutablePath), _connection.Name, route.Hops, server, port, cancel.Token); }
+            SshTunnel tunnel;
+            try { tunnel = await SshTunnel.OpenAsync(new TunnelContext(_host, new ProcessToolRunner(), AppInfo.ExecutablePath), _connection.Name, route.Hops, server, port, cancel.Token); }
             catch (OperationCanceledException) { return; }
             catch (JumpException e)
             {
                 if (attempt == _attempt) SetStatus(SessionStatus.Ended, new SessionEnd(e.Cancelled ? null : e.Message));
                 return;
             }
+            // A newer attempt or a Close came while the tunnel opened, so this one is unused.
             if (_closed || attempt != _attempt)
             {
-                _tunnel?.Dispose();
+                tunnel.Dispose();
                 return;
             }
+            _tunnel = tunnel;
             (server, port) = (_tunnel.Host, _tunnel.Port);
         }
 
