@@ -69,12 +69,28 @@ public static class Harness
     /// </summary>
     public static MainWindow Window(string? root = null, bool sampleLocation = true)
     {
-        // A dialog an earlier test left open would otherwise answer for this test's.
+        // An earlier test's sessions would otherwise go on, and take the focus when they connect,
+        // and a dialog it left open would answer for this test's.
+        App.Sessions?.CloseAll();
         foreach (var dialog in s_opened.Where(w => w.IsVisible && w is not MainWindow).ToList()) dialog.Close();
         App.StartForTests(root ?? NewRoot(), sampleLocation);
         var window = new MainWindow();
         window.Show();
         return window;
+    }
+
+    /// <summary>On the UI thread: runs its work until the condition holds, or fails after <paramref name="seconds"/>.</summary>
+    public static Task Until(Func<bool> condition, string what = "", int seconds = 30) => Until(condition, () => what, seconds);
+
+    public static async Task Until(Func<bool> condition, Func<string> what, int seconds = 30)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) Assert.Fail("Timed out: " + what());
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
     }
 
     /// <summary>On the UI thread: runs what has been posted, layout and focus among it.</summary>

@@ -30,16 +30,7 @@ internal static class Steps
     }
 
     /// <summary>Runs the UI thread's work until the condition holds, or fails after 20 seconds.</summary>
-    public static async Task Until(Func<bool> condition, string what)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(20)) Assert.Fail("Timed out: " + what);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-    }
+    public static Task Until(Func<bool> condition, string what) => Harness.Until(condition, what, 20);
 
     public static T Named<T>(Control root, string name) where T : Control =>
         root.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.IsEffectivelyVisible && AutomationProperties.GetName(c) == name)

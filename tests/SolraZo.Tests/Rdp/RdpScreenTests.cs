@@ -41,15 +41,7 @@ public sealed class RdpScreenTests
         return (window, screen, session);
     }
 
-    private static async Task UntilAsync(Func<bool> done)
-    {
-        DateTime deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
-    }
+    private static Task UntilAsync(Func<bool> done) => Harness.Until(done, "", 10);
 
     private static void Close(Window window, RdpScreen screen, RdpSession session)
     {

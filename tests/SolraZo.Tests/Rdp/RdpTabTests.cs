@@ -20,15 +20,7 @@ namespace SolraZo.Tests.Rdp;
 /// </summary>
 public sealed class RdpTabTests
 {
-    private static async Task UntilAsync(Func<bool> done)
-    {
-        DateTime deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
-    }
+    private static Task UntilAsync(Func<bool> done) => Harness.Until(done, "", 10);
 
     /// <summary>Clicks the button that reads label in the dialog that is open, after typing the password into it.</summary>
     private static async Task AnswerAsync(string label, string? password = null)

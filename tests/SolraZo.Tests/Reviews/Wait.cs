@@ -5,14 +5,7 @@ public static class Wait
 {
     public static IReadOnlyList<Avalonia.Controls.Window> Opened => Harness.Opened;
 
-    public static async Task Until(Func<bool> done)
-    {
-        for (var left = 200; !done(); left--)
-        {
-            Assert.True(left > 0, "timed out");
-            await Task.Delay(50);
-        }
-    }
+    public static Task Until(Func<bool> done) => Harness.Until(done, "", 10);
 
     /// <summary>The next window of this kind to open, from now on.</summary>
     public static async Task<T> ForWindow<T>(Action open) where T : Avalonia.Controls.Window

@@ -47,15 +47,7 @@ public class SettingsPanelTests
     private static void Choose<T>(SettingsRow row, T value) =>
         In<ComboBox>(row).SelectedItem = In<ComboBoxItem>(row, i => Equals(i.Tag, value));
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var left = 200; !done(); left--)
-        {
-            Assert.True(left > 0, "timed out");
-            Harness.Settle();
-            await Task.Delay(25);
-        }
-    }
+    private static Task Until(Func<bool> done) => Harness.Until(done, "", 10);
 
     [Fact]
     public Task CtrlCommaOpensSettingsAndEachSectionShowsItsPage() => Harness.Run(() =>

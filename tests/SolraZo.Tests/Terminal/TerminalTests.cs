@@ -66,16 +66,7 @@ public class TerminalTests
 	}
 
 	/// <summary>Runs the UI thread's work until the condition holds, or fails after 20 seconds.</summary>
-	private static async Task Until(Func<bool> condition, string? what = null)
-	{
-		var clock = Stopwatch.StartNew();
-		while (!condition())
-		{
-			if (clock.Elapsed > TimeSpan.FromSeconds(20)) Assert.Fail("Timed out: " + what + Screens());
-			Dispatcher.UIThread.RunJobs();
-			await Task.Delay(50);
-		}
-	}
+	private static Task Until(Func<bool> condition, string? what = null) => Harness.Until(condition, () => what + Screens(), 20);
 
 	/// <summary>What every terminal shows, for a failure to tell why.</summary>
 	private static string Screens() => string.Concat(App.Sessions!.Sessions.Select(s => s.View.View).OfType<Grid>()

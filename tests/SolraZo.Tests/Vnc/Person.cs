@@ -44,22 +44,10 @@ internal static class Person
         return (T)App.Sessions!.Find(path)!.View;
     }
 
-    /// <summary>Runs the UI thread's work until the condition holds, or fails after 30 seconds.</summary>
-    public static Task Until(Func<bool> condition, string what) => Until(condition, () => what);
-
-    public static async Task Until(Func<bool> condition, Func<string> what)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(30)) Assert.Fail("Timed out: " + what());
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-    }
+    public static Task Until(Func<bool> condition, string what) => Harness.Until(condition, what);
 
     /// <summary>Waits for the session to stand so, trusting the test servers' keys when ssh asks.</summary>
-    public static Task Until(ISessionView view, SessionStatus status) => Until(() =>
+    public static Task Until(ISessionView view, SessionStatus status) => Harness.Until(() =>
     {
         if (Harness.Opened.LastOrDefault(w => w.IsVisible && w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith(Strings.HostKey_UnknownText) == true)) is { } question)
             Press(question, Strings.Main_Connect);

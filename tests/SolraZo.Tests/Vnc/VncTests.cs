@@ -79,7 +79,7 @@ public class VncTests
     }
 
     private static Task ShowsXev(VncScreen screen) =>
-        Person.Until(() => Shown(screen) == (new PixelSize(800, 600), 0xFFFFFFFF), () => "xev's white window, not " + Shown(screen));
+        Harness.Until(() => Shown(screen) == (new PixelSize(800, 600), 0xFFFFFFFF), () => "xev's white window, not " + Shown(screen));
 
     [Fact]
     public Task WithTheSavedPasswordTheRemoteScreenIsShown() => Harness.Run(async () =>
