@@ -38,9 +38,14 @@ internal sealed partial class RdpNative
         // A library built for another ABI, or structs laid out differently here, would pass
         // pointers the other side misreads.
         uint abi = _abiVersion();
-        if (abi != AbiVersion || ActualCredentialsSize != CredentialsSize || ActualCallbacksSize != CallbacksSize || ActualConfigSize != ConfigSize)
+        if (abi != AbiVersion)
         {
             symbols = "ABI version " + abi + " where " + AbiVersion + " is needed";
+            return;
+        }
+        if (ActualCredentialsSize != CredentialsSize || ActualCallbacksSize != CallbacksSize || ActualConfigSize != ConfigSize)
+        {
+            symbols = "struct sizes that differ from ABI version " + AbiVersion;
             return;
         }
         _freerdp = Text(_freerdpVersion());
