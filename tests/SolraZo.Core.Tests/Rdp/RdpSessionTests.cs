@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 using SolraZo.Core.Connections;
 using SolraZo.Core.Rdp;
 using SolraZo.Core.Sessions;
@@ -12,12 +11,7 @@ namespace SolraZo.Core.Tests.Rdp;
 /// </summary>
 public sealed class RdpSessionTests : IDisposable
 {
-    public const string Password = "szpass";
-
-    [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetNativeEnvironment(string name, string value, int overwrite);
-
-    static RdpSessionTests() => SetNativeEnvironment("RDPBRIDGE_PASSWORD", Password, 1);
+    private static readonly string Password = Bridge.Password;
 
     private readonly TempFolder _temp = new();
     private readonly BlockingCollection<Action> _ui = [];
@@ -58,20 +52,6 @@ public sealed class RdpSessionTests : IDisposable
         Assert.Equal(SessionStatus.Connected, session.Status);
     }
 
-    /// <summary>One pixel of the desktop as B, G, R.</summary>
-    private static unsafe (byte B, byte G, byte R) Pixel(RdpSession session, int x, int y)
-    {
-        (int width, int height) = session.Frames.Size;
-        byte[] frame = new byte[width * height * 4];
-        session.Frames.Invalidate();
-        fixed (byte* bytes = frame)
-        {
-            session.Frames.Flush((nint)bytes, width * 4, width, height, []);
-        }
-        int at = (y * width + x) * 4;
-        return (frame[at], frame[at + 1], frame[at + 2]);
-    }
-
     [Fact]
     public void ConnectsWithTheSavedPasswordAndShowsTheDesktop()
     {
@@ -81,13 +61,13 @@ public sealed class RdpSessionTests : IDisposable
         session.PointerChanged += shape => pointer = shape;
 
         Connect(session);
-        Until(() => pointer != null && Pixel(session, 799, 599) != default);
+        Until(() => pointer != null && Bridge.Pixel(session, 799, 599) != default);
 
         Assert.Empty(_host.SignIns);
         Assert.Equal((800, 600), session.DesktopSize);
         Assert.Equal(("rdp.test", "rdp.test"), (_host.Questions[0].Host, _host.Questions[0].Name));
         Assert.Equal((RdpPointerKind.Image, 16), (pointer!.Kind, pointer.Width));
-        Assert.Equal(((byte)255, (byte)255, (byte)0x20), Pixel(session, 799, 599));
+        Assert.Equal(((byte)255, (byte)255, (byte)0x20), Bridge.Pixel(session, 799, 599));
     }
 
     [Fact]
@@ -150,12 +130,12 @@ public sealed class RdpSessionTests : IDisposable
         session.MouseMove(300, 200);
         session.MouseButton(1, true, 300, 200);
 
-        Until(() => Pixel(session, 300, 200) == (0, 0, 255));
-        Assert.Equal(((byte)0x5B, (byte)0xE0, (byte)0xFF), Pixel(session, 0, 0));
-        Assert.Equal(((byte)0xE9, (byte)0, (byte)0xFF), Pixel(session, 32, 0));
-        Assert.Equal(((byte)1, (byte)0xFE, (byte)0xFF), Pixel(session, 64, 0));
-        Assert.Equal(((byte)2, (byte)0, (byte)0xFF), Pixel(session, 96, 0));
-        Assert.Equal(((byte)0xFF, (byte)0, (byte)0xFF), Pixel(session, 128, 0));
+        Until(() => Bridge.Pixel(session, 300, 200) == (0, 0, 255));
+        Assert.Equal(((byte)0x5B, (byte)0xE0, (byte)0xFF), Bridge.Pixel(session, 0, 0));
+        Assert.Equal(((byte)0xE9, (byte)0, (byte)0xFF), Bridge.Pixel(session, 32, 0));
+        Assert.Equal(((byte)1, (byte)0xFE, (byte)0xFF), Bridge.Pixel(session, 64, 0));
+        Assert.Equal(((byte)2, (byte)0, (byte)0xFF), Bridge.Pixel(session, 96, 0));
+        Assert.Equal(((byte)0xFF, (byte)0, (byte)0xFF), Bridge.Pixel(session, 128, 0));
     }
 
     [Fact]

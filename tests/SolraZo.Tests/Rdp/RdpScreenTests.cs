@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -12,6 +11,7 @@ using Avalonia.Threading;
 using SolraZo.Core.Connections;
 using SolraZo.Core.Rdp;
 using SolraZo.Core.Sessions;
+using SolraZo.Core.Tests.Rdp;
 using SolraZo.Sessions.Rdp;
 
 namespace SolraZo.Tests.Rdp;
@@ -50,20 +50,6 @@ public sealed class RdpScreenTests
         window.Close();
     }
 
-    /// <summary>One pixel of the desktop as B, G, R.</summary>
-    private static unsafe (byte B, byte G, byte R) Pixel(RdpSession session, int x, int y)
-    {
-        (int width, int height) = session.Frames.Size;
-        byte[] frame = new byte[width * height * 4];
-        session.Frames.Invalidate();
-        fixed (byte* bytes = frame)
-        {
-            session.Frames.Flush((nint)bytes, width * 4, width, height, []);
-        }
-        int at = (y * width + x) * 4;
-        return (frame[at], frame[at + 1], frame[at + 2]);
-    }
-
     [Fact]
     public Task KeysMouseAndWheelReachTheLibrary() => Harness.Run(async () =>
     {
@@ -76,12 +62,12 @@ public sealed class RdpScreenTests
         window.MouseWheel(new Point(300, 200), new Vector(0, 1));
         window.MouseDown(new Point(300, 200), MouseButton.Right);
 
-        await UntilAsync(() => Pixel(session, 300, 200) == (0, 0, 255));
-        Assert.Equal(((byte)0x3F, (byte)0, (byte)0x80), Pixel(session, 0, 0));
-        Assert.Equal(((byte)0xE9, (byte)0, (byte)0xFF), Pixel(session, 32, 0));
-        Assert.Equal(((byte)1, (byte)0, (byte)0xFF), Pixel(session, 64, 0));
-        Assert.Equal(((byte)2, (byte)0, (byte)0xFF), Pixel(session, 96, 0));
-        Assert.Equal((byte)0xFF, Pixel(session, 128, 0).R);
+        await UntilAsync(() => Bridge.Pixel(session, 300, 200) == (0, 0, 255));
+        Assert.Equal(((byte)0x3F, (byte)0, (byte)0x80), Bridge.Pixel(session, 0, 0));
+        Assert.Equal(((byte)0xE9, (byte)0, (byte)0xFF), Bridge.Pixel(session, 32, 0));
+        Assert.Equal(((byte)1, (byte)0, (byte)0xFF), Bridge.Pixel(session, 64, 0));
+        Assert.Equal(((byte)2, (byte)0, (byte)0xFF), Bridge.Pixel(session, 96, 0));
+        Assert.Equal((byte)0xFF, Bridge.Pixel(session, 128, 0).R);
         Assert.NotSame(Cursor.Default, screen.Cursor);
         Close(window, screen, session);
     });
@@ -128,21 +114,5 @@ public sealed class RdpScreenTests
         public Task<SignInAnswer?> AskSignInAsync(SignInRequest request) => Task.FromResult<SignInAnswer?>(null);
 
         public Task<CertificateTrust> AskCertificateAsync(CertificateQuestion question) => Task.FromResult(CertificateTrust.Once);
-    }
-}
-
-/// <summary>The one password the stand-in bridge accepts, set as its RDPBRIDGE_PASSWORD on first use.</summary>
-internal static class Bridge
-{
-    public static readonly string Password = Set("szpass");
-
-    [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetNativeEnvironment(string name, string value, int overwrite);
-
-    // The native environment, which the library reads; Environment.SetEnvironmentVariable does not reach it.
-    private static string Set(string password)
-    {
-        SetNativeEnvironment("RDPBRIDGE_PASSWORD", password, 1);
-        return password;
     }
 }

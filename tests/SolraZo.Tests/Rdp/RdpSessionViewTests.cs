@@ -9,6 +9,8 @@ using SolraZo.Core.Sessions;
 using SolraZo.Foundation;
 using SolraZo.Sessions.Rdp;
 
+using SolraZo.Core.Tests.Rdp;
+
 namespace SolraZo.Tests.Rdp;
 
 /// <summary>

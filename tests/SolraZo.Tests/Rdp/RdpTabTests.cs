@@ -11,6 +11,8 @@ using SolraZo.Resources;
 using SolraZo.Sessions;
 using SolraZo.Views;
 
+using SolraZo.Core.Tests.Rdp;
+
 namespace SolraZo.Tests.Rdp;
 
 /// <summary>
