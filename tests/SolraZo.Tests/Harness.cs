@@ -73,9 +73,13 @@ public static class Harness
         // and a dialog it left open would answer for this test's.
         App.Sessions?.CloseAll();
         foreach (var dialog in s_opened.Where(w => w.IsVisible && w is not MainWindow).ToList()) dialog.Close();
+        // Closing hands activation back to the dialogs' windows; that settles before this window comes.
+        Settle();
         App.StartForTests(root ?? NewRoot(), sampleLocation);
         var window = new MainWindow();
         window.Show();
+        window.Activate();
+        Settle();
         return window;
     }
 
