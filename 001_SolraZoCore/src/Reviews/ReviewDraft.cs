@@ -6,7 +6,7 @@ namespace SolraZo.Core.Reviews;
 /// <summary>How long the parts of a review may be, counted in characters as a person sees them.</summary>
 public static class ReviewLimits
 {
-    public const int NameLength = 40;
+    public const int NameLength = 200;
     public const int MinTextLength = 20;
     public const int MaxTextLength = 800;
 

@@ -50,14 +50,15 @@ public class ReviewWindowTests
         closed.Start();
         Environment.SetEnvironmentVariable("BELSAREL_SERVICES", $"http://127.0.0.1:{((IPEndPoint)closed.LocalEndpoint).Port}/");
         closed.Stop();
-        Box(Strings.Review_Name).Text = "Ana";
+        const string name = "Ana Beatriz Carvalho dos Santos de Oliveira Lima";
+        Box(Strings.Review_Name).Text = name;
         Click(send);
         await Wait.Until(() => Says(Strings.Review_TryLater) && send.IsEnabled);
 
         Environment.SetEnvironmentVariable("BELSAREL_SERVICES", services.Address);
         var thanks = await Wait.ForWindow<MessageDialog>(() => Click(send));
         Assert.Contains(thanks.GetVisualDescendants().OfType<SelectableTextBlock>(), t => t.Text == Strings.Review_ThanksText);
-        Assert.Equal("Ana", (string?)services.Log().Last()!["body"]!["name"]);
+        Assert.Equal(name, (string?)services.Log().Last()!["body"]!["name"]);
         thanks.Close();
         await Wait.Until(() => !review.IsVisible);
 
@@ -69,6 +70,6 @@ public class ReviewWindowTests
         App.Current!.HandleCommand("review");
         Harness.Settle();
         Assert.DoesNotContain(Wait.Opened.Skip(opened), window => window is ReviewWindow);
-        Assert.Single(services.Log(), post => (string?)post!["path"] == "/reviews" && (string?)post["body"]!["name"] == "Ana");
+        Assert.Single(services.Log(), post => (string?)post!["path"] == "/reviews" && (string?)post["body"]!["name"] == name);
     });
 }
