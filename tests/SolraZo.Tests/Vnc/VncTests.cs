@@ -105,13 +105,25 @@ public class VncTests
         window.MouseUp(middle, MouseButton.Right);
         window.MouseWheel(middle, new Vector(0, -1));
         await Person.Until(() => xev.Saw("button 3,") && xev.Saw("button 5,"), "a right click and a wheel step down");
+        // A key that types goes as the character typed (the key's own symbol is the unshifted one),
+        // one that types nothing or comes with Ctrl as the key.
         window.KeyPress(Key.LeftShift, RawInputModifiers.None, PhysicalKey.ShiftLeft, null);
-        window.KeyPress(Key.A, RawInputModifiers.Shift, PhysicalKey.A, "A");
-        window.KeyRelease(Key.A, RawInputModifiers.Shift, PhysicalKey.A, "A");
+        window.KeyPress(Key.D1, RawInputModifiers.Shift, PhysicalKey.Digit1, "1");
+        window.KeyTextInput("!");
+        window.KeyRelease(Key.D1, RawInputModifiers.Shift, PhysicalKey.Digit1, "1");
         window.KeyRelease(Key.LeftShift, RawInputModifiers.Shift, PhysicalKey.ShiftLeft, null);
+        window.KeyPress(Key.D2, RawInputModifiers.None, PhysicalKey.Digit2, "2");
+        window.KeyTextInput("é");
+        window.KeyRelease(Key.D2, RawInputModifiers.None, PhysicalKey.Digit2, "2");
+        window.KeyPress(Key.LeftCtrl, RawInputModifiers.None, PhysicalKey.ControlLeft, null);
+        window.KeyPress(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
+        window.KeyRelease(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
+        window.KeyRelease(Key.LeftCtrl, RawInputModifiers.Control, PhysicalKey.ControlLeft, null);
         window.KeyPress(Key.F5, RawInputModifiers.None, PhysicalKey.F5, null);
         window.KeyRelease(Key.F5, RawInputModifiers.None, PhysicalKey.F5, null);
-        await Person.Until(() => xev.Saw("(keysym 0x41, A)") && xev.Saw("(keysym 0xffc2, F5)"), "A and F5");
+        await Person.Until(() => xev.Saw("(keysym 0xffc2, F5)"), "F5");
+        Assert.True(xev.Saw("(keysym 0x21, exclam)") && xev.Saw("(keysym 0xe9, eacute)") && !xev.Saw("(keysym 0x31, 1)"), "! and é as typed");
+        Assert.True(xev.Saw("state 0x4, keycode 54 (keysym 0x63, c)"), "Ctrl+C");
         view.Close();
         window.Close();
     });

@@ -22,6 +22,8 @@ internal sealed class VncScreen : Control {
 	private readonly DispatcherTimer _clipboardTimer = new() { Interval = TimeSpan.FromSeconds(1) };
 	// The keysym each held key was sent as, so its release goes out as the same one.
 	private readonly Dictionary<PhysicalKey, uint> _keysDown = [];
+	// Right Alt is held and not yet sent: it may only be choosing a character.
+	private bool _altGrHeld;
 	private WriteableBitmap? _bitmap;
 	private Cursor? _remoteCursor;
 	private int _buttons;
@@ -140,6 +142,7 @@ internal sealed class VncScreen : Control {
 		foreach (uint keysym in _keysDown.Values)
 			_client.SendKey(keysym, false);
 		_keysDown.Clear();
+		_altGrHeld = false;
 		base.OnLostFocus(e);
 	}
 
@@ -221,11 +224,31 @@ internal sealed class VncScreen : Control {
 	// --- The keyboard -------------------------------------------------------
 
 	protected override void OnKeyDown(KeyEventArgs e) {
-		e.Handled = true;
-		if (_shutDown || Keysym(e) is not uint keysym)
+		if (_shutDown) {
+			e.Handled = true;
 			return;
-		if (e.PhysicalKey != PhysicalKey.None)
-			_keysDown[e.PhysicalKey] = keysym;
+		}
+		// Right Alt may only be AltGr choosing a character: it goes out once a key follows that is
+		// sent as a key.
+		if (e.PhysicalKey == PhysicalKey.AltRight) {
+			_altGrHeld = true;
+			e.Handled = true;
+			return;
+		}
+		// A key that types is left unhandled, so the platform raises TextInput with what it typed.
+		if (!SentAsKey(e))
+			return;
+		e.Handled = true;
+		if (Keysym(e) is not uint keysym)
+			return;
+		if (_altGrHeld && !_keysDown.ContainsKey(PhysicalKey.AltRight))
+			Press(PhysicalKey.AltRight, 0xffea);
+		Press(e.PhysicalKey, keysym);
+	}
+
+	private void Press(PhysicalKey key, uint keysym) {
+		if (key != PhysicalKey.None)
+			_keysDown[key] = keysym;
 		_client.SendKey(keysym, true);
 	}
 
@@ -233,29 +256,50 @@ internal sealed class VncScreen : Control {
 		e.Handled = true;
 		if (_shutDown)
 			return;
+		if (e.PhysicalKey == PhysicalKey.AltRight)
+			_altGrHeld = false;
 		if (_keysDown.Remove(e.PhysicalKey, out uint held))
 			_client.SendKey(held, false);
-		else if (Keysym(e) is uint keysym)
+		else if (e.PhysicalKey == PhysicalKey.None && SentAsKey(e) && Keysym(e) is uint keysym)
 			_client.SendKey(keysym, false);
 	}
 
-	/// <summary>The X keysym for a key: its own for keys that type nothing, else the character typed.</summary>
+	/// <summary>The characters typed go out as their keysyms, each pressed and released at once.</summary>
+	protected override void OnTextInput(TextInputEventArgs e) {
+		base.OnTextInput(e);
+		e.Handled = true;
+		if (_shutDown || e.Text is not string text)
+			return;
+		for (int i = 0; i < text.Length; i += char.IsSurrogatePair(text, i) ? 2 : 1) {
+			if (char.IsControl(text, i))
+				continue;
+			uint keysym = Keysym(char.ConvertToUtf32(text, i));
+			_client.SendKey(keysym, true);
+			_client.SendKey(keysym, false);
+		}
+	}
+
+	/// <summary>Whether a key goes out as a key: one that types nothing, or one used with Ctrl or Alt.</summary>
+	private static bool SentAsKey(KeyEventArgs e) =>
+		Special(e.Key) is not null || (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Alt)) != 0;
+
+	/// <summary>The X keysym for a key: its own for keys that type nothing, else the character it names.</summary>
 	internal static uint? Keysym(KeyEventArgs e) {
 		if (Special(e.Key) is uint special)
 			return special;
 		string? symbol = e.KeySymbol;
 		// With Control held a letter may come as a control character; the key names the letter.
-		if (symbol is { Length: > 0 } && !char.IsControl(symbol[0])) {
-			int code = char.ConvertToUtf32(symbol, 0);
-			// Latin-1 keysyms are the characters themselves, the rest are Unicode's plus 0x01000000.
-			return code < 0x100 ? (uint) code : 0x01000000u + (uint) code;
-		}
+		if (symbol is { Length: > 0 } && !char.IsControl(symbol[0]))
+			return Keysym(char.ConvertToUtf32(symbol, 0));
 		if (e.Key is >= Key.A and <= Key.Z)
 			return (uint) ('a' + (e.Key - Key.A));
 		if (e.Key is >= Key.D0 and <= Key.D9)
 			return (uint) ('0' + (e.Key - Key.D0));
 		return null;
 	}
+
+	/// <summary>Latin-1 keysyms are the characters themselves, the rest are Unicode's plus 0x01000000.</summary>
+	private static uint Keysym(int code) => code < 0x100 ? (uint) code : 0x01000000u + (uint) code;
 
 	private static uint? Special(Key key) => key switch {
 		Key.Back => 0xff08, Key.Tab => 0xff09, Key.Enter => 0xff0d, Key.Escape => 0xff1b,
