@@ -52,6 +52,9 @@ public sealed class HomeTrash(string? trashFolder = null) : ITrash
                 // A name is taken only when files/ has no entry by it either.
                 if (!File.Exists(Path.Combine(files, candidate)) && !Directory.Exists(Path.Combine(files, candidate)))
                     break;
+                // Otherwise the record just written would describe that other entry, so it goes.
+                claim.Dispose();
+                File.Delete(infoPath);
             }
             catch (IOException) when (File.Exists(infoPath))
             {

@@ -13,7 +13,8 @@ public static class ControlSocket
         var candidates = new List<string>();
         if (runtimeFolder is not null && runtimeFolder.Length > 0)
             candidates.Add(Path.Combine(runtimeFolder, "solrazo"));
-        candidates.Add(Path.Combine(tempFolder, "solrazo"));
+        // The temp folder is shared by every user, so each user gets a folder of their own there.
+        candidates.Add(Path.Combine(tempFolder, "solrazo-" + Environment.UserName));
         foreach (var folder in candidates)
             if (System.Text.Encoding.UTF8.GetByteCount(folder) + 1 + nameBytes <= MaxBytes)
                 return folder;

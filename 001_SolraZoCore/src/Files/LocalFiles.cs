@@ -13,8 +13,8 @@ public static class LocalFiles
     /// </summary>
     public static string UniqueTarget( string folder,  string name, IReadOnlySet<string>? taken = null)
     {
-        // '/' and NUL cannot be part of a local file name.
-        name = name.Replace('/', '_').Replace('\0', '_');
+        // '/', the system's own separator ('\' on Windows) and NUL cannot be part of a local file name.
+        name = name.Replace('/', '_').Replace(Path.DirectorySeparatorChar, '_').Replace('\0', '_');
         if (name is "" or "." or "..") name = "_";
         string target = Path.Combine(folder, name);
         string stem = Path.GetFileNameWithoutExtension(name);

@@ -119,8 +119,13 @@ public sealed class SshFileEngine : IFileEngine {
                     throw new FileEngineException(Tool.Reason(errors), false);
                 }
                 // Connected once the master answers a control "check".
-                if ((await RunAsync(SshCommands.Check(_connection, _socket), cancel).ConfigureAwait(false)).Status == 0) {
-                    return await StartFolderAsync(cancel).ConfigureAwait(false);
+                try {
+                    if ((await RunAsync(SshCommands.Check(_connection, _socket), cancel).ConfigureAwait(false)).Status == 0) {
+                        return await StartFolderAsync(cancel).ConfigureAwait(false);
+                    }
+                } catch (OperationCanceledException) {
+                    Disconnect();
+                    throw;
                 }
             }
             // After PollCount polls with no answer, the master is stopped.

@@ -140,6 +140,8 @@ public sealed class ProcessToolRunner : IToolRunner
         }
         // The tool stopped reading, and we learn it the way the tool would: from its own exit status, which is its answer.
         catch (IOException) { }
+        // Cancelled while still writing: the tool is stopped, as when cancelled while waiting.
+        catch (OperationCanceledException) { Kill(process); throw; }
 
         try { await process.WaitForExitAsync(cancel).ConfigureAwait(false); }
         catch (OperationCanceledException) { Kill(process); throw; }

@@ -201,9 +201,15 @@ public static partial class SshConfigFile
             else if (keyword.Equals("Match", StringComparison.OrdinalIgnoreCase))
                 blocks.Add(new Block([], true, []));
             else if (keyword.Equals("Include", StringComparison.OrdinalIgnoreCase))
+            {
+                var outer = blocks[^1];
                 foreach (var argument in arguments)
                     foreach (var included in Included(argument, home))
                         Parse(included, home, blocks, depth + 1);
+                // Options after the Include still belong to the block it stands in.
+                if (!ReferenceEquals(blocks[^1], outer))
+                    blocks.Add(outer with { Options = [] });
+            }
             else if (arguments.Count > 0)
                 blocks[^1].Options.Add((keyword.ToLowerInvariant(), arguments[0]));
         }

@@ -190,7 +190,7 @@ public static class RdpErrors
             case 2:
             case 11:
             case 12:
-                return (null, false);
+                return (wasConnected ? null : L.F("Rdp_ClosedConnection", "{0} closed the connection.", host), false);
             case 3:
                 return (L.T("Rdp_EndedIdle", "The session ended because it was idle for too long."), false);
             case 4:

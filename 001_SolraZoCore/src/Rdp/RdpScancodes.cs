@@ -160,8 +160,8 @@ public static class RdpScancodes
         put(0x6A, true, "BrowserBack");
         put(0x6C, true, "LaunchMail");
         put(0x6D, true, "MediaSelect");
-        put(0x6E, true, "LaunchApp1");
-        put(0x6F, true, "LaunchApp2");
+        put(0x6B, true, "LaunchApp1");
+        put(0x21, true, "LaunchApp2");
 
         return table;
     }

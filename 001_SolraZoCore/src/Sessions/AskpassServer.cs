@@ -71,10 +71,10 @@ public sealed class AskpassServer : IDisposable
     {
         var runtime = Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");
         // Falls back to the temp directory when XDG_RUNTIME_DIR is unset, empty or missing.
-        var root = !string.IsNullOrEmpty(runtime) && Directory.Exists(runtime)
-            ? runtime
-            : Path.GetTempPath();
-        return Path.Combine(root, "solrazo");
+        // The temp directory is shared by every user, so each user gets a folder of their own there.
+        return !string.IsNullOrEmpty(runtime) && Directory.Exists(runtime)
+            ? Path.Combine(runtime, "solrazo")
+            : Path.Combine(Path.GetTempPath(), "solrazo-" + Environment.UserName);
     }
 
     /// <summary>The environment every OpenSSH process this app starts is given, including the one OpenSSH runs to ask.</summary>

@@ -74,6 +74,8 @@ public static class SshCommand
         env["TERM"] = "xterm-256color";
         // An empty LANG counts as unset and gets the fallback too.
         if (!env.TryGetValue("LANG", out var locale) || locale.Length == 0) env["LANG"] = "C.UTF-8";
+        // An inherited bare LC_ALL would override LANG, so it is dropped; a full one stays.
+        if (env.TryGetValue("LC_ALL", out var all) && all is "C" or "POSIX") env.Remove("LC_ALL");
 
         // Inherited askpass settings are always dropped, so only the set passed in here can answer
         // a prompt.

@@ -50,19 +50,21 @@ public static class UnicodeWidth
         if (codePoint is 0x200B or 0x200C or 0x200D or 0x2060 or 0xFEFF)
             return 0;
 
-        // 0x1100 is the lowest start in Wide, so anything below it skips the search.
-        if (codePoint >= 0x1100 && IsWide(codePoint))
-            return 2;
-
         // Surrogates and values past U+10FFFF are not runes, and new Rune would throw on them, so
         // they count as one column.
         if (!Rune.IsValid(codePoint))
             return 1;
 
         var category = Rune.GetUnicodeCategory(new Rune(codePoint));
-        return category is UnicodeCategory.NonSpacingMark
+        // Marks come before the wide check: the wide blocks hold some, such as the kana voicing
+        // marks.
+        if (category is UnicodeCategory.NonSpacingMark
             or UnicodeCategory.EnclosingMark
-            or UnicodeCategory.Format ? 0 : 1;
+            or UnicodeCategory.Format)
+            return 0;
+
+        // 0x1100 is the lowest start in Wide, so anything below it skips the search.
+        return codePoint >= 0x1100 && IsWide(codePoint) ? 2 : 1;
     }
 
     /// <summary>

@@ -24,16 +24,20 @@ public sealed class VtParameters
 
     readonly int[] _values = new int[Max];
     readonly bool[] _sub = new bool[Max];
+    // Set once a parameter past Max began, so its digits are dropped rather than added to the last.
+    bool _full;
 
     /// <summary>
-    /// Only Count is reset. Start marks each slot as left out before it is reused.
+    /// Only Count and the overflow mark are reset. Start marks each slot as left out before it is
+    /// reused.
     /// </summary>
-    internal void Clear() => Count = 0;
+    internal void Clear() { Count = 0; _full = false; }
 
     /// <remarks>A number past what the terminal keeps is one no screen is wide or tall enough to
     /// act on, and leaving it alone keeps a hostile sequence from building up the value.</remarks>
     internal void Digit(int digit)
     {
+        if (_full) return;
         // A digit before any separator opens the first parameter.
         if (Count is 0) Start(false);
         ref var value = ref _values[Count - 1];
@@ -48,7 +52,7 @@ public sealed class VtParameters
     /// whatever length they claim.</remarks>
     internal void Start(bool sub)
     {
-        if (Count >= Max) return;
+        if (Count >= Max) { _full = true; return; }
         // A parameter stays left out until a digit arrives, so in "1;;3" the middle one takes the
         // fallback.
         _values[Count] = -1;

@@ -57,12 +57,13 @@ public static class SuperKey
             using var process = Process.Start(startInfo);
             if (process is null) return null;
             // gsettings answers within milliseconds; a wedged gsettings daemon must not stall the
-            // settings window (which builds from this), so let go after a couple of seconds.
-            var read = process.StandardOutput.ReadToEnd();
+            // settings window (which builds from this), so let go after a couple of seconds. The
+            // output is read alongside, so the wait is what times out.
+            var read = process.StandardOutput.ReadToEndAsync();
             // A non-zero exit, such as a missing schema, also counts as a failed reading.
             if (!process.WaitForExit(2000) || process.ExitCode != 0) return null;
             // gsettings prints strings quoted, so 'Super_L' becomes Super_L, and '' becomes empty.
-            return read.Trim().Trim('\'');
+            return read.Result.Trim().Trim('\'');
         }
         catch (Exception error) when (error is System.ComponentModel.Win32Exception
                                              or InvalidOperationException or IOException)

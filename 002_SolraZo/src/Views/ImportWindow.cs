@@ -32,6 +32,8 @@ public sealed class ImportWindow : Window
     private readonly List<(TextBlock Label, ImportEntry Entry)> _jumpLabels = new();
     private string _target;
     private bool _updating;
+    // Set once the write starts; Refresh then keeps the import button off.
+    private bool _writing;
 
     public ImportOutcome? Outcome { get; private set; }
     public string Target => _target;
@@ -472,8 +474,9 @@ public sealed class ImportWindow : Window
             }
         }
 
-        // Import needs at least one selected entry and a target that FolderPath resolves.
-        _import.IsEnabled = count > 0 && App.Store.FolderPath(_target) is not null;
+        // Import needs at least one selected entry and a target that FolderPath resolves, and no
+        // write already under way.
+        _import.IsEnabled = !_writing && count > 0 && App.Store.FolderPath(_target) is not null;
         _updating = false;
     }
 
@@ -516,6 +519,7 @@ public sealed class ImportWindow : Window
         if (!_import.IsEnabled)
             return null;
         _import.IsEnabled = false;
+        _writing = true;
         var outcome = await _set.WriteAsync(App.Store, _target, App.Secrets, Preferences.Shared.NewConnection);
         Outcome = outcome;
         Close();

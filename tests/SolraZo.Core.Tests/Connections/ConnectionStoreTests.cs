@@ -36,4 +36,18 @@ public class ConnectionStoreTests
         Assert.True(File.Exists(Path.Combine(temp.Path, "trash", "files", "switch.sshconn")));
         Assert.Single(store.Connections);
     }
+
+    /// <summary>An entry in files/ without a record keeps its name, and no record is left that describes it.</summary>
+    [Fact]
+    public void TheTrashLeavesNoRecordForAnEntryItDidNotPutThere()
+    {
+        using var temp = new TempFolder();
+        var trash = Path.Combine(temp.Path, "trash");
+        temp.File("trash/files/switch.rdp", "older");
+
+        new HomeTrash(trash).Move(temp.File("switch.rdp", "newer"));
+
+        Assert.Equal(["switch 2.rdp.trashinfo"], Directory.GetFiles(Path.Combine(trash, "info")).Select(Path.GetFileName));
+        Assert.Equal("newer", File.ReadAllText(Path.Combine(trash, "files", "switch 2.rdp")));
+    }
 }
