@@ -174,6 +174,26 @@ public class FileTests
 
     private static string SshHome => "/home/" + User;
 
+    /// <summary>Without a runtime folder, each user's control sockets go in a temp folder of their own, whose mode is theirs to set.</summary>
+    [Fact]
+    public void EachUserHasAControlSocketFolderOfTheirOwn()
+    {
+        var temp = Harness.NewRoot();
+        Assert.Equal(Path.Combine(temp, "solrazo-" + Environment.UserName), ControlSocket.ChooseFolder(null, temp, "/tmp/fallback", 15));
+    }
+
+    /// <summary>A tool cancelled while it is still being given its input is stopped, not left running.</summary>
+    [Fact]
+    public async Task ATaskCancelledWhileWritingStopsItsTool()
+    {
+        var marker = Path.Combine(Harness.NewRoot(), "still running");
+        using var cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        var command = new ToolCommand("sh", ["-c", $"sleep 2; touch '{marker}'"]) { Input = new string('x', 1 << 20) };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new ProcessToolRunner().RunAsync(command, cancel.Token));
+        await Task.Delay(3000);
+        Assert.False(File.Exists(marker));
+    }
+
     [Fact]
     public Task Sftp() => Harness.Run(() => EveryAction(ConnectionKind.Sftp, 2222, SshHome, SshHome));
 

@@ -187,6 +187,29 @@ public class SettingsPanelTests
         Assert.Contains("\"sound\": false", saved);
     });
 
+    /// <summary>On GNOME, a gsettings that never answers holds the Sessions page up for a couple of seconds at most; the Super key choice then stays local.</summary>
+    [Fact]
+    public Task AGsettingsThatNeverAnswersDoesNotHoldUpTheSessionsPage() => Harness.Run(() =>
+    {
+        var folder = Harness.NewRoot();
+        var script = Path.Combine(folder, "gsettings");
+        File.WriteAllText(script, "#!/bin/sh\nexec sleep 20\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var (path, desktop) = (Environment.GetEnvironmentVariable("PATH"), Environment.GetEnvironmentVariable("XDG_CURRENT_DESKTOP"));
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", "GNOME");
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        MainWindow window;
+        try { window = Open(SettingsSection.Sessions); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", desktop);
+        }
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), clock.Elapsed.ToString());
+        Assert.Contains(Page(window).GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains(Strings.Settings_SuperKeyGnome) == true);
+    });
+
     [Fact]
     public Task TerminalTextSizeIsKept() => Harness.Run(() =>
     {

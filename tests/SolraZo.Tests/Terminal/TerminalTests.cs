@@ -129,6 +129,24 @@ public class TerminalTests
 		top.KeyRelease(key, modifiers, PhysicalKey.None, null);
 	}
 
+	/// <summary>ssh is not left in the bare POSIX locale by an inherited LC_ALL=C, which would override LANG.</summary>
+	[Fact]
+	public void SshGetsAUtf8LocaleUnderABareLcAll()
+	{
+		var environment = Core.Terminal.SshCommand.Environment([new("LC_ALL", "C")], null);
+		Assert.False(environment.ContainsKey("LC_ALL"));
+		Assert.Equal("C.UTF-8", environment["LANG"]);
+	}
+
+	/// <summary>A combining mark from a wide block (the kana voicing mark) shares its character's two cells.</summary>
+	[Fact]
+	public void AMarkFromAWideBlockTakesNoColumn()
+	{
+		var terminal = new Core.Terminal.TerminalEmulator();
+		terminal.Feed("\u304B\u3099x");
+		Assert.Equal(3, terminal.CursorX);
+	}
+
 	[Fact]
 	public Task SshAsksThePasswordThroughTheAppsOwnAskpass() => Harness.Run(async () =>
 	{
