@@ -184,7 +184,7 @@ public class FileTests
 
     /// <summary>A tool cancelled while it is still being given its input is stopped, not left running.</summary>
     [Fact]
-    public async Task ATaskCancelledWhileWritingStopsItsTool()
+    public async Task AToolCancelledWhileTakingItsInputIsStopped()
     {
         var marker = Path.Combine(Harness.NewRoot(), "still running");
         using var cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromMilliseconds(300));
