@@ -1,4 +1,4 @@
-/* The librdpbridge C ABI (version 1) that 001_SolraZoCore/src/Rdp/RdpNative.cs binds (RdpNative.Bind.cs
+/* The librdpbridge C ABI (version 1) that SolraZo.Core/Rdp/RdpNative.cs binds (RdpNative.Bind.cs
  * looks the 16 exports up by these names). The struct layouts mirror RdpbCredentials, RdpbCallbacks and
  * RdpbConfig in IRdpEngine.cs (24 / 80 / 96 bytes on x64). */
 #ifndef RDPBRIDGE_H
