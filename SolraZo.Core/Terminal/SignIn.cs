@@ -30,11 +30,11 @@ public static partial class SignIn
         for (int y = 0; y < cursor; y++)
             text.Append(terminal.ScreenLine(y).Text()).Append('\n');
         text.Append(terminal.ScreenLine(cursor).Text(0, terminal.CursorX));
-        string at = text.ToString();
+        string beforeCursor = text.ToString();
 
         // With nothing but blanks before the cursor, the whole screen is read
         // instead.
-        return LastLine(at).Length > 0 ? at : terminal.ScreenText();
+        return LastLine(beforeCursor).Length > 0 ? beforeCursor : terminal.ScreenText();
     }
 
     // Whether the last line ends with one of the prompts, ignoring case.

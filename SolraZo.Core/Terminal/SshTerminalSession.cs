@@ -52,18 +52,18 @@ public sealed class SshTerminalSession(
         Sessions.AskpassServer? askpass = null;
         var remembered = false;
         // Direct connections get an askpass only when the connection has a password key.
-        if (SshCommand.PasswordKey(file) is { } key2 && appExecutable.Length > 0)
+        if (SshCommand.PasswordKey(file) is { } passwordKey && appExecutable.Length > 0)
         {
             // An empty saved password counts as none.
-            if (host.SavedPassword(key2) is { Length: > 0 } saved)
+            if (host.SavedPassword(passwordKey) is { Length: > 0 } saved)
             {
                 askpass = new Sessions.AskpassServer(
-                    Sessions.AskpassServer.SavedThenAsk(saved, AskInDialog(name, key2, host)));
+                    Sessions.AskpassServer.SavedThenAsk(saved, AskInDialog(name, passwordKey, host)));
                 // The argument list is built knowing a saved password will be offered first.
                 remembered = true;
             }
             else
-                askpass = new Sessions.AskpassServer(AskInDialog(name, key2, host));
+                askpass = new Sessions.AskpassServer(AskInDialog(name, passwordKey, host));
         }
 
         var arguments = SshCommand.Arguments(file, home, remembered, hops, program, signedIn);

@@ -837,7 +837,7 @@ public sealed class TerminalEmulator : IVtHandler
         }
     }
 
-    private int PrivateModeState(int mode) => (PrivateModeValue(mode)) switch
+    private int PrivateModeState(int mode) => PrivateModeValue(mode) switch
     {
         true => 1,
         false => 2,
@@ -985,13 +985,13 @@ public sealed class TerminalEmulator : IVtHandler
 
         // Semicolon form: 38;5;n or 38;2;r;g;b. If the arguments are unknown or missing, the rest
         // of the list is abandoned, since where they end cannot be told.
-        int mode2 = p.Get(i + 1, -1);
-        if (mode2 == 5 && i + 2 < p.Count)
+        int semicolonMode = p.Get(i + 1, -1);
+        if (semicolonMode == 5 && i + 2 < p.Count)
         {
             i += 2;
             return TerminalColor.Indexed(p.Get(i));
         }
-        if (mode2 == 2 && i + 4 < p.Count)
+        if (semicolonMode == 2 && i + 4 < p.Count)
         {
             i += 4;
             return TerminalColor.Rgb(p.Get(i - 2), p.Get(i - 1), p.Get(i));

@@ -15,9 +15,9 @@ public static class TerminalText
         // Lines above FirstLine are no longer held, so copying starts at the first one still kept.
         for (var line = Math.Max(start.Line, terminal.FirstLine); line <= end.Line; line++)
         {
-            var built = terminal.Line(line);
+            var row = terminal.Line(line);
             // No line means nothing further is held, so the copy stops there.
-            if (built is null) break;
+            if (row is null) break;
 
             var from = line == start.Line ? start.Column : 0;
             // end.Column is inclusive, hence the +1. int.MaxValue asks for the rest of the line.
@@ -25,17 +25,17 @@ public static class TerminalText
 
             // A selection started on the wide half of a character takes the
             // character with it rather than a half of it.
-            if (from > 0 && from < built.Cells.Length && built.Cells[from].Width == 0)
+            if (from > 0 && from < row.Cells.Length && row.Cells[from].Width == 0)
                 from--;
 
-            text.Append(built.Text(from, to));
+            text.Append(row.Text(from, to));
 
             // No line break after the last line selected.
             if (line >= end.Line) break;
 
             // A wrap that the selection stopped short of is cut off: joining
             // the rows would copy text the reader did not select.
-            if (!built.Wrapped || to < built.UsedLength) text.Append('\n');
+            if (!row.Wrapped || to < row.UsedLength) text.Append('\n');
         }
         // Blank rows at the end of the selection would otherwise leave a tail of empty lines.
         return text.ToString().TrimEnd('\n');

@@ -28,9 +28,9 @@ public sealed class TypeInAll<T> where T : class
         var chosen = selected.ToHashSet();
         // Fewer than two chosen falls back to every tab. In both cases the order is that of all:
         // selecting C then A from [A, B, C] gives [A, C].
-        var previous = chosen.Count >= Fewest ? all.Where(chosen.Contains).ToList() : all.Distinct().ToList();
+        var candidates = chosen.Count >= Fewest ? all.Where(chosen.Contains).ToList() : all.Distinct().ToList();
         // Fewer than two is returned as none, never as a single tab.
-        return previous.Count < Fewest ? [] : previous;
+        return candidates.Count < Fewest ? [] : candidates;
     }
 
     /// <summary>Light up <paramref name="sessions"/>, down to none at fewer than two: one has nobody to write to.</summary>
