@@ -75,10 +75,10 @@ public sealed class TelnetTerminalSession : TerminalSessionBase
                 RaiseOutput(screen);
 
                 // The login question must reach the screen before the answer does.
-                var account = _login?.Answer(screen);
+                var answer = _login?.Answer(screen);
                 // base.Send, not this.Send: the override would stop the login, and an automatic
                 // answer must not end the automatic answering.
-                if (account is not null) base.Send([.. Encoding.UTF8.GetBytes(account), (byte)'\r']);
+                if (answer is not null) base.Send([.. Encoding.UTF8.GetBytes(answer), (byte)'\r']);
             }
 
             RaiseEnded(new TerminalSessionEnd(null, null));

@@ -937,10 +937,10 @@ public sealed class TerminalEmulator : IVtHandler
                 case 28: style &= ~TerminalStyle.Hidden; break;
                 case 29: style &= ~TerminalStyle.Strikethrough; break;
                 case >= 30 and <= 37: fg = TerminalColor.Indexed(param - 30); break;
-                case 38: if (ExtendedColor(p, ref i) is { } c0) fg = c0; break;
+                case 38: if (ExtendedColor(p, ref i) is { } foreground) fg = foreground; break;
                 case 39: fg = default; break;
                 case >= 40 and <= 47: bg = TerminalColor.Indexed(param - 40); break;
-                case 48: if (ExtendedColor(p, ref i) is { } c1) bg = c1; break;
+                case 48: if (ExtendedColor(p, ref i) is { } background) bg = background; break;
                 case 49: bg = default; break;
                 // The colour is consumed only so that its arguments are not read as separate
                 // attributes.
