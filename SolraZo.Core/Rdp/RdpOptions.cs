@@ -78,14 +78,14 @@ public static class RdpOptionsBuilder
         // because the first parse reports 3389 either way. For example, "host" gives 0 and "server
         // port" 3390 applies, while "host:3390" keeps 3390 whatever "server port" says.
         if (RdpAddress.Parse(address, 0).Port == 0)
-            if (file.Int("server port") is { } content and > 0 and <= 65535)
-                port = content;
+            if (file.Int("server port") is { } serverPort and > 0 and <= 65535)
+                port = serverPort;
 
         // Kept whole as the login line, so PasswordKey is derived from it and not from the split
         // parts.
         var user = file.String("username").Trim([' ', '\t']);
         // "DOM\alice" gives "alice" and "DOM". A line with no backslash leaves the domain null.
-        var (name_, domain) = RdpUser.Split(user);
+        var (userName, domain) = RdpUser.Split(user);
 
         // The folder is routed only when the file asks for it, and only when it exists.
         string? folder = null;
@@ -108,7 +108,7 @@ public static class RdpOptionsBuilder
             Host = host,
             Port = port,
             User = user,
-            UserName = name_,
+            UserName = userName,
             Domain = domain,
             Gateway = file.String("gatewayhostname").Trim([' ', '\t']),
             FullScreen = file.Int("screen mode id") == 2,

@@ -322,16 +322,15 @@ public sealed class RdpSession : IDisposable
         }
         var (width, height, scale) = _pendingSize.Value;
         // A size below 320×240 is not sent. It stays pending until a newer request replaces it.
-        if (width < 320 || height < 240)
+        if (width < RdpDesktopSize.MinimumResizeWidth || height < RdpDesktopSize.MinimumResizeHeight)
         {
             return;
         }
         (int Width, int Height) current = DesktopSize;
         // The desktop size is compared at an even width. A request of 1367 becomes 1366, so a
         // desktop already at 1366 with the same scale needs no call.
-        int w = width & -2;
-        int h = height;
-        if (current.Width == w && current.Height == h && ScalePercent == scale)
+        int evenWidth = width & -2;
+        if (current.Width == evenWidth && current.Height == height && ScalePercent == scale)
         {
             _pendingSize = null;
             return;
@@ -451,15 +450,15 @@ public sealed class RdpSession : IDisposable
         // connecting from a failure to connect.
         bool wasLive = Status == SessionStatus.Connected;
         TearDown();
-        (string? text, bool retry) = RdpErrors.Describe(error, name, info, infoText, Options.Host, wasLive);
+        (string? text, bool signInFailed) = RdpErrors.Describe(error, name, info, infoText, Options.Host, wasLive);
         // A sign-in or certificate prompt the user declined ends the tab quietly, with no error
         // text and no retry.
         if (run.UserCancelled)
         {
             text = null;
-            retry = false;
+            signInFailed = false;
         }
-        Finish(new SessionEnd(text, retry));
+        Finish(new SessionEnd(text, signInFailed));
     }
 
     /// <summary>Coalesces a paint burst into one redraw request per dispatcher turn.</summary>
@@ -686,8 +685,7 @@ public sealed class RdpSession : IDisposable
             if (_session.Options.ConnectAddress is not null)
             {
                 // The certificate is checked against the typed host, not the address resolved for it.
-                string resolved = _session.Options.Host;
-                host = resolved;
+                host = _session.Options.Host;
                 port = _session.Options.Port;
                 mismatch = name.Length > 0 && !RdpCertificateStore.NameMatches(name, host);
             }

@@ -50,13 +50,13 @@ public static class VncCrypto
         BigInteger modulus = Unsigned(prime);
         if (modulus <= BigInteger.One) return null;
         // The private exponent is at most 64 random bytes, fewer for a short prime.
-        BigInteger ours = Unsigned(RandomNumberGenerator.GetBytes(Math.Min(length, 64)));
+        BigInteger privateKey = Unsigned(RandomNumberGenerator.GetBytes(Math.Min(length, 64)));
         // Only the low 16 bits of the generator are used.
-        BigInteger yours = BigInteger.ModPow(generator & 0xFFFF, ours, modulus);
+        BigInteger publicKey = BigInteger.ModPow(generator & 0xFFFF, privateKey, modulus);
         // The shared secret, padded to the prime's length and hashed with MD5, gives the 16 byte
         // AES key.
         byte[] shared = MD5.HashData(Bytes(
-            BigInteger.ModPow(Unsigned(serverKey), ours, modulus), length));
+            BigInteger.ModPow(Unsigned(serverKey), privateKey, modulus), length));
         // Random bytes stay after each name's terminator.
         byte[] credentials = RandomNumberGenerator.GetBytes(128);
         Put(credentials, user, 0);
@@ -64,13 +64,13 @@ public static class VncCrypto
         using var aes = Aes.Create();
         aes.Key = shared;
         // 128 bytes are eight whole AES blocks, so no padding is needed.
-        byte[] user64 = aes.EncryptEcb(credentials, PaddingMode.None);
+        byte[] encrypted = aes.EncryptEcb(credentials, PaddingMode.None);
         // Our public key follows the 128 encrypted bytes, padded to the prime's length.
-        byte[] ours64 = Bytes(yours, length);
-        byte[] response = new byte[user64.Length + ours64.Length];
+        byte[] publicKeyBytes = Bytes(publicKey, length);
+        byte[] response = new byte[encrypted.Length + publicKeyBytes.Length];
         int at = 0;
-        user64.CopyTo(response, at); at += user64.Length;
-        ours64.CopyTo(response, at); at += ours64.Length;
+        encrypted.CopyTo(response, at); at += encrypted.Length;
+        publicKeyBytes.CopyTo(response, at); at += publicKeyBytes.Length;
         return response;
     }
 
