@@ -6,10 +6,10 @@ namespace SolraZo.Core.Rdp;
 internal sealed partial class RdpNative
 {
     /// <summary>
-    /// Binds every export of a loaded library. symbols is null when all were found and the ABI
+    /// Binds every export of a loaded library. problem is null when all were found and the ABI
     /// matches, and otherwise says what is wrong, so Load can free the library and go on.
     /// </summary>
-    private unsafe RdpNative(nint library, out string? symbols)
+    private unsafe RdpNative(nint library, out string? problem)
     {
         string? missing = null;
         _abiVersion = (delegate* unmanaged[Cdecl]<uint>)Symbol(library, "rdpb_abi_version", ref missing);
@@ -32,7 +32,7 @@ internal sealed partial class RdpNative
 
         if (missing != null)
         {
-            symbols = "the export " + missing + " is missing";
+            problem = "the export " + missing + " is missing";
             return;
         }
         // A library built for another ABI, or structs laid out differently here, would pass
@@ -40,16 +40,16 @@ internal sealed partial class RdpNative
         uint abi = _abiVersion();
         if (abi != AbiVersion)
         {
-            symbols = "ABI version " + abi + " where " + AbiVersion + " is needed";
+            problem = "ABI version " + abi + " where " + AbiVersion + " is needed";
             return;
         }
         if (ActualCredentialsSize != CredentialsSize || ActualCallbacksSize != CallbacksSize || ActualConfigSize != ConfigSize)
         {
-            symbols = "struct sizes that differ from ABI version " + AbiVersion;
+            problem = "struct sizes that differ from ABI version " + AbiVersion;
             return;
         }
         _freerdp = Text(_freerdpVersion());
-        symbols = null;
+        problem = null;
     }
 
     /// <summary>

@@ -114,13 +114,13 @@ internal sealed partial class RdpNative : IRdpEngine
                 continue;
             }
 
-            // symbols names what is missing; such a library is freed and the next path tried.
-            RdpNative engine = new(library, out string? symbols);
-            if (symbols == null)
+            // bindProblem names what is missing; such a library is freed and the next path tried.
+            RdpNative engine = new(library, out string? bindProblem);
+            if (bindProblem == null)
             {
                 return engine;
             }
-            problem = path + ": " + symbols;
+            problem = path + ": " + bindProblem;
             NativeLibrary.Free(library);
         }
         // This is reached with a null problem only when no candidate was given.
