@@ -50,7 +50,7 @@ public sealed record ConnectionDraft
 			Clipboard = (file.Int("redirectclipboard") ?? 1) == 1,
 			Drives = file.String("drivestoredirect").Length > 0,
 			Gateway = file.String("gatewayhostname"),
-			JumpHost = file.String("belsarel jump host"),
+			JumpHost = file.String(JumpHosts.RdpKey),
 			Port = ConnectionKinds.DefaultPort(ConnectionKind.Rdp),
 		};
 
@@ -101,9 +101,9 @@ public sealed record ConnectionDraft
 
 		var jump = JumpHost.Trim(' ', '\t');
 		if (jump.Length == 0)
-			file.Remove("belsarel jump host");
+			file.Remove(JumpHosts.RdpKey);
 		else
-			file.Set("belsarel jump host", jump);
+			file.Set(JumpHosts.RdpKey, jump);
 
 		// Only fill these in when absent so an existing file keeps
 		// whatever it had chosen.

@@ -439,7 +439,7 @@ public sealed class ConnectionStore : IDisposable {
             return;
         // The trailing "/" keeps folder "VMs" from matching references under "VMs-prod".
         string oldPrefix = JumpHosts.Reference(location.Path, from) + "/", newPrefix = JumpHosts.Reference(location.Path, to) + "/";
-        string start = JumpHosts.Nfc(oldPrefix)!;
+        string start = JumpHosts.Nfc(oldPrefix);
         // References are NFC-normalised before the prefix test, so differently composed accents
         // still match. For example, old "VMs/", new "Servers/" and reference "VMs/Web" give
         // "Servers/Web".
@@ -459,9 +459,9 @@ public sealed class ConnectionStore : IDisposable {
                     RdpFile rdp = RdpFile.Load(path);
                     // A null result leaves the file unread-modified and unwritten, so untouched
                     // files keep their dates.
-                    if (rewrite(rdp.String("belsarel jump host").Trim()) is not { } updated)
+                    if (rewrite(rdp.String(JumpHosts.RdpKey).Trim()) is not { } updated)
                         continue;
-                    rdp.Set("belsarel jump host", updated);
+                    rdp.Set(JumpHosts.RdpKey, updated);
                     rdp.Write(path);
                 } else {
                     ConnectionFile json = ConnectionFile.Load(path);
