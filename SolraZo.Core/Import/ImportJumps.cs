@@ -83,29 +83,29 @@ public static class ImportJumps
 		return result;
 	}
 
-	/// What the hop <paramref name="direct"/> of a chain through
+	/// What the hop <paramref name="text"/> of a chain through
 	/// <paramref name="entry"/> resolves to.
 	///
 	/// <param name="entries">What the hop's host may resolve to being imported too.</param>
 	/// <param name="existing">What a saved connection may already be.</param>
 	/// <param name="portOf">The endpoint's port on that connection.</param>
 	/// <param name="sameAs">The saved connections an import entry duplicates.</param>
-	public static ImportJump Resolve(ImportEntry entry, string direct, IReadOnlyList<ImportEntry> entries,
+	public static ImportJump Resolve(ImportEntry entry, string text, IReadOnlyList<ImportEntry> entries,
 		IReadOnlyList<Connection> existing, Func<Connection, int> portOf,
 		Func<ImportEntry, IEnumerable<Connection>> sameAs)
 	{
-		var hop = JumpHopText.Parse(direct);
+		var hop = JumpHopText.Parse(text);
 		if (hop.Host.Length > 0)
 		{
 			// A selected entry being imported first; a hop that names the entry
 			// itself stays as it was written.
 			var ssh = entries.Where(e => e.Kind == ConnectionKind.Ssh).ToList();
-			if (Entry(direct, ssh.Where(e => e.Selected)) is { } match)
+			if (Entry(text, ssh.Where(e => e.Selected)) is { } match)
 			{
 				// Linking a hop to the entry it belongs to would make that entry jump through
 				// itself.
 				return ReferenceEquals(match, entry)
-					? new ImportJump(direct, null, null)
+					? new ImportJump(text, null, null)
 					: new ImportJump(match.Name, match, null);
 			}
 
@@ -128,6 +128,6 @@ public static class ImportJumps
 			if (saved.FirstOrDefault(c => Same(c.Host, hop.Host) && FitsServer(c.User, portOf(c), hop)) is { } onHost)
 				return new ImportJump(onHost.Name, null, onHost);
 		}
-		return new ImportJump(direct, null, null);
+		return new ImportJump(text, null, null);
 	}
 }

@@ -111,10 +111,10 @@ public sealed partial class ImportSet
             ImportJump? jump = JumpHosts.CanUseJumpHost(kind) ? jumps.GetValueOrDefault(entry) : null;
             // A jump host imported in this batch is referred to by its new file; otherwise an
             // existing connection's path is used; otherwise none.
-            string? host = jump?.Entry != null && writtenFiles.TryGetValue(jump.Entry, out string? written)
+            string? jumpPath = jump?.Entry != null && writtenFiles.TryGetValue(jump.Entry, out string? written)
                 ? written
                 : jump?.Connection?.Path;
-            string value = host == null ? "" : JumpHosts.Reference(root, host);
+            string value = jumpPath == null ? "" : JumpHosts.Reference(root, jumpPath);
             try
             {
                 // A failed file is recorded and the rest carry on. Its password is never queued.
@@ -136,7 +136,7 @@ public sealed partial class ImportSet
         store.Reload();
         int saved = 0;
         int failed = 0;
-        int skippedLocked = 0;
+        int kept = 0;
         HashSet<string> done = new(StringComparer.Ordinal);
         foreach ((string key, string password) in passwords)
         {
@@ -155,7 +155,7 @@ public sealed partial class ImportSet
             if (secrets.Has(key) || !string.IsNullOrEmpty(await secrets.GetAsync(key)))
             {
                 // Counted as skipped, not failed; the saved password is left as is.
-                skippedLocked++;
+                kept++;
                 continue;
             }
             if (await secrets.SetAsync(key, password))
@@ -167,7 +167,7 @@ public sealed partial class ImportSet
                 failed++;
             }
         }
-        return new ImportOutcome(created.Count, saved, failed, created, problems, skippedLocked);
+        return new ImportOutcome(created.Count, saved, failed, created, problems, kept);
     }
 
     /// <summary>Each folder level as a safe file name, empty ones dropped.</summary>

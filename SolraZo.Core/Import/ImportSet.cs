@@ -313,10 +313,10 @@ public sealed partial class ImportSet
             // Null marks an unsupported kind; SameAs checks for it.
             return null!;
         }
-        (string host, int address) = Address(entry.Host);
+        (string host, int port) = Address(entry.Host);
         // A port written into the host beats the separate port, e.g. host "srv:2222" with port 22
         // keys on 2222.
-        return ImportEntry.SameKey(entry.Kind.Value, host, address > 0 ? address : entry.Port, entry.User);
+        return ImportEntry.SameKey(entry.Kind.Value, host, port > 0 ? port : entry.Port, entry.User);
     }
 
     private string KeyOf(Connection connection)

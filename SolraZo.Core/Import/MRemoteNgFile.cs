@@ -50,13 +50,13 @@ public sealed class MRemoteNgFile
     {
         // Assumes a root element, as Recognizes requires.
         _root = document.Root!;
-        var factory = Attribute(_root, "EncryptionEngine");
+        var engine = Attribute(_root, "EncryptionEngine");
         // No EncryptionEngine means the legacy scheme. A named but unusable engine or mode leaves
         // _cipher null, which makes CipherUnknown true and IsLocked false. A missing mode is taken
         // as GCM, and an unparsable count as 1000.
-        _cipher = factory is null
+        _cipher = engine is null
             ? MRemoteNgCipher.Legacy()
-            : MRemoteNgCipher.Aead(factory,
+            : MRemoteNgCipher.Aead(engine,
                 Attribute(_root, "BlockCipherMode") ?? "GCM",
                 int.TryParse(Attribute(_root, "KdfIterations"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : 1000);
 
@@ -64,7 +64,7 @@ public sealed class MRemoteNgFile
         _fullFile = string.Equals(Attribute(_root, "FullFileEncryption"), "true", StringComparison.OrdinalIgnoreCase);
 
         // A file protected with the default password opens straight away.
-        if (_cipher is not null && Opens("mR3m")) _password = "mR3m";
+        if (_cipher is not null && Opens(MRemoteNgCipher.DefaultPassword)) _password = MRemoteNgCipher.DefaultPassword;
 
         // A fully encrypted file yields no entries or folders until a password opens it.
         if (_fullFile)
@@ -97,7 +97,7 @@ public sealed class MRemoteNgFile
         string? protectedField = Attribute(_root, "Protected");
         if (!string.IsNullOrEmpty(protectedField))
         {
-            string? result = _cipher.Decrypt(protectedField!, password);
+            string? result = _cipher.Decrypt(protectedField, password);
             // Either check value proves the password.
             return result is "ThisIsNotProtected" or "ThisIsProtected";
         }

@@ -184,7 +184,7 @@ public static partial class SshConfigFile
         {
             // Files over 64 MiB and unreadable files are skipped, and blocks already parsed stay
             // as they are.
-            if (new FileInfo(path).Length > 64 * 1024 * 1024)
+            if (new FileInfo(path).Length > ImportSet.MaxFileSize)
                 return;
             lines = File.ReadAllLines(path);
         }
