@@ -17,7 +17,7 @@ public interface IFileEngine : IDisposable
     /// on FTP. The password is consumed; nothing about it outlives the session.</summary>
     Task<string> ConnectAsync(string password, CancellationToken cancel = default);
 
-    /// <summary>Lists one folder. Failure throws <see cref="FileTransferException"/>.</summary>
+    /// <summary>Lists one folder. Failure throws <see cref="FileEngineException"/>.</summary>
     Task<IReadOnlyList<RemoteItem>> ListAsync(string path, CancellationToken cancel = default);
 
     /// <summary>Copies a remote file or folder into the local folder, writing through a

@@ -148,9 +148,9 @@ public sealed class ProcessToolRunner : IToolRunner
 
         int status = process.ExitCode;
         // The reads end with the tool's output streams, which closed when it exited.
-        string got = await output.ConfigureAwait(false);
-        string wrong = await errors.ConfigureAwait(false);
-        return new ToolResult(status, got, wrong);
+        string outputText = await output.ConfigureAwait(false);
+        string errorText = await errors.ConfigureAwait(false);
+        return new ToolResult(status, outputText, errorText);
     }
 
     /// <summary>Starts a tool we keep running, reading what it writes as it arrives.</summary>

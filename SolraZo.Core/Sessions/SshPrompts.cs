@@ -35,15 +35,15 @@ public static partial class SshPrompts
     {
         // Line endings become spaces so a pattern can match across ssh's lines.
         var text = prompt.ReplaceLineEndings(" ");
-        var host = HostPattern().Match(text) is { Success: true } labelled ? labelled.Groups["host"].Value : "";
+        var host = HostPattern().Match(text) is { Success: true } hostMatch ? hostMatch.Groups["host"].Value : "";
         // This drops the " (address)" ssh writes after the name. The > 0 check keeps a name that
         // would otherwise come out empty.
-        var inside = host.IndexOf(" (", StringComparison.Ordinal);
-        if (inside > 0) host = host[..inside];
-        var blessed = FingerprintPattern().Match(text);
+        var addressAt = host.IndexOf(" (", StringComparison.Ordinal);
+        if (addressAt > 0) host = host[..addressAt];
+        var fingerprintMatch = FingerprintPattern().Match(text);
         // \S+ also takes the sentence's closing period, so it is trimmed here.
-        var fingerprint = blessed.Success ? blessed.Groups["fingerprint"].Value.TrimEnd('.') : "";
-        return new HostKeyQuestion(connection, host, blessed.Success ? blessed.Groups["type"].Value : "", fingerprint, prompt.Trim());
+        var fingerprint = fingerprintMatch.Success ? fingerprintMatch.Groups["fingerprint"].Value.TrimEnd('.') : "";
+        return new HostKeyQuestion(connection, host, fingerprintMatch.Success ? fingerprintMatch.Groups["type"].Value : "", fingerprint, prompt.Trim());
     }
 
     /// <summary>
