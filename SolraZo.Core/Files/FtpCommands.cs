@@ -90,9 +90,9 @@ public static class FtpCommands
         {
             string line = raw.TrimEnd('\r');
             if (!line.StartsWith("< 257 \"", StringComparison.Ordinal)) continue;
-            string paths = line[7..];
-            int end = paths.IndexOf('"');
-            if (end > 0) return paths[..end];
+            string rest = line[7..];
+            int end = rest.IndexOf('"');
+            if (end > 0) return rest[..end];
         }
         return null;
     }

@@ -45,7 +45,7 @@ public static class OsRelease
     /// a codename and stop being short.</summary>
     public static string Describe(string content)
     {
-        var value = new Dictionary<string, string>(StringComparer.Ordinal);
+        var values = new Dictionary<string, string>(StringComparer.Ordinal);
         // Only '\n' splits lines; the Trim below also drops the '\r' a CRLF file leaves on each
         // line.
         foreach (var line in content.Split('\n'))
@@ -60,13 +60,13 @@ public static class OsRelease
             // value.
             if (equals > 0)
             {
-                value[trimmed[..equals]] = Unquote(trimmed[(equals + 1)..]);
+                values[trimmed[..equals]] = Unquote(trimmed[(equals + 1)..]);
             }
         }
 
-        value.TryGetValue("NAME", out var name);
-        value.TryGetValue("VERSION_ID", out var version);
-        value.TryGetValue("PRETTY_NAME", out var pretty);
+        values.TryGetValue("NAME", out var name);
+        values.TryGetValue("VERSION_ID", out var version);
+        values.TryGetValue("PRETTY_NAME", out var pretty);
 
         string result;
         // Both parts are needed for the short form: NAME="Ubuntu" with VERSION_ID="26.04" gives
