@@ -68,7 +68,7 @@ public sealed class TerminalSessionView : ISessionView
 		_appExecutable = appExecutable;
 
 		// Sizes under 8 fall back to 13; NaN fails the test and falls back too.
-		_terminal = new TerminalControl(10000) { FontSize = fontSize >= 8 ? fontSize : 13 };
+		_terminal = new TerminalControl(TerminalEmulator.DefaultScrollback) { FontSize = fontSize >= 8 ? fontSize : 13 };
 		_terminal.Input += OnInput;
 		// With a group on, the coordinator gets the input and decides where it is shown; otherwise
 		// it is shown here at once.
@@ -308,10 +308,10 @@ public sealed class TerminalSessionView : ISessionView
 		if (_connection.Kind == ConnectionKind.Telnet)
 		{
 			var route = JumpHosts.Resolve(_connection.Path, _connection.Folder, file.JumpHost, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
-			var unsaved = route.Error;
-			if (unsaved != null)
+			var routeError = route.Error;
+			if (routeError != null)
 			{
-				EndWithNotice(unsaved);
+				EndWithNotice(routeError);
 				return;
 			}
 
@@ -343,12 +343,12 @@ public sealed class TerminalSessionView : ISessionView
 		}
 		else
 		{
-			var deviceFolder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-			var sshRoute = JumpHosts.Resolve(_connection.Path, _connection.Folder, file.JumpHost, deviceFolder);
-			var resolvedUnsaved = sshRoute.Error;
-			if (resolvedUnsaved != null)
+			var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+			var sshRoute = JumpHosts.Resolve(_connection.Path, _connection.Folder, file.JumpHost, home);
+			var routeError = sshRoute.Error;
+			if (routeError != null)
 			{
-				EndWithNotice(resolvedUnsaved);
+				EndWithNotice(routeError);
 				return;
 			}
 			if (!sshRoute.IsDirect && !SshJump.IsSafeHost(file.Host.Trim()))
@@ -360,8 +360,7 @@ public sealed class TerminalSessionView : ISessionView
 			var ssh = (SshSessionForTests != null ? "ssh" : SshCommand.FindProgram());
 			if (ssh == null)
 			{
-				var notice = L.T("Terminal_NoSsh", "ssh is not installed on this computer.");
-				EndWithNotice(notice);
+				EndWithNotice(L.T("Terminal_NoSsh", "ssh is not installed on this computer."));
 				return;
 			}
 			// Without a marker, WatchSignIn never runs, so this SSH tab never takes part in a
@@ -371,7 +370,7 @@ public sealed class TerminalSessionView : ISessionView
 			{
 				session = SshSessionForTests != null
 					? SshSessionForTests(file, marker?.Path!)
-					: SshTerminalSession.For(file, _connection.Name, _host, ssh, _appExecutable, deviceFolder, sshRoute.Hops, marker);
+					: SshTerminalSession.For(file, _connection.Name, _host, ssh, _appExecutable, home, sshRoute.Hops, marker);
 			}
 			catch (Exception ex) when (ex is IOException or System.Net.Sockets.SocketException or UnauthorizedAccessException or ArgumentException)
 			{
