@@ -87,7 +87,7 @@ internal static class RdpLocalKeyboard
 				var xkb = SolraZo.Core.Rdp.RdpKeyboardLayouts.FromXkbSymbols(keymap.Value.Symbols, keymap.Value.Group);
 				if (xkb is not null)
 				{
-					return SolraZo.Core.Rdp.RdpKeyboardLayouts.FromXkb(xkb.Value.Item1, xkb.Value.Item2);
+					return SolraZo.Core.Rdp.RdpKeyboardLayouts.FromXkb(xkb.Value.Layout, xkb.Value.Variant);
 				}
 			}
 		}

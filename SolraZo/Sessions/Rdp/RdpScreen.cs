@@ -209,9 +209,9 @@ internal sealed class RdpScreen : Control {
 			// Any other size: shown whole, centred, scaled with the window's edges.
 			double factor = Math.Min(bounds.Width / bitmap.PixelSize.Width,
 				bounds.Height / bitmap.PixelSize.Height);
-			double w2 = bitmap.PixelSize.Width * factor;
-			double h2 = bitmap.PixelSize.Height * factor;
-			return new((bounds.Width - w2) / 2, (bounds.Height - h2) / 2, w2, h2);
+			double width = bitmap.PixelSize.Width * factor;
+			double height = bitmap.PixelSize.Height * factor;
+			return new((bounds.Width - width) / 2, (bounds.Height - height) / 2, width, height);
 		}
 	}
 
@@ -387,7 +387,7 @@ internal sealed class RdpScreen : Control {
 	private unsafe void SetRemoteCursor(RdpPointerShape shape) {
 		if (_shutDown)
 			return;
-		Cursor spare = null;
+		Cursor cursor = null;
 		try {
 			if (shape.Kind == RdpPointerKind.Image && shape.Rgba is byte[] rgba && shape.Width > 0 && shape.Height > 0)
 				fixed (byte* pixels = rgba) {
@@ -396,19 +396,19 @@ internal sealed class RdpScreen : Control {
 						new PixelSize(shape.Width, shape.Height), new Vector(96, 96), shape.Width * 4);
 					// A hotspot outside the image is pulled to its nearest edge: Cursor requires a
 					// point within the bitmap.
-					spare = new(bitmap, new PixelPoint(Math.Clamp(shape.HotX, 0, shape.Width - 1),
+					cursor = new(bitmap, new PixelPoint(Math.Clamp(shape.HotX, 0, shape.Width - 1),
 						Math.Clamp(shape.HotY, 0, shape.Height - 1)));
 				}
 			else if (shape.Kind == RdpPointerKind.Hidden)
-				spare = new(StandardCursorType.None);
+				cursor = new(StandardCursorType.None);
 		} catch (Exception) {
-			spare = null;         // A shape no platform accepts: the arrow is the honest fallback.
+			cursor = null;         // A shape no platform accepts: the arrow is the honest fallback.
 		}
 		// The new cursor is in place before the old one is disposed, so the control never shows a
 		// disposed cursor.
-		Cursor = spare ?? Cursor.Default;
+		Cursor = cursor ?? Cursor.Default;
 		_remoteCursor?.Dispose();
-		_remoteCursor = spare;   // The previous cursor is one Avalonia may no longer hold.
+		_remoteCursor = cursor;   // The previous cursor is one Avalonia may no longer hold.
 	}
 
 	// --- The keyboard -------------------------------------------------------
@@ -488,7 +488,7 @@ internal sealed class RdpScreen : Control {
 		// A key that makes text, with no shortcut modifier around it, travels as its
 		// character: the server's layout need not be the client's. The character comes
 		// with the TextInput that follows, or is settled by the next key.
-		bool shortcut = ((int) e.KeyModifiers & (int) (KeyModifiers.Alt | KeyModifiers.Control | KeyModifiers.Meta)) != 0 || _superSent;
+		bool shortcut = (e.KeyModifiers & (KeyModifiers.Alt | KeyModifiers.Control | KeyModifiers.Meta)) != 0 || _superSent;
 		// The key is left unhandled so the platform can still raise TextInput for it. Its scancode
 		// is never sent.
 		if (UnicodeInput && !shortcut && RdpScancodes.MakesText(name)) {
@@ -537,16 +537,15 @@ internal sealed class RdpScreen : Control {
 
 		// With no Super held, _superHeld is null and never equals a key.
 		if (key == _superHeld) {
-			PhysicalKey held = key;
-			RdpScancode host = held == PhysicalKey.MetaRight
+			RdpScancode windows = key == PhysicalKey.MetaRight
 				? RdpScancodes.RightWindows : RdpScancodes.LeftWindows;
 			// A Super that went out is released; one used for nothing is sent as a whole
 			// stroke, unless client shortcuts keep it here.
 			if (_superSent)
-				_session.Key(host, false);
+				_session.Key(windows, false);
 			else if (!_session.Options.ClientShortcuts) {
-				_session.Key(host, true);
-				_session.Key(host, false);
+				_session.Key(windows, true);
+				_session.Key(windows, false);
 			}
 			_superHeld = null;
 			_superSent = false;
