@@ -42,10 +42,8 @@ public class App : Avalonia.Application
 
         if (!UiTesting && HasBus)
         {
-            ISecretStore? lazy = null;
-            lazy = new LazySecretStore(Task.Run<ISecretStore>(async () => await SecretService.ConnectAsync()), action =>
+            Secrets = new LazySecretStore(Task.Run<ISecretStore>(async () => await SecretService.ConnectAsync()), action =>
                 Dispatcher.UIThread.Post(action));
-            Secrets = lazy;
         }
         else Secrets = new MemorySecretStore(UiTesting);
 
@@ -181,9 +179,9 @@ public class App : Avalonia.Application
         // result stays in 0..255. For the accent's red of 13: toward black at 0.12 gives 11.44, so
         // 11; toward white at 0.16 gives 13 + 242 × 0.16 = 51.72, so 52.
         static Color Mix(Color a, Color b, double t) => Color.FromRgb(
-            (byte)Math.Round(a.R + ((int)b.R - a.R) * t),
-            (byte)Math.Round(a.G + ((int)b.G - a.G) * t),
-            (byte)Math.Round(a.B + ((int)b.B - a.B) * t));
+            (byte)Math.Round(a.R + (b.R - a.R) * t),
+            (byte)Math.Round(a.G + (b.G - a.G) * t),
+            (byte)Math.Round(a.B + (b.B - a.B) * t));
         resources["SystemAccentColor"] = Accent;
         resources["SystemAccentColorDark1"] = Mix(Accent, Colors.Black, 0.12);
         resources["SystemAccentColorDark2"] = Mix(Accent, Colors.Black, 0.26);
