@@ -33,8 +33,8 @@ public sealed class MessageDialog : Window
         var choices = Choices(buttons);
         // The first choice becomes the default and the last becomes the dismiss choice. For
         // YesNoCancel that is Yes and Cancel; for OK alone, OK is both.
-        var defaults = choices.Select(c => (Label(c), c)).ToArray();
-        return Run(owner, new MessageDialog(caption, null, message, image, defaults, choices[0], choices[^1]));
+        var labelled = choices.Select(c => (Label(c), c)).ToArray();
+        return Run(owner, new MessageDialog(caption, null, message, image, labelled, choices[0], choices[^1]));
     }
 
     /// Dialogs with a heading and their own button captions. Returns the choice made.
@@ -193,10 +193,10 @@ public sealed class MessageDialog : Window
     /// The standard message box icons in the Fluent set.
     private static (string Glyph, Color Color)? Glyph(MessageBoxImage image) => image switch
     {
-        MessageBoxImage.Error => ("\uF3F1", Color.FromRgb(196, 43, 28)),
-        MessageBoxImage.Warning => ("\uF882", Color.FromRgb(157, 93, 0)),
-        MessageBoxImage.Information => ("\uF4AB", Palette.AccentColor),
-        MessageBoxImage.Question => ("\uF4AB", Palette.AccentColor),
+        MessageBoxImage.Error => (Icons.Filled.ErrorCircle, Color.FromRgb(196, 43, 28)),
+        MessageBoxImage.Warning => (Icons.Filled.Warning, Color.FromRgb(157, 93, 0)),
+        MessageBoxImage.Information => (Icons.Filled.Info, Palette.AccentColor),
+        MessageBoxImage.Question => (Icons.Filled.Info, Palette.AccentColor),
         _ => null
     };
 }

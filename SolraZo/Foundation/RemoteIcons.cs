@@ -30,7 +30,7 @@ public static class RemoteIcons
 
     /// Connect badge for one location, by its connection kind.
     public static string ConnectGlyph(ConnectionKind kind) =>
-        ConnectionKinds.IsTerminal(kind) ? Console : ConnectionKinds.IsFileTransfer(kind) ? "\uF419" : "\uF606";
+        ConnectionKinds.IsTerminal(kind) ? Console : ConnectionKinds.IsFileTransfer(kind) ? Icons.Folder : Icons.Play;
 
     /// <summary>
     /// These are built once when the type initialises. They are regular-font glyphs, unlike
@@ -38,14 +38,14 @@ public static class RemoteIcons
     /// </summary>
     public static readonly string Tray = G(0xF76C);
     public static readonly string Details = G(0xF7A9);
-    public static readonly string PlugConnected = G(0xE99A);
+    public static readonly string PlugConnected = Icons.PlugConnected;
     public static readonly string PlugDisconnected = G(0xF60A);
     public static readonly string People = G(0xF5A9);
     public static readonly string Rename = G(0xF66A);
     public static readonly string ArrowUp = G(0xF19C);
     public static readonly string Home = G(0xF481);
     public static readonly string WindowMultiple = G(0xF0B61);
-    public static readonly string Desktop = G(0xF35A);
+    public static readonly string Desktop = Icons.Desktop;
     public static readonly string Console = G(0xEE6F);
     public static readonly string Transfer = G(0xE085);
 }

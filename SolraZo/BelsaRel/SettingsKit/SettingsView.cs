@@ -98,7 +98,7 @@ public sealed class SettingsView : Grid
     internal void Unload() => _page.Content = null;
 
     /// <summary>Puts the focus on the section list.</summary>
-    internal void FocusList() => (_list.ContainerFromIndex(Math.Max(0, _list.SelectedIndex)) ?? (Control)_list).Focus(NavigationMethod.Tab);
+    internal void FocusList() => (_list.ContainerFromIndex(Math.Max(0, _list.SelectedIndex)) ?? _list).Focus(NavigationMethod.Tab);
 }
 
 /// <summary>
