@@ -69,7 +69,7 @@ public sealed class ReviewWindow : Window
 
 	private ReviewWindow()
 	{
-		_name = new TextBox { MaxLength = 200, AcceptsReturn = false };
+		_name = new TextBox { MaxLength = ReviewLimits.NameLength, AcceptsReturn = false };
 		_text = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 150, MaxLength = 2000 };
 		_counter = Ui.Secondary("", 0, 4);
 		_problem = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new(0, 12, 0, 0), IsVisible = false };
@@ -185,12 +185,12 @@ public sealed class ReviewWindow : Window
 	private void Update()
 	{
 		int length = ReviewLimits.Length(Draft.CleanText);
-		_counter.Text = string.Format(CultureInfo.CurrentCulture, "{0:N0} / {1:N0}", length, 800);
+		_counter.Text = string.Format(CultureInfo.CurrentCulture, "{0:N0} / {1:N0}", length, ReviewLimits.MaxTextLength);
 		// The colour is only a hint; whether sending is allowed comes from the draft's own check.
 		// For example, 5 characters or 801 show red, while 0 stays neutral.
-		bool few = length > 800 || (length > 0 && length < 20);
+		bool outOfRange = length > ReviewLimits.MaxTextLength || (length > 0 && length < ReviewLimits.MinTextLength);
 		Palette.Brush(_counter, Avalonia.Controls.TextBlock.ForegroundProperty,
-			few ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush");
+			outOfRange ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush");
 		_send.IsEnabled = !_sending && Draft.FirstProblem() is null;
 		_send.Content = _sending ? Strings.Review_Sending : Strings.Review_Send;
 	}
