@@ -99,9 +99,8 @@ public sealed partial class MainWindow
                 terminal.TakesPartChanged = null;
             }
         }
-        foreach (var item in Sessions.Sessions)
+        foreach (var session in Sessions.Sessions)
         {
-            var session = item;
             // A status change reaches here too; an existing pane redraws its overlay.
             if (_panes.TryGetValue(session, out var existing)) { existing.Refresh(); continue; }
             var pane = new SessionPane(this, session) { IsVisible = false };

@@ -738,9 +738,8 @@ public sealed partial class MainWindow : Window
             menu.Items.Add(new Separator());
             if (connections.Count == 1) menu.Items.Add(Item(Strings.Main_Duplicate, () => { if (Store.Duplicate(connections[0]) is { } copy) SelectConnection(copy, false); }));
             MenuItem move = new() { Header = Strings.Main_MoveTo };
-            foreach (var folder in Store.Folders)
+            foreach (var destination in Store.Folders)
             {
-                var destination = folder;
                 // Every folder is listed, indented four spaces per depth level; depth 2 gives 8
                 // spaces. An entry is disabled when every selected connection is already in that
                 // folder.
@@ -1147,9 +1146,8 @@ public sealed partial class MainWindow : Window
     {
         _tabs.Children.Clear();
         _tabs.Children.Add(Tab(Strings.Main_Details, Ui.Icon(RemoteIcons.Details, 16), Sessions.Active is null, () => { Sessions.Activate(null); ShowDetails(); }, null));
-        foreach (var item in Sessions.Sessions)
+        foreach (var session in Sessions.Sessions)
         {
-            var session = item;
             // The saved connection is used when there is one, so a rename shows on open tabs.
             var current = Store.Connection(session.Path) ?? session.Connection;
             // A closed session shows no status on its tab.
@@ -1325,11 +1323,11 @@ public sealed partial class MainWindow : Window
         if (on)
         {
             var count = _typeInAll.Included.Count(TakesPart);
-            var watched = count >= 2 && Sessions.Active is { } current && _typeInAll.Includes(current) && TakesPart(current);
+            var watched = count >= TypeInAll<OpenSession>.Fewest && Sessions.Active is { } current && _typeInAll.Includes(current) && TakesPart(current);
             // The bar counts tabs that take part once there are at least two; otherwise it counts
             // all included tabs. For example, 3 included with 1 taking part shows 3. The watched
             // wording needs the tab in front to be included and taking part.
-            _typeInAllText.Text = watched ? string.Format(Strings.TypeInAll_Bar, Ui.N(count)) : string.Format(Strings.TypeInAll_BarElsewhere, Ui.N(count >= 2 ? count : _typeInAll.Included.Count));
+            _typeInAllText.Text = watched ? string.Format(Strings.TypeInAll_Bar, Ui.N(count)) : string.Format(Strings.TypeInAll_BarElsewhere, Ui.N(count >= TypeInAll<OpenSession>.Fewest ? count : _typeInAll.Included.Count));
             // The bar's accessible name follows the text so screen readers read the new count.
             AutomationProperties.SetName(_typeInAllBar, _typeInAllText.Text);
         }
@@ -1366,7 +1364,7 @@ public sealed partial class MainWindow : Window
         var watching = _typeInAll.Targets(source);
         // With fewer than two targets, or a source that doesn't take part, the keys stay in the
         // source tab.
-        if (watching.Count < 2 || !TakesPart(source)) return [source];
+        if (watching.Count < TypeInAll<OpenSession>.Fewest || !TakesPart(source)) return [source];
         var targets = new List<OpenSession> { source };
         // The first entry Targets gives is skipped; the source leads the list instead. Only tabs
         // that take part receive the keys.
