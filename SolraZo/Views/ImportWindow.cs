@@ -367,7 +367,7 @@ public sealed class ImportWindow : Window
                           entry.IsSupported ? "SystemFillColorCautionBrush" : "TextFillColorTertiaryBrush");
             meta.Children.Add(warning);
         }
-        var kind2 = new TextBlock
+        var kindLabel = new TextBlock
         {
             Text = entry.Kind is { } k ? KindName(k) : entry.SourceType,
             FontSize = 12,
@@ -375,8 +375,8 @@ public sealed class ImportWindow : Window
             MinWidth = 90,
             TextAlignment = TextAlignment.End,
         };
-        Palette.Brush(kind2, TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
-        meta.Children.Add(kind2);
+        Palette.Brush(kindLabel, TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
+        meta.Children.Add(kindLabel);
         DockPanel.SetDock(meta, Dock.Right);
         dock.Children.Add(meta);
 

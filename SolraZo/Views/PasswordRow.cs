@@ -122,7 +122,7 @@ public sealed class PasswordRow : StackPanel
     {
         // Only a text glyph is swapped; the tooltip and accessible name follow the state either
         // way.
-        if (_reveal.Content is global::Avalonia.Controls.TextBlock t)
+        if (_reveal.Content is TextBlock t)
             t.Text = revealed ? "\uE5F6" : "\uE5F3";
         var label = revealed ? Strings.Password_Hide : Strings.Password_Show;
         ToolTip.SetTip(_reveal, label);

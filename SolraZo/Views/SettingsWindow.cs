@@ -40,23 +40,22 @@ public static class SettingsWindow
         // so the callback returns null until then.
         SettingsKit.SettingsWindow? created = null;
         var config = SettingsPanel.Config(() => created);
-        var window2 = new SettingsKit.SettingsWindow(config, SettingsPanel.Id(section ?? s_last)) { Title = Title };
-        created = window2;
-        AppIcons.Apply(window2);
-        SettingsPanel.FluentInKitColours(window2, config.Accent);
-        var captured = window2;
-        window2.Closed += (_, _) =>
+        var newWindow = new SettingsKit.SettingsWindow(config, SettingsPanel.Id(section ?? s_last)) { Title = Title };
+        created = newWindow;
+        AppIcons.Apply(newWindow);
+        SettingsPanel.FluentInKitColours(newWindow, config.Accent);
+        newWindow.Closed += (_, _) =>
         {
             // Remember the page shown at close so the next window opens there; ids that don't
             // parse leave the last page unchanged.
-            if (SettingsPanel.Parse(captured.View.Current.Id) is { } last) { s_last = last; }
+            if (SettingsPanel.Parse(newWindow.View.Current.Id) is { } last) { s_last = last; }
             // Clear only if this closing window is still the current one, so a window opened after
             // it is not forgotten.
-            if (ReferenceEquals(s_window, captured)) { s_window = null; }
+            if (ReferenceEquals(s_window, newWindow)) { s_window = null; }
         };
-        s_window = window2;
-        Ui.Present(window2);
-        return window2;
+        s_window = newWindow;
+        Ui.Present(newWindow);
+        return newWindow;
     }
 
     /// <summary>Close and clear the remembered page.</summary>
