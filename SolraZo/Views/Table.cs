@@ -42,7 +42,7 @@ internal sealed class Table<T> : DockPanel where T : class
         _columns = columns;
 
         // The header uses the same columns as the rows, with a rule under it.
-        var header = Cells(columns.Select(c => (Control)HeaderCell(c.Header)).ToList());
+        var header = Cells(columns.Select(c => HeaderCell(c.Header)).ToList());
         header.Margin = new Thickness(9, 0, 9, 4);
         var rule = new Border { Height = 1 };
         Palette.Brush(rule, Border.BackgroundProperty, "DividerStrokeColorDefaultBrush");
