@@ -13,7 +13,7 @@ public static class FileEngines
     /// Any kind other than Ftp gets the SSH engine. Without an explicit askpass, this program's own
     /// executable is used.
     /// </summary>
-    public static IFileEngine Create( FileConnection connection,  ISessionHost host, IToolRunner? runner = null, string? askpassExecutable = null)
+    public static IFileEngine Create(FileConnection connection, ISessionHost host, IToolRunner? runner = null, string? askpassExecutable = null)
     {
         runner ??= new ProcessToolRunner();
         return connection.Kind == ConnectionKind.Ftp

@@ -1,26 +1,17 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using SolraZo.Core.Connections;
 
 namespace SolraZo.Core.Files;
 
 /// <summary>One entry of a remote folder, whichever protocol it came in.</summary>
-public sealed record RemoteItem( string Name,  bool IsFolder,  bool IsLink,  long Size,  string Modified)
-{
-    /// <summary>
-    /// Modified holds the listed date text, with spaces collapsed but otherwise unparsed. Size is 0
-    /// when the listing shows no number, such as &lt;DIR&gt;.
-    /// </summary>
-    public string Name { get; init; }=Name;
-    public bool IsFolder { get; init; }=IsFolder;
-    public bool IsLink { get; init; }=IsLink;
-    public long Size { get; init; }=Size;
-    public string Modified { get; init; }=Modified;
-}
+/// <remarks>
+/// Modified holds the listed date text, with spaces collapsed but otherwise unparsed. Size is 0
+/// when the listing shows no number, such as &lt;DIR&gt;.
+/// </remarks>
+public sealed record RemoteItem(string Name, bool IsFolder, bool IsLink, long Size, string Modified);
 
 public sealed class FileEngineException : Exception
 {
@@ -29,7 +20,7 @@ public sealed class FileEngineException : Exception
     /// </summary>
     public bool NeedsPassword { get; }
 
-    public FileEngineException( string message,  bool needsPassword = false) : base(message) =>
+    public FileEngineException(string message, bool needsPassword = false) : base(message) =>
         NeedsPassword = needsPassword;
 
     public static FileEngineException SignIn() => new(L.T("Files_SignInFailed", "Sign-in failed. Check the user name and password."), true);
@@ -50,8 +41,8 @@ public static class FileTexts
     public static string NoServer => L.T("Files_NoServer", "This connection has no server yet.");
     public static string FilesOnly => L.T("Files_FtpFilesOnly", "FTP copies files only. Open the folder and copy what is inside.");
     public static string BadName => L.T("Files_BadName", "This name cannot be used on the server.");
-    public static string ToolMissing( string tool) => L.F("Files_ToolMissing", "{0} is not installed on this computer.", tool);
-    public static string ConnectionLost( string server) => L.F("Files_ConnectionLost", "The connection to {0} was lost.", server);
+    public static string ToolMissing(string tool) => L.F("Files_ToolMissing", "{0} is not installed on this computer.", tool);
+    public static string ConnectionLost(string server) => L.F("Files_ConnectionLost", "The connection to {0} was lost.", server);
 }
 
 /// <summary>
@@ -72,7 +63,7 @@ public static partial class Listing
     /// name. Only one space ends the date, so other leading spaces stay in the name. Lines matching
     /// neither pattern are skipped.
     /// </summary>
-    public static List<RemoteItem> Parse( string text)
+    public static List<RemoteItem> Parse(string text)
     {
         var result = new List<RemoteItem>();
         foreach (string raw in text.Split('\n'))
@@ -106,17 +97,17 @@ public static partial class Listing
             result.Add(new RemoteItem(dosName, size == "<DIR>", false, Number(size), Tidy(match.Groups[1].Value)));
         }
         // Folders come first, then natural name order within each group.
-        result.Sort(( a,  b) => a.IsFolder != b.IsFolder ? a.IsFolder ? -1 : 1 : NaturalComparer.Instance.Compare(a.Name, b.Name));
+        result.Sort((a, b) => a.IsFolder != b.IsFolder ? a.IsFolder ? -1 : 1 : NaturalComparer.Instance.Compare(a.Name, b.Name));
         return result;
     }
 
     /// <summary>
     /// Only plain digits are accepted. Signs, separators or overflow give 0.
     /// </summary>
-    private static long Number( string text) => long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out long value) ? value : 0;
+    private static long Number(string text) => long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out long value) ? value : 0;
 
     /// <summary>
     /// For example, "Jan  1 12:00" becomes "Jan 1 12:00".
     /// </summary>
-    private static string Tidy( string date) => string.Join(' ', date.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+    private static string Tidy(string date) => string.Join(' ', date.Split(' ', StringSplitOptions.RemoveEmptyEntries));
 }

@@ -12,7 +12,7 @@ public static class FtpCommands
 {
     public const string Curl = "curl";
 
-    public static string Base( FileConnection connection)
+    public static string Base(FileConnection connection)
     {
         // An IPv6 literal contains ':' and must be bracketed so the port separator stays
         // unambiguous. For example, "::1" becomes "[::1]". A host already starting with '[' is
@@ -21,10 +21,10 @@ public static class FtpCommands
         return "ftp://" + host + ":" + connection.Port.ToString(CultureInfo.InvariantCulture);
     }
 
-    public static string Url( FileConnection connection,  string path,  bool folder) =>
+    public static string Url(FileConnection connection, string path, bool folder) =>
         Base(connection) + "//" + RemotePaths.EncodeForUrl(path, folder);
 
-    public static ToolCommand Run( FileConnection connection,  string password,  IEnumerable<string> args)
+    public static ToolCommand Run(FileConnection connection, string password, IEnumerable<string> args)
     {
         // With "-K -", curl reads a config from standard input, so the password goes through Input
         // and never appears in the argument list. "-s -S" hides progress but keeps the error line
@@ -45,7 +45,7 @@ public static class FtpCommands
     /// Backslashes are doubled first, so the backslashes added for quotes and control characters
     /// are not doubled again.
     /// </summary>
-    private static string Escaped( string text) => text
+    private static string Escaped(string text) => text
         .Replace("\\", "\\\\")
         .Replace("\"", "\\\"")
         .Replace("\n", "\\n")
@@ -56,23 +56,23 @@ public static class FtpCommands
     /// "-v" writes server replies to the error stream, prefixed "&lt; ", where StartFolder looks
     /// for the 257 reply.
     /// </summary>
-    public static ToolCommand SignIn( FileConnection connection,  string password) =>
+    public static ToolCommand SignIn(FileConnection connection, string password) =>
         Run(connection, password, ["-v", "--list-only", Base(connection) + "/"]);
 
-    public static ToolCommand List( FileConnection connection,  string password,  string path) =>
+    public static ToolCommand List(FileConnection connection, string password, string path) =>
         Run(connection, password, [ Url(connection, path, true) ]);
 
-    public static ToolCommand Download( FileConnection connection,  string password,  string remote,  string local) =>
+    public static ToolCommand Download(FileConnection connection, string password, string remote, string local) =>
         Run(connection, password, [ "-o", local, Url(connection, remote, false) ]);
 
-    public static ToolCommand Upload( FileConnection connection,  string password,  string local,  string remote) =>
+    public static ToolCommand Upload(FileConnection connection, string password, string local, string remote) =>
         Run(connection, password, [ "-T", local, Url(connection, remote, false) ]);
 
     /// <summary>
     /// Each "-Q" command runs in the given order before a listing that is thrown away. The listing
     /// only gives curl a transfer to attach the commands to.
     /// </summary>
-    public static ToolCommand Commands( FileConnection connection,  string password,  IEnumerable<string> commands,  string discardTo = "/dev/null")
+    public static ToolCommand Commands(FileConnection connection, string password, IEnumerable<string> commands, string discardTo = "/dev/null")
     {
         List<string> arguments = [];
         arguments.AddRange(commands.SelectMany(command => (IEnumerable<string>)[ "-Q", command ]));
@@ -84,7 +84,7 @@ public static class FtpCommands
     /// For example, `&lt; 257 "/home/ftp" is current` gives "/home/ftp". An empty quoted path is
     /// skipped. Returns null when no 257 line is present.
     /// </summary>
-    public static string? StartFolder( string report)
+    public static string? StartFolder(string report)
     {
         foreach (string raw in report.Split('\n'))
         {
@@ -101,7 +101,7 @@ public static class FtpCommands
     /// Keeps the last "curl: (N) text" line and strips the prefix and the short code. For example,
     /// "curl: (7) Failed to connect" gives "Failed to connect".
     /// </summary>
-    public static string Reason( string errors)
+    public static string Reason(string errors)
     {
         string? reason = errors.Split('\n', '\r').Select(line => line.Trim()).LastOrDefault(line => line.StartsWith("curl: (", StringComparison.Ordinal)) ?? Tool.Reason(errors);
         if (reason.StartsWith("curl: ", StringComparison.Ordinal)) reason = reason[6..];

@@ -26,7 +26,7 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
     /// </summary>
     private const int DeletesPerCall = 50;
 
-    public FtpFileEngine( FileConnection connection,  ISessionHost host,  IToolRunner runner,  string? askpassExecutable = null)
+    public FtpFileEngine(FileConnection connection, ISessionHost host, IToolRunner runner, string? askpassExecutable = null)
     {
         _connection = connection;
         _host = host;
@@ -51,7 +51,7 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
     /// </summary>
     private FileConnection Current => _tunnel == null ? _connection : _connection with { SocksProxy = _tunnel.Address };
 
-    private async Task<ToolResult> RunAsync( ToolCommand command,  CancellationToken cancel)
+    private async Task<ToolResult> RunAsync(ToolCommand command, CancellationToken cancel)
     {
         ToolResult result;
         try { result = await _runner.RunAsync(command, cancel).ConfigureAwait(false); }
@@ -62,7 +62,7 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
         throw new FileEngineException(FtpCommands.Reason(result.Errors));
     }
 
-    public async Task<string> ConnectAsync( string? password,  CancellationToken cancel = default)
+    public async Task<string> ConnectAsync(string? password, CancellationToken cancel = default)
     {
         // Cleared first so a failed attempt leaves the engine disconnected.
         _connected = false;
@@ -101,14 +101,14 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
 
     public void Dispose() => Disconnect();
 
-    public async Task<IReadOnlyList<RemoteItem>> ListAsync( string path,  CancellationToken cancel = default)
+    public async Task<IReadOnlyList<RemoteItem>> ListAsync(string path, CancellationToken cancel = default)
     {
         RemotePaths.Check(path);
         var result = await RunAsync(FtpCommands.List(Current, _password, path), cancel).ConfigureAwait(false);
         return Listing.Parse(result.Output);
     }
 
-    public async Task DownloadAsync( RemoteItem item,  string folder,  string localPath,  CancellationToken cancel = default)
+    public async Task DownloadAsync(RemoteItem item, string folder, string localPath, CancellationToken cancel = default)
     {
         if (item.IsFolder) throw new FileEngineException(FileTexts.FilesOnly);
         string remote = RemotePaths.Join(folder, item.Name);
@@ -116,7 +116,7 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
         await RunAsync(FtpCommands.Download(Current, _password, remote, localPath), cancel).ConfigureAwait(false);
     }
 
-    public async Task UploadAsync( string localPath,  string folder,  CancellationToken cancel = default)
+    public async Task UploadAsync(string localPath, string folder, CancellationToken cancel = default)
     {
         // curl would read a folder as raw bytes and upload the garbage.
         if (Directory.Exists(localPath)) throw new FileEngineException(FileTexts.FilesOnly);
@@ -125,12 +125,12 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
         await RunAsync(FtpCommands.Upload(Current, _password, localPath, remote), cancel).ConfigureAwait(false);
     }
 
-    private Task CommandAsync( CancellationToken cancel,  params string[] commands)
+    private Task CommandAsync(CancellationToken cancel, params string[] commands)
     {
         return RunAsync(FtpCommands.Commands(Current, _password, commands), cancel);
     }
 
-    public Task MakeFolderAsync( string name,  string folder,  CancellationToken cancel = default)
+    public Task MakeFolderAsync(string name, string folder, CancellationToken cancel = default)
     {
         RemotePaths.CheckName(name);
         string remote = RemotePaths.Join(folder, name);
@@ -138,7 +138,7 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
         return CommandAsync(cancel, "MKD " + remote);
     }
 
-    public Task RenameAsync( RemoteItem item,  string folder,  string name,  CancellationToken cancel = default)
+    public Task RenameAsync(RemoteItem item, string folder, string name, CancellationToken cancel = default)
     {
         RemotePaths.CheckName(name);
         string from = RemotePaths.Join(folder, item.Name);
@@ -147,7 +147,7 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
         return CommandAsync(cancel, "RNFR " + from, "RNTO " + to);
     }
 
-    public Task DeleteAsync( RemoteItem item,  string folder,  CancellationToken cancel = default)
+    public Task DeleteAsync(RemoteItem item, string folder, CancellationToken cancel = default)
     {
         string remote = RemotePaths.Join(folder, item.Name);
         RemotePaths.Check(remote);
@@ -158,7 +158,7 @@ public sealed class FtpFileEngine : IFileEngine, IDisposable
     }
 
     /// <summary>RMD only deletes an empty folder, so empty the folder first, going down every folder.</summary>
-    private async Task DeleteFolderAsync( string path,  CancellationToken cancel)
+    private async Task DeleteFolderAsync(string path, CancellationToken cancel)
     {
         var files = new List<string>();
         var listing = await ListAsync(path, cancel).ConfigureAwait(false);

@@ -11,7 +11,7 @@ public static class LocalFiles
     /// A target name that cannot clash with anything already there. `taken` covers the names this batch
     /// has already been given, which `Exists` cannot see before anything is written.
     /// </summary>
-    public static string UniqueTarget( string folder,  string name, IReadOnlySet<string>? taken = null)
+    public static string UniqueTarget(string folder, string name, IReadOnlySet<string>? taken = null)
     {
         // '/', the system's own separator ('\' on Windows) and NUL cannot be part of a local file name.
         name = name.Replace('/', '_').Replace(Path.DirectorySeparatorChar, '_').Replace('\0', '_');
@@ -33,7 +33,7 @@ public static class LocalFiles
     /// Uses decimal units. For example, 999 gives "999 bytes", 1500 gives "2 KB" and 1500000 gives
     /// "1.5 MB".
     /// </summary>
-    public static string Size( long bytes)
+    public static string Size(long bytes)
     {
         if (bytes < 1000) return L.F("Files_SizeBytes", "{0} bytes", bytes);
         double value = bytes / 1000.0;

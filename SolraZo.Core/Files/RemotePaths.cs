@@ -57,18 +57,18 @@ public static class RemotePaths
     /// A path beginning with `-` could be read as an option, so it gets `./` in front;
     /// any other path is sent unchanged.
     /// </summary>
-    public static string NotAnOption( string path) => path.StartsWith('-') ? "./" + path : path;
+    public static string NotAnOption(string path) => path.StartsWith('-') ? "./" + path : path;
 
     /// <summary>The path as the command line needs it, so a space does not end the name there.</summary>
-    public static string QuoteForSftp( string path) => "\"" + path.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+    public static string QuoteForSftp(string path) => "\"" + path.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
     /// <summary>The path in single quotes for a POSIX shell.</summary>
-    public static string QuoteForShell( string path) => "'" + path.Replace("'", "'\\''") + "'";
+    public static string QuoteForShell(string path) => "'" + path.Replace("'", "'\\''") + "'";
 
     /// <summary>
     /// A URL path keeps only letters, digits and a few signs as themselves; everything else is percent-encoded.
     /// </summary>
-    public static string EncodeForUrl( string path,  bool folder)
+    public static string EncodeForUrl(string path, bool folder)
     {
         // Empty parts are dropped, so "//a//b" gives "a/b". A folder gets a trailing slash unless
         // no parts remain.
@@ -76,7 +76,7 @@ public static class RemotePaths
         return string.Join("/", parts) + (folder && parts.Count > 0 ? "/" : "");
     }
 
-    private static string EncodePart( string part)
+    private static string EncodePart(string part)
     {
         var result = new StringBuilder();
         // UTF-8, byte by byte.
