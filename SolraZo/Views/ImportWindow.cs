@@ -15,8 +15,8 @@ using SolraZo.Foundation;
 namespace SolraZo.Views;
 
 /// <summary>
-/// Окно импорта: по центру — список подключений,
-/// снизу — целевая папка и кнопка записи.
+/// The import window: the list of connections in the middle,
+/// the target folder and the write button at the bottom.
 /// </summary>
 public sealed class ImportWindow : Window
 {
@@ -198,7 +198,7 @@ public sealed class ImportWindow : Window
         _ => Strings.Kind_Ftp,
     };
 
-    /// <summary>Панель разблокировки: видна, пока набор заблокирован, иначе прячется.</summary>
+    /// <summary>The unlock panel: shown while the set is locked, hidden otherwise.</summary>
     private void BuildLock()
     {
         _lock.Children.Clear();
@@ -425,7 +425,7 @@ public sealed class ImportWindow : Window
         return box;
     }
 
-    /// <summary>Отмечает чекбоксы из модели и считает итоги.</summary>
+    /// <summary>Ticks the checkboxes from the model and counts the totals.</summary>
     private void Refresh()
     {
         // Refresh sets IsChecked on every box, which raises IsCheckedChanged; this flag makes
