@@ -1,4 +1,5 @@
 using System.Globalization;
+using SolraZo.Core.Sessions;
 
 namespace SolraZo.Core.Files;
 
@@ -57,7 +58,7 @@ public static class SshCommands {
         var arguments = new List<string> {
             "-M", "-N", "-S", socket,
             "-o", "ControlPersist=no",
-            "-o", jumped ? "StrictHostKeyChecking=ask" : "StrictHostKeyChecking=accept-new",
+            "-o", jumped ? SshJump.AskForNewHostKeys : "StrictHostKeyChecking=accept-new",
             "-o", "ServerAliveInterval=30"
         };
         if (!jumped) {
@@ -93,7 +94,7 @@ public static class SshCommands {
         arguments.AddRange(["-o", "BatchMode=yes"]);
         arguments.Add(connection.SshDestination);
         return new(Ssh, arguments) {
-            RemoveEnvironment = ["SOLRAZO_ASKPASS", "SSH_ASKPASS", "SSH_ASKPASS_REQUIRE"]
+            RemoveEnvironment = [Askpass.Variable, "SSH_ASKPASS", "SSH_ASKPASS_REQUIRE"]
         };
     }
 

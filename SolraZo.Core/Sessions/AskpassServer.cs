@@ -82,7 +82,7 @@ public sealed class AskpassServer : IDisposable
     {
         ["SSH_ASKPASS"] = executable,
         ["SSH_ASKPASS_REQUIRE"] = "force",
-        ["SOLRAZO_ASKPASS"] = SocketPath,
+        [Askpass.Variable] = SocketPath,
     };
 
     private async Task ServeAsync()

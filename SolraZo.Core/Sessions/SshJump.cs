@@ -127,7 +127,7 @@ public static class SshJump
         var command = new ToolCommand(program, arguments);
         // Without askpass, any inherited askpass variables are removed, so ssh cannot start a
         // program the caller did not supply.
-        return askpass is null ? command with { RemoveEnvironment = ["SOLRAZO_ASKPASS", "SSH_ASKPASS", "SSH_ASKPASS_REQUIRE"] }
+        return askpass is null ? command with { RemoveEnvironment = [Askpass.Variable, "SSH_ASKPASS", "SSH_ASKPASS_REQUIRE"] }
             : command with { Environment = askpass };
     }
 

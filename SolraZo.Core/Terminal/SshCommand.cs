@@ -33,7 +33,7 @@ public static class SshCommand
         // handshakes off that merely take a while and hands the failure to the transport as a
         // dead socket. Keepalives already detect a genuinely dead connection on this path, so
         // the stricter bound adds nothing but the false failure.
-        var args = new List<string> { "-o", jumped ? "StrictHostKeyChecking=ask" : "StrictHostKeyChecking=accept-new" };
+        var args = new List<string> { "-o", jumped ? SshJump.AskForNewHostKeys : "StrictHostKeyChecking=accept-new" };
         if (!jumped) args.AddRange(["-o", "ConnectTimeout=15"]);
         args.AddRange(["-o", "ServerAliveInterval=30", "-o", "ServerAliveCountMax=4"]);
 
@@ -81,7 +81,7 @@ public static class SshCommand
         // a prompt.
         env.Remove("SSH_ASKPASS");
         env.Remove("SSH_ASKPASS_REQUIRE");
-        env.Remove("SOLRAZO_ASKPASS");
+        env.Remove(Askpass.Variable);
         if (askpass is not null) foreach (var pair in askpass) env[pair.Key] = pair.Value;
         return env;
     }

@@ -554,7 +554,7 @@ public sealed partial class MainWindow : Window
             _details.Content = _editor;
         }
         else if (nodes is [{ Folder: { } folder }]) { _editor = null; _details.Content = FolderDetails(folder); }
-        else if (connections.Count > 1) { _editor = null; _details.Content = Empty(RemoteIcons.Desktop, string.Format(Strings.Main_Selected, Ui.N(connections.Count)), Strings.Main_DoubleClick, Ui.Button(Strings.Main_ConnectToAll, () => Connect(connections), "\uF606", true)); }
+        else if (connections.Count > 1) { _editor = null; _details.Content = Empty(RemoteIcons.Desktop, string.Format(Strings.Main_Selected, Ui.N(connections.Count)), Strings.Main_DoubleClick, Ui.Button(Strings.Main_ConnectToAll, () => Connect(connections), Icons.Play, true)); }
         else { _editor = null; _details.Content = Empty(RemoteIcons.Desktop, Strings.Main_NoSelection, Strings.Main_DoubleClick, NewConnectionButton(() => null)); }
         UpdateFront();
     }
@@ -610,7 +610,7 @@ public sealed partial class MainWindow : Window
         var row = Ui.Buttons(
             Ui.Button(Strings.Main_NewFolder, () => NewFolder(folder), "\uF41D"),
             NewConnectionButton(() => folder),
-            own.Count > 0 ? Ui.Button(string.Format(Strings.Main_ConnectTo, Ui.N(own.Count)), () => Connect(own), "\uF606") : null);
+            own.Count > 0 ? Ui.Button(string.Format(Strings.Main_ConnectTo, Ui.N(own.Count)), () => Connect(own), Icons.Play) : null);
         row.HorizontalAlignment = HorizontalAlignment.Center;
         row.Margin = new Thickness(0, 18, 0, 0);
         stack.Children.Add(row);

@@ -122,7 +122,7 @@ public sealed class RdpSessionView : ISessionView
 
         var options = RdpOptionsBuilder.From(_connection.Name, _connection.Path, file, _settings(), AppInfo.Home,
             Directory.Exists, RdpLocalKeyboard.WindowsLayout);
-        var route = JumpHosts.Resolve(_connection.Path, _connection.Folder, file.String("belsarel jump host"), AppInfo.Home);
+        var route = JumpHosts.Resolve(_connection.Path, _connection.Folder, file.String(JumpHosts.RdpKey), AppInfo.Home);
         if (route.Error is { } error)
         {
             CloseTunnel();
